@@ -1,0 +1,11 @@
+namespace JalvaRia.Net.Data;
+
+/// <summary>
+/// Controls how tag values are wrapped.
+/// </summary>
+public enum TagValueWrapOptions
+{
+	Auto,
+	Quoted,
+	NoWrap
+}

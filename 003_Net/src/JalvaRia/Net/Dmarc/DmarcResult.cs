@@ -1,0 +1,13 @@
+namespace JalvaRia.Net.Dmarc;
+
+/// <summary>
+/// DMARC evaluation outcome.
+/// </summary>
+public enum DmarcResult
+{
+	none,
+	pass,
+	fail,
+	temperror,
+	permerror
+}
