@@ -3,11 +3,11 @@
 /// </summary>
 internal enum StreamTier
 {
-	Tier1 = 1,
-	Tier2 = 5,
-	Tier3 = 12,
-	Tier4 = 15,
-	Tier5 = 16,
-	Tier6 = 28,
-	Tier7 = 33
+	A = 1,
+	CNAME = 5,
+	PTR = 12,
+	MX = 15,
+	TXT = 16,
+	AAAA = 28,
+	SRV = 33
 }

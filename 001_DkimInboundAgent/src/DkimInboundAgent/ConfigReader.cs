@@ -347,27 +347,27 @@ namespace DkimInboundAgent
                 // skipped.
                 if (String.Compare(key, "Pass", true) == 0)
                 {
-                    this.spfResultToReject.Add(SpfResult.Pass, smtpRejectConfig);
+                    this.spfResultToReject.Add(SpfResult.pass, smtpRejectConfig);
                 }
                 else if (String.Compare(key, "Fail", true) == 0)
                 {
-                    this.spfResultToReject.Add(SpfResult.Fail, smtpRejectConfig);
+                    this.spfResultToReject.Add(SpfResult.fail, smtpRejectConfig);
                 }
                 else if (String.Compare(key, "SoftFail", true) == 0)
                 {
-                    this.spfResultToReject.Add(SpfResult.SoftFail, smtpRejectConfig);
+                    this.spfResultToReject.Add(SpfResult.softfail, smtpRejectConfig);
                 }
                 else if (String.Compare(key, "Neutral", true) == 0)
                 {
-                    this.spfResultToReject.Add(SpfResult.Neutral, smtpRejectConfig);
+                    this.spfResultToReject.Add(SpfResult.neutral, smtpRejectConfig);
                 }
                 else if (String.Compare(key, "None", true) == 0)
                 {
-                    this.spfResultToReject.Add(SpfResult.None, smtpRejectConfig);
+                    this.spfResultToReject.Add(SpfResult.none, smtpRejectConfig);
                 }
                 else if (String.Compare(key, "TempError", true) == 0)
                 {
-                    this.spfResultToReject.Add(SpfResult.TempError, smtpRejectConfig);
+                    this.spfResultToReject.Add(SpfResult.temperror, smtpRejectConfig);
                 }
             }
         }
@@ -408,23 +408,23 @@ namespace DkimInboundAgent
                 SmtpRejectionConfig smtpRejectConfig = new SmtpRejectionConfig(key, section.Settings[key].Value);
                 if (String.Compare(key, "Success", true) == 0)
                 {
-                    this.dkimResultToReject.Add(DkimResult.Success, smtpRejectConfig);
+                    this.dkimResultToReject.Add(DkimResult.pass, smtpRejectConfig);
                 }
                 else if (String.Compare(key, "PermError", true) == 0)
                 {
-                    this.dkimResultToReject.Add(DkimResult.PermError, smtpRejectConfig);
+                    this.dkimResultToReject.Add(DkimResult.permerror, smtpRejectConfig);
                 }
                 else if (String.Compare(key, "TempError", true) == 0)
                 {
-                    this.dkimResultToReject.Add(DkimResult.TempError, smtpRejectConfig);
+                    this.dkimResultToReject.Add(DkimResult.temperror, smtpRejectConfig);
                 }
                 else if (String.Compare(key, "BodyHashError", true) == 0)
                 {
-                    this.dkimResultToReject.Add(DkimResult.BodyHashError, smtpRejectConfig);
+                    this.dkimResultToReject.Add(DkimResult.fail, smtpRejectConfig);
                 }
                 else if (String.Compare(key, "Error", true) == 0)
                 {
-                    this.dkimResultToReject.Add(DkimResult.Error, smtpRejectConfig);
+                    this.dkimResultToReject.Add(DkimResult.fail, smtpRejectConfig);
                 }
             }
         }

@@ -166,7 +166,7 @@ namespace DkimInboundAgent
             catch (Exception ex)
             {
                 LogManager.LogMessage(ex.ToString());
-                LogManager.CurrentLog.Write(ex.ToString());
+                LogManager.CurrentLog.WriteText(ex.ToString());
                 logLevel = DkimAgentLogLevel.FullDebug;
             }
             finally
@@ -673,7 +673,7 @@ namespace DkimInboundAgent
             Dictionary<DkimResult, SmtpRejectionConfig> dkimResult = ConfigReader.Instance.DkimResultToReject;
             if (dkimResult.ContainsKey(context.DkimContext.Result))
             {
-                if (IsIgnored(mailFrom, context.DkimContext.Dkim.d, IgnoreType.Dkim))
+                if (IsIgnored(mailFrom, context.DkimContext.Dkim.Domain, IgnoreType.Dkim))
                 {
                     LogDebugInfo("Ignored Dkim Domain");
                 }
@@ -850,7 +850,7 @@ namespace DkimInboundAgent
                 {
                     dmarcContext.LogBuilder.Write("Check the ignorable body hash. Start IsIgnoreBodyHashError()");
                     // In this case, the status is "pass", thus change the status to "fail".
-                    if (!IsIgnoreBodyHashError(dmarcContext.LogBuilder, dkimContext.SenderOrFromAddress, dkimContext.Dkim.d))
+                    if (!IsIgnoreBodyHashError(dmarcContext.LogBuilder, dkimContext.SenderOrFromAddress, dkimContext.Dkim.Domain))
                     {
                         dmarcContext.LogBuilder.Write("Change Pass to Fail");
                         dmarcContext.LogBuilder.Write("Finish Authentication");
@@ -1043,7 +1043,7 @@ namespace DkimInboundAgent
 
         private void LogDmailBody(byte[] body)
         {
-            LogManager.CurrentLog.Log(body);
+            LogManager.CurrentLog.WriteBytes(body);
         }
 
         private void LogDebugInfo(string value)

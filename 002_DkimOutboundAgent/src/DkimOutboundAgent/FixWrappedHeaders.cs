@@ -4,6 +4,7 @@ namespace DkimOutboundAgent
     using System.Collections.Generic;
     using System.IO;
     using System.Text;
+    using JalvaRia.Net.Data;
 
     /// <summary>
     /// Rejoins folded header lines at the top of a byte block, and leaves the body bytes unchanged.

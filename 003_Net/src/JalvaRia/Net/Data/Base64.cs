@@ -124,7 +124,7 @@ namespace JalvaRia.Net.Data
 			return sb.ToString();
 		}
 
-		private string lineBreakString = JalvaRia.Net.Data.StringTrimer.CRLF;
+		private string lineBreakString = new string(JalvaRia.Net.Data.StringTrimer.CRLF);
 		/// <summary>
 		/// The constructor always overwrites both values, so these start values apply to no
 		/// instance.

@@ -53,5 +53,13 @@ namespace JalvaRia.Net.Data
         /// Space, Tab or <see cref="CRLF"/> or Quote
         /// </summary>
         public static char[] WSP_CRLF_Quote = { SP, TAB, CR, LF, Quote };
+        /// <summary>
+        /// Square brackets and parentheses
+        /// </summary>
+        public static char[] BracketAndParentheses = { '[', ']', '(', ')' };
+        /// <summary>
+        /// Semicolon and square brackets
+        /// </summary>
+        public static char[] SemicolonAndBrackets = { Semicolon, '[', ']' };
     }
 }

@@ -107,7 +107,7 @@ namespace JalvaRia.Net.Dkim
             for(int index = 0; index < dkimHeaders.Length && index <  5; index++)
             {
                 int taskIndex = index;//required since its a closure 
-                AsyncAction task = AsyncAction.SharedGate.rq(new JalvaRia.Net.NF20Extension.Tasks.Action(()=>{
+                AsyncAction task = AsyncAction.SharedGate.StartNew(new JalvaRia.Net.NF20Extension.Tasks.Action(()=>{
                     DkimAuthenticator authenticator = new DkimAuthenticator();
                     contextArray[taskIndex] = authenticator.AuthenticateOne(dkimHeaders[taskIndex], mp);
                 }), TaskCreationOptions.LongRunning);

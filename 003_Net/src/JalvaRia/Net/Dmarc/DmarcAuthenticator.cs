@@ -375,7 +375,7 @@ namespace JalvaRia.Net.Dmarc
             {
                 return ctx.Result;
             }
-            string cmp1 = ctx.Dkim.d;
+            string cmp1 = ctx.Dkim.Domain;
             string cmp2 = string.Empty;
             int pos = headerMailFrom.IndexOf('@');
             if (pos != -1)

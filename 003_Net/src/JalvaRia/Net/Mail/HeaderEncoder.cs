@@ -14,7 +14,7 @@ namespace JalvaRia.Net.Mail
         /// </summary>
         private static byte[] DecodeWordBytes(Encoding encoding, string method, string text)
         {
-            TransferEncodingType transferEncoding = TransferEncodingType.Encoding8Bit;
+            TransferEncodingType transferEncoding = TransferEncodingType.Encoding8bit;
             if (method.Length == 1)
             {
                 if (((method[0] == 'B') || (method[0] == 'b')) || (method[0] == 'b'))
@@ -48,7 +48,7 @@ namespace JalvaRia.Net.Mail
         /// </summary>
         private static string DecodeWord(Encoding defaultEncoding, string charset, string method, string text)
         {
-            TransferEncodingType transferEncoding = TransferEncodingType.Encoding8Bit;
+            TransferEncodingType transferEncoding = TransferEncodingType.Encoding8bit;
             if (method.Length == 1)
             {
                 if (((method[0] == 'B') || (method[0] == 'b')) || (method[0] == 'b'))

@@ -1,0 +1,16 @@
+namespace JalvaRia.Net.Properties
+{
+    /// <summary>
+    /// The library's resource strings: the text content type and the parameter names that
+    /// MimeContainer reports.
+    /// </summary>
+    internal static class Resources
+    {
+        internal const string TextContentType = "text/";
+        internal const string ASCDescBaseItem = "item";
+        internal const string NativeDescBaseItem = "value";
+        internal const string InvariantDescItem = "item";
+        internal const string NativeVSInvariant = "item";
+        internal const string InvariantVSNative = "item";
+    }
+}
