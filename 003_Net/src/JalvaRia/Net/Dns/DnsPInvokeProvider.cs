@@ -262,14 +262,13 @@ namespace JalvaRia.Net.Dns
 				byte[] bytes = ip.GetAddressBytes();
 				
 				if(bytes.Length == 4)
-					return string.Format( "{3}.{2}.{1}.{0}.in-addr.arpa", bytes[3], bytes[2], bytes[1], bytes[0] );
+					return string.Format( "{0}.{1}.{2}.{3}.in-addr.arpa", bytes[3], bytes[2], bytes[1], bytes[0] );
 
 				StringBuilder sb = new StringBuilder();
 
-				// Each byte is written with format "x", which gives no leading zero, so a byte
-				// under 0x10 yields one digit instead of two.
+				// Each byte is written as two hex digits, so every address gives 32 nibbles.
 				foreach(byte b in bytes)
-					sb.Append( b.ToString( "x" ) );
+					sb.Append( b.ToString( "x2" ) );
 				
 				char[] hex = sb.ToString().ToCharArray();
 				sb = new StringBuilder();
