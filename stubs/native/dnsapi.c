@@ -212,6 +212,7 @@ int DnsQuery_W(const uint16_t *name, int type, int options, const uint32_t *serv
         return ERROR_INVALID_NAME;
 
     memset(&state, 0, sizeof state);
+    state._vcsock = -1;
     state.options = RES_INIT | RES_RECURSE;
     state.retrans = 2;
     state.retry = 2;
@@ -223,6 +224,7 @@ int DnsQuery_W(const uint16_t *name, int type, int options, const uint32_t *serv
     if (answer == NULL)
         return ERROR_OUTOFMEMORY;
     length = res_nquery(&state, query, ns_c_in, type, answer, NS_MAXMSG);
+    res_nclose(&state);
     if (length < 0 || ns_initparse(answer, length, &msg) < 0) {
         int status = status_of(answer);
         free(answer);
