@@ -197,7 +197,7 @@ namespace DkimInboundAgent
         }
 
         /// <summary>
-        /// Read from SourceIPRejectConfig, the same section whose keys BlockedIPAddresses loads.
+        /// Read from TrackingConfig, beside TrackingSender.
         /// </summary>
         public string TrackingSourceIP
         {
@@ -206,7 +206,7 @@ namespace DkimInboundAgent
                 lock (ConfigReader.lockThreadObject)
                 {
                     this.UpdateConfigIfMatch();
-                    AppSettingsSection section = (AppSettingsSection)this.config.GetSection("SourceIPRejectConfig");
+                    AppSettingsSection section = (AppSettingsSection)this.config.GetSection("TrackingConfig");
 
                     KeyValueConfigurationElement trackingSourceIP = section.Settings["TrackingSourceIP"];
                     // Falls back to the loopback address when the key or its value is missing.
@@ -247,8 +247,7 @@ namespace DkimInboundAgent
         }
 
         /// <summary>
-        /// Each key maps to a rejection entry built from its value. This section also holds
-        /// TrackingSourceIP, so that key becomes an entry as well.
+        /// Each key maps to a rejection entry built from its value.
         /// </summary>
         private void UpdateBlockedIPAddresses()
         {

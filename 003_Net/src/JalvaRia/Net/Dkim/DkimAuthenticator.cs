@@ -90,7 +90,7 @@ namespace JalvaRia.Net.Dkim
             mp.Load(mailContent);
             Context.LogBuilder.Write("Parsed Mail...");
 
-            Header[] dkimHeaders = mp.Headers.FindAll(x => string.Compare(x.Name, HeaderName.DKIMSignature, true) == 0 && string.Compare(x.SubTags["v"].Value, 0, "1", 0, "1".Length, true) != 0);
+            Header[] dkimHeaders = mp.Headers.FindAll(x => string.Compare(x.Name, HeaderName.DKIMSignature, true) == 0 && string.Compare(x.SubTags["v"].Value, 0, "1", 0, "1".Length, true) == 0);
             if (dkimHeaders.Length == 0)
             {
                 Context.LogBuilder.Write("No DKim Header found. Skipping...");
@@ -132,7 +132,7 @@ namespace JalvaRia.Net.Dkim
                 mp.Load(mailContent);
                 Context.LogBuilder.Write("Parsed Mail...");
                 //get the first dkim header
-                Header dkimHeader = mp.Headers.Find(x => string.Compare(x.Name, HeaderName.DKIMSignature, true) == 0 && string.Compare(x.SubTags["v"].Value, 0, "1", 0, "1".Length, true) != 0);
+                Header dkimHeader = mp.Headers.Find(x => string.Compare(x.Name, HeaderName.DKIMSignature, true) == 0 && string.Compare(x.SubTags["v"].Value, 0, "1", 0, "1".Length, true) == 0);
                 if (dkimHeader == null)
                 {
                     Context.LogBuilder.Write("No DKim Header found. Skipping...");

@@ -386,11 +386,10 @@ namespace JalvaRia.Net.Dkim
 		public static byte[] CanonicalizeDkimHeader(
 			DkimCanonAlgorithms canonAlgorithm, Header dkimHeader)
 		{
-			// DKIM-Signature を取得する
-			string target = dkimHeader.SubTags[HeaderName.DKIMSignature].Value;
+			// b= を取得する
+			string target = dkimHeader.SubTags[Name.B].Value;
 
-			// An empty DKIM-Signature value would make IndexOf match at position 0, so it is
-			// rejected up front.
+			// An empty b= value would make IndexOf match at position 0, so it is rejected up front.
 			if (String.IsNullOrEmpty(target))
 				throw new Exception("変換する値がありません");
 
@@ -423,9 +422,9 @@ namespace JalvaRia.Net.Dkim
 			// relaxed の場合すべて大文字小文字を区別しないためすべて
 			if (canonAlgorithm == DkimCanonAlgorithms.relaxed)
 			{
-				// Under relaxed the lowercase header name is prepended, and CanonicalizeHeaderPart
-				// then keeps only the text after the first colon.
-				BytesReader.Append(Encoding.UTF8.GetBytes(HeaderName.DKIMSignature.ToLower()));
+				// Under relaxed the lowercase header name and its colon are prepended, as in
+				// CanonicalizeHeader_Relaxed; CanonicalizeHeaderPart keeps only the value.
+				BytesReader.Append(Encoding.UTF8.GetBytes(HeaderName.DKIMSignature.ToLower() + ":"));
 			}
 
 			// ドメインキーの追加

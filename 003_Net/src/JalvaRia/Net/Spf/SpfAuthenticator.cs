@@ -780,9 +780,9 @@ namespace JalvaRia.Net.Spf
 
                     Context.LogBuilder.Write("Got \"{0}\".", mx.NameExchange);
 
-                    // Each MX host name is checked as "a:host" against every sender address, using
-                    // the CIDR length parsed here only through that inner call.
-                    if (EvalMechA(string.Format("a:{0}", mx.NameExchange), compDomain, false))
+                    // Each MX host name is checked as "a:host/cidr" against every sender address,
+                    // with the CIDR length parsed here.
+                    if (EvalMechA(string.Format("a:{0}/{1}", mx.NameExchange, spmech.Number), compDomain, false))
                     {
                         // Hit!
                         return true;
@@ -893,6 +893,16 @@ namespace JalvaRia.Net.Spf
 
 
         /// <summary>
+        /// True when the term is the named mechanism alone, or followed by ":domain" or "/cidr".
+        /// </summary>
+        private static bool IsMechanism(string term, string name)
+        {
+            return string.Compare(term, 0, name, 0, name.Length, true) == 0
+                && (term.Length == name.Length || term[name.Length] == ':' || term[name.Length] == '/');
+        }
+
+
+        /// <summary>
         /// Evaluates if IP address is in particaular range
         /// </summary>
         private bool EvalMechIP(IPAddress[] senderIPAddressList, string mech)
@@ -974,15 +984,15 @@ namespace JalvaRia.Net.Spf
             {
                 result = EvalMechIP(Context.SenderIPAddressList, qualifierRemovedMechanism);
             }
-            else if (string.Compare(qualifierRemovedMechanism, 0, "a:", 0, "a:".Length, true) == 0)
+            else if (IsMechanism(qualifierRemovedMechanism, "a"))
             {
                 result = EvalMechA(qualifierRemovedMechanism, senderDomain, true);
             }
-            else if (string.Compare(qualifierRemovedMechanism, 0, "mx:", 0, "mx:".Length, true) == 0)
+            else if (IsMechanism(qualifierRemovedMechanism, "mx"))
             {
                 result = EvalMechMx(qualifierRemovedMechanism, senderDomain);
             }
-            else if (string.Compare(qualifierRemovedMechanism, 0, "ptr:", 0, "ptr:".Length, true) == 0)
+            else if (IsMechanism(qualifierRemovedMechanism, "ptr"))
             {
                 // The ptr evaluation always uses the outer sender domain, not the domain of the
                 // record currently being evaluated.
