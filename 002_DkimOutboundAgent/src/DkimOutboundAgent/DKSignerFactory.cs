@@ -40,9 +40,9 @@ namespace DkimOutboundAgent
 
             try
             {
-                // The signer is a COM object created from its class id; if that class is not
-                // registered, this throws into the outer catch and the message goes out unsigned.
-                DK = (DKIMSigner)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("5865EA97-AC74-4c0f-9E35-84C24B3F31A8")));
+                // The signer is a COM object created from its class id; where COM does not know
+                // the class id, the signer class that carries it is created directly.
+                DK = (DKIMSigner)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("5865EA97-AC74-4c0f-9E35-84C24B3F31A8")) ?? typeof(DKIMSigner));
 
                 DK.WriteVerboseLog("Triggered On MAIL event");
                 DK.WriteVerboseLog("*** START O365 EADKIMAgent() in Version :3.8 ***");
