@@ -168,11 +168,17 @@ namespace JalvaRia.Net.Data
 			System.IO.StringReader reader = new System.IO.StringReader(data);
 			
 			string line = "";
-            // ReadLine removes all line breaks, and nothing is written back for them, so hard line
-            // breaks are lost in the output. Trailing blanks are trimmed.
+            // ReadLine removes the line breaks: a hard one is written back as CRLF, while a soft
+            // one ("=" at the end of the line) joins the line to the next. Trailing blanks are
+            // trimmed.
             while ((line = reader.ReadLine()) != null)
             {
                 line = line.TrimEnd();
+                bool softBreak = line.EndsWith("=");
+                if (softBreak)
+                {
+                    line = line.Substring(0, line.Length - 1);
+                }
                 for (int i = 0; i < line.Length; )
                 {
                     char currentByte = line[i++];
@@ -218,6 +224,11 @@ namespace JalvaRia.Net.Data
 
                         i += 2;
                     }
+                }
+                if (!softBreak && (reader.Peek() != -1 || data.EndsWith("\n")))
+                {
+                    retVal.WriteByte((byte)'\r');
+                    retVal.WriteByte((byte)'\n');
                 }
 			}
 

@@ -69,8 +69,8 @@ namespace JalvaRia.Net.Mail
             }
             else{
                 this.Name = nameValue.Substring(0,valuePos);
-                // Only CR and LF are trimmed here. Any space after the colon stays in Value.
-                this.Value = nameValue.Substring(valuePos + 1).Trim("\r\n".ToCharArray());
+                // The white space after the colon and the trailing CR and LF are trimmed.
+                this.Value = nameValue.Substring(valuePos + 1).TrimStart().Trim("\r\n".ToCharArray());
             }
         }
 

@@ -628,10 +628,11 @@ namespace JalvaRia.Net.Mail
             // The charset from the top-level Content-Type overrides any EncodingForParse set
             // before Load; an unknown or missing charset falls back to UTF-8.
             EncodingForParse = GetVisiblityEncoding();
-            // Only headers whose name begins with MIME-Version stay on the root part; the rest now
-            // live in Headers, so the root part's headers are not written twice when the message
-            // is rebuilt.
-            rootMimePart.Headers.RemoveAll(a => string.Compare(a.Name, 0, HeaderName.MimeVersion, 0, HeaderName.MimeVersion.Length, true) != 0);
+            // Only MIME-Version and the Content- headers stay on the root part, which needs its
+            // Content-Type to find its parts; the rest now live in Headers, so the root part's
+            // headers are not written twice when the message is rebuilt.
+            rootMimePart.Headers.RemoveAll(a => string.Compare(a.Name, 0, HeaderName.MimeVersion, 0, HeaderName.MimeVersion.Length, true) != 0
+                && string.Compare(a.Name, 0, "Content-", 0, "Content-".Length, true) != 0);
         }
         /// <summary>
         ///     <para>Load message file.</para>
@@ -658,11 +659,11 @@ namespace JalvaRia.Net.Mail
         public bool Load(Stream input, bool loadHeaderOnly = false)
         {
             StreamBufferReader helper = new StreamBufferReader();
-            helper.ReadFromStream(input, loadHeaderOnly);
+            bool complete = helper.ReadFromStream(input, loadHeaderOnly);
             Load(helper.Bytes);
             // False means the stream ended before a complete message (or only headers were asked
             // for); the partial bytes are still loaded.
-            return helper.IsComplete;
+            return complete;
         }
 
         #endregion
@@ -888,12 +889,13 @@ namespace JalvaRia.Net.Mail
             // Setting Headers to null makes the root part produce its header list again from its
             // source on the next read.
             rootMimePart.Headers = null;
-            Header[] header = rootMimePart.Headers.FindAll(a => string.Compare(a.Name, 0, HeaderName.MimeVersion, 0, HeaderName.MimeVersion.Length, true) != 0);
+            Header[] header = rootMimePart.Headers.FindAll(a => string.Compare(a.Name, 0, HeaderName.MimeVersion, 0, HeaderName.MimeVersion.Length, true) != 0
+                && string.Compare(a.Name, 0, "Content-", 0, "Content-".Length, true) != 0);
             Headers.AddRange(rootMimePart.Headers.ToArray());
             for (int i = 0; i < header.Length; i++)
             {
-                // Leaves only MIME-Version headers on the root part, matching the state after
-                // Load.
+                // Leaves only MIME-Version and the Content- headers on the root part, matching the
+                // state after Load.
                 rootMimePart.Headers.Remove(header[i]);
             }
         }

@@ -502,7 +502,7 @@ namespace JalvaRia.Net.Mail
                     // The disposition name is preferred, with the Content-Type name as fallback;
                     // an empty string is returned when neither exists.
                     this.name = this.ContentDispositionHeader.SubTags[HeaderName.Name].Value;
-                    if (this.name == null)
+                    if (this.name.Length == 0)
                     {
                         this.name = ContentTypeHeader.SubTags[HeaderName.Name].Value;
                     }
