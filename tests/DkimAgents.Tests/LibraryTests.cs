@@ -22,13 +22,14 @@ namespace DkimAgents.Tests
             byte[] mail = File.ReadAllBytes("messages/outbound-example.org.eml");
             using (RSA rsa = RSA.Create(2048))
             {
-                DkimConfiguration dkim = new DkimConfiguration { Domain = "example.org", Selector = "sample", Canonicalization = "relaxed/simple", HeadersToSign = "From:To:Subject" };
+                DkimConfiguration dkim = new DkimConfiguration { Domain = "example.org", Selector = "sample", Identity = "alice@example.org", Canonicalization = "relaxed/simple", HeadersToSign = "From:To:Subject" };
                 string header = new DkimSigner().Sign(mail, new DkimSignContext(dkim, Convert.ToBase64String(rsa.ExportRSAPrivateKey())));
 
                 // Simple body: the body after the blank line, its trailing empty lines cut to one CRLF.
                 string body = Encoding.ASCII.GetString(mail);
                 body = body.Substring(body.IndexOf("\r\n\r\n") + 4).TrimEnd('\r', '\n') + "\r\n";
                 Assert.Contains("bh=" + Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(body))), header);
+                Assert.Contains(" i=alice@example.org", header);
 
                 byte[] signature = Convert.FromBase64String(dkim.Signature);
                 dkim.Signature = string.Empty;

@@ -244,14 +244,14 @@ namespace JalvaRia.Net.Dkim
 				// value.
 				if ((Identity.Length + 4 + selectorAndDomain.Length) < 72)
 				{
-					builder.Append(String.Format(" c={0}", Identity));
+					builder.Append(String.Format(" i={0}", Identity));
 				}
 				else
 				{
 					// A long identity goes onto its own folded line.
 					builder.Append(StringTrimer.FWS);
 
-					builder.Append(String.Format("c={0}", Identity));
+					builder.Append(String.Format("i={0}", Identity));
 				}
 			}
 
