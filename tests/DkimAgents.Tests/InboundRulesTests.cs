@@ -54,6 +54,7 @@ namespace DkimAgents.Tests
         [Theory]
         [InlineData(new[] { "DomainsIgnoredSpfResult example.org=" }, false, "192.0.2.99", "client-ip=192.0.2.99 mx.example.com; spf=fail smtp.mailfrom=alice@example.org; dkim=pass header.d=example.org header.s=sample; dmarc=permerror header.from=example.org")]
         [InlineData(new[] { "DkimResultRejectConfig Error=550 5.7.20 DKIM failed" }, true, "192.0.2.10", "550 5.7.20 DKIM failed(block)")]
+        [InlineData(new[] { "DkimResultRejectConfig BodyHashError=550 5.7.20 Body altered after signing", "DkimResultRejectConfig Error=550 5.7.21 DKIM error" }, true, "192.0.2.10", "550 5.7.21 DKIM error(block)")]
         [InlineData(new[] { "DkimResultRejectConfig Error=550 5.7.20 DKIM failed", "DomainsIgnoredDkimResult example.org=" }, true, "192.0.2.10", "client-ip=192.0.2.10 mx.example.com; spf=pass smtp.mailfrom=alice@example.org; dkim=fail header.d=example.org header.s=sample; dmarc=permerror header.from=example.org")]
         [InlineData(new[] { "DmarcResultRejectConfig PermError=550 5.7.1 DMARC error" }, false, "192.0.2.10", "550 5.7.1 DMARC error(block)")]
         [InlineData(new[] { "DmarcResultRejectConfig PermError=550 5.7.1 DMARC error", "DomainsIgnoredDmarcResult /example/=" }, false, "192.0.2.10", "client-ip=192.0.2.10 mx.example.com; spf=pass smtp.mailfrom=alice@example.org; dkim=pass header.d=example.org header.s=sample; dmarc=permerror header.from=example.org")]

@@ -419,11 +419,11 @@ namespace DkimInboundAgent
                 }
                 else if (String.Compare(key, "BodyHashError", true) == 0)
                 {
-                    this.dkimResultToReject.Add(DkimResult.fail, smtpRejectConfig);
+                    this.dkimResultToReject[DkimResult.fail] = smtpRejectConfig;
                 }
                 else if (String.Compare(key, "Error", true) == 0)
                 {
-                    this.dkimResultToReject.Add(DkimResult.fail, smtpRejectConfig);
+                    this.dkimResultToReject[DkimResult.fail] = smtpRejectConfig;
                 }
             }
         }
