@@ -631,8 +631,17 @@ namespace JalvaRia.Net.Mail
             // Only MIME-Version and the Content- headers stay on the root part, which needs its
             // Content-Type to find its parts; the rest now live in Headers, so the root part's
             // headers are not written twice when the message is rebuilt.
-            rootMimePart.Headers.RemoveAll(a => string.Compare(a.Name, 0, HeaderName.MimeVersion, 0, HeaderName.MimeVersion.Length, true) != 0
-                && string.Compare(a.Name, 0, "Content-", 0, "Content-".Length, true) != 0);
+            rootMimePart.Headers.RemoveAll(MovesOffRootPart);
+        }
+
+        /// <summary>
+        /// True for a header that lives in Headers rather than on the root part: every header but
+        /// MIME-Version and the Content- headers.
+        /// </summary>
+        private static bool MovesOffRootPart(Header header)
+        {
+            return string.Compare(header.Name, 0, HeaderName.MimeVersion, 0, HeaderName.MimeVersion.Length, true) != 0
+                && string.Compare(header.Name, 0, "Content-", 0, "Content-".Length, true) != 0;
         }
         /// <summary>
         ///     <para>Load message file.</para>
@@ -889,8 +898,7 @@ namespace JalvaRia.Net.Mail
             // Setting Headers to null makes the root part produce its header list again from its
             // source on the next read.
             rootMimePart.Headers = null;
-            Header[] header = rootMimePart.Headers.FindAll(a => string.Compare(a.Name, 0, HeaderName.MimeVersion, 0, HeaderName.MimeVersion.Length, true) != 0
-                && string.Compare(a.Name, 0, "Content-", 0, "Content-".Length, true) != 0);
+            Header[] header = rootMimePart.Headers.FindAll(MovesOffRootPart);
             Headers.AddRange(rootMimePart.Headers.ToArray());
             for (int i = 0; i < header.Length; i++)
             {
