@@ -19,8 +19,7 @@ namespace TransportHost
                 ReceiveMessageEventSource source = Host.Receive(File.ReadAllBytes(args[1]), Host.Session(args[2], args[3]), args[4], out mailItem);
                 if (source.Rejection.HasValue)
                 {
-                    SmtpResponse response = source.Rejection.Value;
-                    Console.WriteLine("Rejected: {0} {1} {2}", response.StatusCode, response.EnhancedStatusCode, string.Join(" ", response.StatusText));
+                    Console.WriteLine("Rejected: {0}", source.Rejection.Value);
                     return 0;
                 }
                 Print(mailItem);
