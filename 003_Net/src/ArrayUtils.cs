@@ -13,8 +13,8 @@ internal class ArrayUtils {
     /// <returns>True if the element is found, false otherwise</returns>
     public static bool Contains<T>(T[] array, T element) {
         for (int i = 0; i < array.Length; i++) {
-            // Calls Equals on the array element, so a null element throws for a reference-type T.
-            if (array[i].Equals(element))
+            // The default comparer takes null elements and values without throwing.
+            if (EqualityComparer<T>.Default.Equals(array[i], element))
                 return true;
         }
         return false;
@@ -60,8 +60,8 @@ internal class ArrayUtils {
     /// <returns>Array of elements found</returns>
     public static T[] FindAll<T>(T[] array, Predicate<T> predicate) {
         List<T> list = new List<T>();
-        // Walks from the end, so the result lists the matches in reverse array order.
-        for (int i = array.Length - 1; i >= 0; i--) {
+        // The result lists the matches in array order.
+        for (int i = 0; i < array.Length; i++) {
             if (predicate(array[i])) {
                 list.Add(array[i]);
             }

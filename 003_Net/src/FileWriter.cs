@@ -33,16 +33,16 @@ internal class FileWriter
 		int count2 = (count == 0 ? buffer.Length : count);
         // The stream is handed to the result and stays open until EndWriteFile closes it.
         AsyncWriteResult result = new AsyncWriteResult(file, null, callback, state);
-        // The internal result from BeginWrite goes only to the callback and is not kept in
-        // AsyncWriteResult, because its _result is null.
+        // The internal result from BeginWrite is kept in AsyncWriteResult when the write ends.
         file.BeginWrite(buffer, offset, count2, new AsyncCallback(result.OnWriteCompleted), state);
 		
 		return result;
 	}
 
 	public static void EndWriteFile(AsyncWriteResult result) {
-		// Closes the file even when EndWrite throws; the caller must call this once per
-		// BeginWriteFile.
+		// Waits for the write, then closes the file even when EndWrite throws; the caller must
+		// call this once per BeginWriteFile.
+		result.AsyncWaitHandle.WaitOne();
 		result.Complete();	
 	}
 
@@ -88,10 +88,14 @@ internal class FileWriter
         /// <param name="result"></param>
         public void OnWriteCompleted(IAsyncResult result)
         {
-            // The user callback gets the inner FileStream result, not this AsyncWriteResult.
+            // The inner FileStream result is kept for Complete, and the user callback gets this
+            // AsyncWriteResult, which it can hand to EndWriteFile.
+            this._result = result;
+            this._completedAsync = true;
+            ((System.Threading.ManualResetEvent)this._waitHandle).Set();
             if (this._callback != null)
             {
-                this._callback(result);
+                this._callback(this);
             }
         }
 
@@ -105,8 +109,7 @@ internal class FileWriter
         private object _Asyncstate;
 
         /// <summary>
-        /// Nothing in the shown code sets these values; IsCompleted stays false and the wait handle
-        /// is never signalled unless a caller sets them.
+        /// OnWriteCompleted sets IsCompleted and signals the wait handle when the write ends.
         /// </summary>
         public bool IsCompleted
         {

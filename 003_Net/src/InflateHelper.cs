@@ -404,9 +404,10 @@ internal sealed class InflateHelper
 
 		internal void ReadRawBytes(byte[] buffer, int offset, int count)
 		{
-			int num = this.stream.Read(buffer, offset, count);
-			// Advances by the bytes actually read, which can be fewer than requested.
-			this.BitPosition += (long)(num << 3);
+			// Reads until all count bytes are in, since one Read may return fewer; a stream that
+			// ends first throws EndOfStreamException.
+			this.stream.ReadExactly(buffer, offset, count);
+			this.BitPosition += (long)(count << 3);
 		}
 
 		private uint bitBuffer;

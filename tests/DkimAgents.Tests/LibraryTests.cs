@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using JalvaRia.Net.Data;
 using JalvaRia.Net.Dkim;
+using JalvaRia.Net.Dmarc;
 using JalvaRia.Net.Mail;
 using Xunit;
 
@@ -96,6 +97,26 @@ namespace DkimAgents.Tests
             Assert.Equal(new[] { "From", "To", "Subject" }, dkim.HeadersToCanon);
             Assert.Equal("YWJj", dkim.BodyHash);
             Assert.Equal("test", Encoding.ASCII.GetString(Convert.FromBase64String(dkim.Signature)));
+        }
+
+        [Fact]
+        public void TagListsAndDmarcRecordsAreWrittenAsTheyAreRead()
+        {
+            Assert.Equal("text/plain; charset=utf-8; format=flowed;", new TagValueCollection("text/plain; charset=utf-8; format=flowed").ToString());
+
+            DmarcConfiguration dmarc = new DmarcConfiguration("v=DMARC1; p=reject; adkim=r");
+            Assert.Equal(DmarcAlignmentMode.relaxed, dmarc.DkimAlignmentMode);
+        }
+
+        [Fact]
+        public void ReferencesAndDatesKeepTheirHeaderForms()
+        {
+            MailParser parser = new MailParser();
+            parser.Load(Encoding.ASCII.GetBytes("From: alice@example.org\r\nReferences: <a@example.org>\r\n\t<b@example.org>\t<c@example.org>\r\n\r\nHello\r\n"));
+            Assert.Equal(new[] { "a@example.org", "b@example.org", "c@example.org" }, parser.References);
+
+            Assert.Equal("<a@example.org> <b@example.org>", new ReferenceList { "a@example.org", "b@example.org" }.ToHeaderValue());
+            Assert.Equal("Fri, 11 Dec 2026 09:05:03 -0500", GMTDateTime.GetString(new DateTimeOffset(2026, 12, 11, 9, 5, 3, TimeSpan.FromHours(-5))));
         }
 
         [Theory]

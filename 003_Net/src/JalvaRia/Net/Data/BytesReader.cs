@@ -394,11 +394,11 @@ namespace JalvaRia.Net.Data
 
         public byte this[int index]
 		{
-            // The index argument is ignored; both get and set use the current position, and there
-            // is no check against m_Written.
-            get { return m_Buffer[m_Position]; }
+            // The index counts from the start of the buffer, as Position does; there is no check
+            // against m_Written.
+            get { return m_Buffer[index]; }
 
-            set { m_Buffer[m_Position] = value; }
+            set { m_Buffer[index] = value; }
         }
         #endregion
 

@@ -152,9 +152,9 @@ namespace JalvaRia.Net.Data
 		/// </summary>
 		static public string GetString(DateTimeOffset dateTimeOffset)
 		{
-			// Hour, minute, second and offset are not zero-padded. Example: 9:05:03 at +0130 gives
-			// "9:5:3 +130".
-			return 	string.Format("{0}, {1} {2} {3} {4}:{5}:{6} {7}{8}{9}",
+			// Hour, minute, second and offset are zero-padded, and the offset carries its sign
+			// once. Example: 9:05:03 at -0130 gives "09:05:03 -0130".
+			return 	string.Format("{0}, {1} {2} {3} {4:00}:{5:00}:{6:00} {7}{8:00}{9:00}",
 				DayOfWeek[(int)dateTimeOffset.DayOfWeek],
 				dateTimeOffset.Day,
 				Months[dateTimeOffset.Month - 1],
@@ -163,8 +163,8 @@ namespace JalvaRia.Net.Data
 				dateTimeOffset.Minute,
 				dateTimeOffset.Second,
 				dateTimeOffset.Offset.TotalMinutes >= 0 ? "+" : "-",// Offset +/-
-				(int)(dateTimeOffset.Offset.TotalMinutes / 60D),
-				dateTimeOffset.Offset.TotalMinutes % 60D);
+				Math.Abs((int)(dateTimeOffset.Offset.TotalMinutes / 60D)),
+				Math.Abs(dateTimeOffset.Offset.TotalMinutes % 60D));
 		}
 		#endregion
 

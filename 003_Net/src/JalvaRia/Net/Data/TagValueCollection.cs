@@ -95,14 +95,14 @@ namespace JalvaRia.Net.Data
                 sb.Append("; ");
             }
 
-            // Each pair gets ";" and all but the last get "; " too, e.g. two pairs give a=1;;
+            // Each pair gets ";" and all but the last a space too, e.g. two pairs give a=1;
             // b=2;.
             for (int x = 0; x < Count; x++)
             {
                 sb.Append(items[x].ToString());
                 sb.Append(";");
                 if (x < Count - 1)
-                    sb.Append("; ");
+                    sb.Append(" ");
             }
 
             string text = sb.ToString();

@@ -96,10 +96,10 @@ namespace JalvaRia.Net.Dmarc
             }
             set
             {
-                // Any text other than "relaxed", compared case-insensitively, including empty,
-                // gives strict mode.
+                // Any text other than the record's "r", compared case-insensitively, including
+                // empty, gives strict mode.
                 _adkim = value ?? string.Empty;
-                this.dkimAlignmentMode = (string.Compare(_adkim, "relaxed", true) == 0) ? DmarcAlignmentMode.relaxed : DmarcAlignmentMode.strict;
+                this.dkimAlignmentMode = (string.Compare(_adkim, "r", true) == 0) ? DmarcAlignmentMode.relaxed : DmarcAlignmentMode.strict;
             }
         }
 

@@ -464,13 +464,13 @@ namespace JalvaRia.Net.Mail
 			return result;
 		}
 		/// <summary>
-		/// Wraps the root in multipart/related only when the root has a multipart/alternative child
+		/// Wraps the root in multipart/related only when the root is the multipart/alternative body
 		/// and at least one attachment has a ContentID. In every other case the root is returned
 		/// unchanged and no attachment is added here.
 		/// </summary>
 		private MimePart ProcessNestedRelative(MimePart root)
 		{
-			bool flag = root.Children.FindAll((MimePart p) => string.Compare(p.ContentType, HeaderName.MultiPartAlternative, true) == 0).Length > 0;
+			bool flag = string.Compare(root.ContentType, HeaderName.MultiPartAlternative, true) == 0;
 			MimePart result;
 			if (!flag)
 			{

@@ -435,11 +435,9 @@ namespace JalvaRia.Net.Mail
 		// 임베딩 첨부가 있을 경우, 그에 대한 처리를 추가합니다.
 		MimePart BuildEmbeddingProperty(MimePart mimePart)
 		{
-			// Returns mimePart unchanged when none of its direct children is multipart/related.
-			// BuildBody produces only text/plain and text/html children, plus whatever was added
-			// through BodyMimeRoot, so attachments with a ContentID become a multipart/related
-			// wrapper only when a caller has put such a child there.
-			if(mimePart.Children.FindAll(delegate(MimePart a) { return String.Compare(a.ContentType, HeaderName.MultiPartRelated, true) == 0; }).Length == 0)
+			// Returns mimePart unchanged unless it is the multipart/alternative body that BuildBody
+			// makes; attachments with a ContentID are then wrapped with it in multipart/related.
+			if(String.Compare(mimePart.ContentType, HeaderName.MultiPartAlternative, true) != 0)
 				return mimePart;
 
 			Attachment[] emb = Attachments.FindAll(delegate(Attachment a) { return a.ContentID.Length > 0; });

@@ -260,9 +260,9 @@ namespace JalvaRia.Net.Mail
                     Header h = Headers.Find(a => string.Compare(a.Name, HeaderName.References, true) == 0);
                     if (h != null)
                     {
-                        // Message IDs are split on spaces only; a tab or line break inside the
-                        // header stays inside one entry.
-                        string[] split = h.Value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        // Message IDs are split on spaces, tabs and line breaks, so a folded
+                        // header gives one entry per ID.
+                        string[] split = h.Value.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                         for (int i = 0; i < split.Length; i++)
                         {
                             string trim = split[i];

@@ -569,7 +569,7 @@ namespace JalvaRia.Net.Mail
 			{StringTable.bfd(8300), StringTable.bfd(8307)},
 			{StringTable.bfd(5569), StringTable.bfd(5580)},
 			{StringTable.bfd(26118), StringTable.bfd(26120)},
-			{StringTable.bfd(5752), StringTable.bfd(5784)},
+			{StringTable.bfd(5752), StringTable.bfd(5767)},
 			{StringTable.bfd(14101), StringTable.bfd(26130)},
 			{StringTable.bfd(26919), StringTable.bfd(26927)},
 			{StringTable.bfd(27353), StringTable.bfd(27373)},

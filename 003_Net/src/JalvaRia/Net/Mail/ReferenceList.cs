@@ -24,9 +24,9 @@ namespace JalvaRia.Net.Mail
 
 			foreach (string reference in this)
 			{
-				// References are written next to each other with no separator, for example "a" and
-				// "b" give "<a><b>".
-				refs.Append(String.Format("<{0}>", reference));
+				// References are separated by a space, for example "a" and "b" give "<a> <b>" once
+				// the trailing space is trimmed.
+				refs.Append(String.Format("<{0}> ", reference));
 			}
 
 			return refs.ToString().TrimEnd(JalvaRia.Net.Data.StringTrimer.WSP_CRLF);

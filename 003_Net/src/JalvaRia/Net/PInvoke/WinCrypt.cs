@@ -406,7 +406,7 @@ namespace JalvaRia.Net.PInvoke
       [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Auto)]
       public static extern bool CryptDestroyKey(nuint hKey);
 
-      [DllImport("Crypt32.dll", SetLastError = true, CharSet = CharSet.Auto)]
+      [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Auto)]
       public static extern bool CryptDuplicateKey(nuint hKey, nuint pdwReserved, uint dwFlags, ref nuint phKey);
 
       /// <summary>

@@ -36,7 +36,7 @@ namespace JalvaRia.Net.Queue
             for (int x = 0; x < rcpt.Count; x++)
                 s[x] = new MailItem
                 {
-                    DeliveryItem = new SmtpDeliveryItem(retPath, rcpt, mail.GetStream()),
+                    DeliveryItem = new SmtpDeliveryItem(retPath, new MailAddressCollection { rcpt[x] }, mail.GetStream()),
                     TargetDomain = rcpt[x].Domain
                 };
 

@@ -53,7 +53,7 @@ namespace JalvaRia.Net.Smime
 
             PKCS_METHOD.Decode(data);
 
-            PKCS_METHOD.CheckSignature(true);
+            PKCS_METHOD.CheckSignature(false);
 
             // 出力リソースを返します。
             return PKCS_METHOD.ContentInfo.Content;
@@ -67,7 +67,7 @@ namespace JalvaRia.Net.Smime
 
             PKCS_METHOD.Decode( data );
 
-            PKCS_METHOD.CheckSignature(true);
+            PKCS_METHOD.CheckSignature(false);
             return originalData;
         }
     }

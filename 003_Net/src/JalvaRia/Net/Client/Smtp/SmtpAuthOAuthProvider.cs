@@ -19,7 +19,7 @@ namespace JalvaRia.Net.Client.Smtp
         /// </summary>
         public string ProviderName
         {
-            get { return "XOAUTH"; }
+            get { return "XOAUTH2"; }
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace JalvaRia.Net.Client.Smtp
                 // The user and bearer token fields are separated by 0x01 and the string ends with
                 // two 0x01 characters, then the whole string is base64 encoded in UTF-8.
                 string plainStr = "user=" + this._user + Convert.ToChar(0x01) + "auth=Bearer " + this._passwordOrToken + Convert.ToChar(0x01) + Convert.ToChar(0x01);
-                return string.Format("AUTH XOAUTH {0}", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(plainStr)));
+                return string.Format("AUTH XOAUTH2 {0}", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(plainStr)));
             }
             else
             {

@@ -48,23 +48,24 @@ namespace JalvaRia.Net.Client.Smtp
                     // The scan starts at the first space or '-' after the status code. For
                     // example, in "250-AUTH LOGIN PLAIN" the scan starts at index 3. The next
                     // space is at 8, so keyword "AUTH" gets parameter "LOGIN PLAIN". Later passes
-                    // read "LOGIN", which maps to Unknown and is skipped; the loop stops when no
-                    // further separator is found.
+                    // read "LOGIN", which maps to Unknown and is skipped; the loop stops at the
+                    // end of the line.
                     int offset = -1;
 
-                    while (offset != i)
+                    while (offset != i && i < line.Length)
                     {
                         offset = i;
-                        // A keyword ends at a ';' or a space, and the parameter is everything
-                        // after that separator, upper-cased and with the line ending trimmed.
+                        // A keyword ends at a ';', a space or the end of the line, as in
+                        // "250-STARTTLS", and the parameter is everything after that separator,
+                        // upper-cased and with the line ending trimmed.
                         i = line.IndexOfAny("; ".ToCharArray(), offset + 1);
                         if (i == -1)
                         {
-                            break;
+                            i = line.Length;
                         }
 
-                        string sKeyword = line.Substring(offset + 1, i - offset - 1).ToUpperInvariant();
-                        string sParameter = line.Substring(i + 1).ToUpperInvariant();
+                        string sKeyword = line.Substring(offset + 1, i - offset - 1).TrimEnd(" \r\n".ToCharArray()).ToUpperInvariant();
+                        string sParameter = line.Substring(Math.Min(i + 1, line.Length)).ToUpperInvariant();
                         sParameter = sParameter.TrimEnd(" \r\n".ToCharArray());
                         // A keyword already recorded keeps its first parameter; later repeats are
                         // ignored.

@@ -956,8 +956,10 @@ namespace JalvaRia.Net.Client.Smtp
 
         private void MailCommand(MailAddress sender, bool isNeedRead = true)
         {
-            // The per-message recipient counter starts again at zero for each new MAIL FROM.
+            // The per-message recipient counter and the recorded recipients start again for each
+            // new MAIL FROM, so pipelined replies are matched to this message's recipients only.
             Status.TotalRecipientSentInLastMessage = 0;
+            rolledbackRecipientList.Clear();
 
             lastCommand = string.Format(StringTable.Message(3002), sender.Address);
 

@@ -21,8 +21,8 @@ namespace JalvaRia.Net.Client.Smtp
         private void ParseEnhancedCode()
         {
             // Skips the reply code and the characters that follow it, then checks for a
-            // class.subject.detail prefix such as "5.1.1". Only single-digit subject and detail
-            // parts are matched, and the class must be 1 to 5.
+            // class.subject.detail prefix such as "5.1.1" or "5.7.26". Only a single-digit subject
+            // is matched, the detail may have up to three digits, and the class must be 1 to 5.
             string text = ResponseMessage.Substring(ResponseCode.Length).TrimStart(StringTable.bfd(6659).ToCharArray());
             // Too short to hold a code like "2.0.0"; EnhancedStatusCode stays empty.
             if (text.Length < 5)
@@ -37,7 +37,12 @@ namespace JalvaRia.Net.Client.Smtp
             {
                 return;
             }
-            EnhancedStatusCode = text.Substring(0, 5);
+            int end = 5;
+            while (end < text.Length && end < 7 && char.IsDigit(text[end]))
+            {
+                end++;
+            }
+            EnhancedStatusCode = text.Substring(0, end);
         }
 
         #region Properties

@@ -46,10 +46,10 @@ namespace JalvaRia.Net.Client.Smtp
             this.CertificateChain = chain;
             this.PolicyErrors = sslPolicyErrors;
 
-            // The defaults allow the connection, so a handler that ignores the event keeps the
-            // session going even when PolicyErrors is not None.
+            // By default only a certificate with no policy errors is allowed, as when nobody
+            // subscribes; a handler may still allow it.
             this.IsTerminateOperation = false;
-            this.IsAllowSslPolicy = true;
+            this.IsAllowSslPolicy = sslPolicyErrors == SslPolicyErrors.None;
         }
 
         #endregion
