@@ -34,6 +34,7 @@ namespace DkimAgents.Tests
         [Theory]
         [InlineData("TrustedIPAddresses 198.51.100.0/24=", "198.51.100.77", "untouched")]
         [InlineData("SourceIPRejectConfig 203.0.113.0/28=550 5.7.1 Net %IP% blocked", "203.0.113.9", "550 5.7.1 Net 203.0.113.9 blocked(block)")]
+        [InlineData("SourceIPRejectConfig 203.0.113.0/28=451 4.7 Net %IP% busy", "203.0.113.9", "451 4.0.0 Net 203.0.113.9 busy(block)")]
         [InlineData("SourceIPRejectConfig 203.0.113.0/28=550 5.7.1 Net %IP% blocked", "203.0.113.17", "550 5.7.23 SPF does not allow 203.0.113.17 to send for alice@example.org(block)")]
         public void TrustedAndBlockedListsMatchAddressesAndRanges(string setting, string remoteIP, string outcome)
         {

@@ -205,7 +205,7 @@ namespace DkimInboundAgent
                         LogDebugInfo("IP==> anonimous");
                         Microsoft.Exchange.Data.Mime.Header header = 
                                 e.MailItem.Message.MimeDocument.RootPart.Headers.FindFirst(HeaderId.Received);
-                        LogDebugInfo(string.Format(CultureInfo.InvariantCulture, "Skip the Received Header! : {0}", header.Value));
+                        LogDebugInfo(string.Format(CultureInfo.InvariantCulture, "Skip the Received Header! : {0}", header == null ? string.Empty : header.Value));
                         return new string[] { sourceIP };
                     }
                 }

@@ -91,9 +91,7 @@ namespace DkimInboundAgent
             if (!regexEnhanced.IsMatch(enhanced))
             {
                 // 冗長表現に対応しない形式の場合はデフォルト値を設定する
-                enhanced = status[0] == '5' ?
-                    "5.0.0" :
-                    "500.0.0";
+                enhanced = status[0] + ".0.0";
             }
 
             statusCode = status;
