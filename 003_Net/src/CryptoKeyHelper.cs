@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 
 /// <summary>
@@ -284,10 +285,12 @@ internal class CryptoKeyHelper
         UIntPtr pCertContext = UIntPtr.Zero;
         UIntPtr hProv = UIntPtr.Zero;
         UIntPtr hKey = UIntPtr.Zero;
+        CryptApi.DataBlob pfxBlob = default(CryptApi.DataBlob);
+        bool callerFree = false;
 
         try
         {
-            CryptApi.DataBlob pfxBlob = LoadPfxBlob(pfxPath);
+            pfxBlob = LoadPfxBlob(pfxPath);
 
             hStore = CryptApi.PFXImportCertStore(ref pfxBlob, password, importFlags | CryptApi.CryptOption01);
             if (hStore == UIntPtr.Zero)
@@ -321,7 +324,6 @@ internal class CryptoKeyHelper
             }
 
             uint keySpec = 0;
-            bool callerFree = false;
 
             if (!CryptApi.CryptAcquireCertificatePrivateKey(
                     pCertContext,
@@ -347,7 +349,8 @@ internal class CryptoKeyHelper
         finally
         {
             // Release order: key, then certificate (deleting its container while the context is
-            // still valid), then provider, then store.
+            // still valid), then provider when the caller must free it, then store and the file
+            // copy.
             if (hKey != UIntPtr.Zero)
             {
                 CryptApi.CryptDestroyKey(hKey);
@@ -359,7 +362,7 @@ internal class CryptoKeyHelper
                 CryptApi.CertFreeCertificateContext(pCertContext);
                 pCertContext = UIntPtr.Zero;
             }
-            if (hProv != UIntPtr.Zero)
+            if (hProv != UIntPtr.Zero && callerFree)
             {
                 CryptApi.CryptReleaseContext(hProv, 0);
             }
@@ -367,6 +370,10 @@ internal class CryptoKeyHelper
             {
                 CryptApi.CertCloseStore(hStore, 0);
                 hStore = UIntPtr.Zero;
+            }
+            if (pfxBlob.Data != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(pfxBlob.Data);
             }
         }
     }
@@ -391,8 +398,8 @@ internal class CryptoKeyHelper
     }
 
     /// <summary>
-    /// Despite its name, this generates a new key pair in a fresh container and returns {public key
-    /// text, private key text}.
+    /// Despite its name, this generates a new key pair in a verify context, which holds no
+    /// container, and returns {public key text, private key text}.
     /// </summary>
     public static string[] GetContainerNames(
         uint keyFlags = 0x04000000u,
@@ -409,7 +416,7 @@ internal class CryptoKeyHelper
                     null,
                     CryptApi.EncodedLabel01,
                     CryptApi.CryptFlag69,
-                    CryptApi.CryptMask32);
+                    CryptApi.CryptMaskHigh);
 
             // If the first acquire fails, it is retried with an extra flag added to the same
             // flags.

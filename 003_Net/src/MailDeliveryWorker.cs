@@ -399,7 +399,8 @@ class MailDeliveryWorker
             if (NoticeAndProceedToNextServer(smtpSessionState, ex) == true)
             {
                 // ServerIndex was advanced by NoticeAndProceedToNextServer, so this reconnects the
-                // same session to the next server in the list.
+                // same session to the next server in the list, starting again from Connecting.
+                smtpSessionState.State = DeliveryState.Connecting;
                 smtpSessionState.Session.BeginConnect(smtpSessionState.Servers[smtpSessionState.ServerIndex], new AsyncCallback(ProcessSmtpStateMachineCallback), smtpSessionState);
                 return;
             }

@@ -153,11 +153,12 @@ class MimeBodyBuilder
     private void GetTextBodyParts()
     {
         Parse();
-        if (PlainTextPart != null)
+        // Text that a caller set is kept; only unchanged bodies are read from the parts.
+        if (PlainTextPart != null && !isPrivatePhtmlChanged)
         {
             privateMailBody = PlainTextPart.ReadText(currentBodyEncoding);
         }
-        if (HtmlPart != null)
+        if (HtmlPart != null && !isPhtmlChanged)
         {
             phtmlBody = HtmlPart.ReadText(currentBodyEncoding);
         }
@@ -335,9 +336,11 @@ class MimeBodyBuilder
 
         List<MimePart> removeParts = new List<MimePart>();
 
-        // Non-multipart siblings of the plain text body are moved out of the attachment list and
-        // kept inside the new alternative part.
-        if (PlainTextPart != null && PlainTextPart.Parent != null)
+        // Non-multipart siblings of the plain text body inside a multipart/alternative are moved
+        // out of the attachment list and kept inside the new alternative part; siblings in any
+        // other container stay attachments.
+        if (PlainTextPart != null && PlainTextPart.Parent != null
+            && String.Compare(PlainTextPart.Parent.ContentType, HeaderName.MultiPartAlternative, true) == 0)
         {
             foreach (MimePart child in PlainTextPart.Parent.Children)
             {

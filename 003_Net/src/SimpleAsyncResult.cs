@@ -43,14 +43,14 @@ internal class SimpleAsyncResult : IAsyncResult
 	}
 
 	/// <summary>
-	/// The wait handle is set before IsCompleted becomes true, so a waiter that wakes can still
-	/// read IsCompleted as false for a moment. The callback runs on the completing thread.
+	/// IsCompleted becomes true before the wait handle is set, so a waiter that wakes sees the
+	/// operation finished. The callback runs on the completing thread.
 	/// </summary>
 	internal void Complete()
 	{
-		_ResetEvent.Set();
-
 		_IsCompleted = true;
+
+		_ResetEvent.Set();
 		Callback?.Invoke(this);
 	}
 

@@ -119,9 +119,9 @@ class SmtpSendOperation
         try
         {
             s.Session.EndSend(r);
-            // Quit and Close run only when CloseAfterSend is false; when it is true the session is
+            // Quit and Close run only when CloseAfterSend is true; when it is false the session is
             // left open and the result completes at once.
-            if (s.CloseAfterSend == false)
+            if (s.CloseAfterSend)
             {
                 s.Session.BeginQuit(onQuit, ar);
                 return;

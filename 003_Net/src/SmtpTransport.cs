@@ -272,8 +272,8 @@ internal class SmtpTransport : IDisposable
 
     /// <summary>
     /// Blocking read that polls in 50 ms steps so Waiting handlers can cancel. It returns the byte
-    /// count from EndRead, which can be 0 when the peer closes. No idle check is made here; the
-    /// stream's ReadTimeout governs it.
+    /// count from EndRead, which can be 0 when the peer closes. Stream timeouts do not apply to
+    /// BeginRead, so the loop throws TimedOut after ioTimeout seconds, as Connect does.
     /// </summary>
     public int ReadData(byte[] buffer, int offset, int count)
     {
@@ -282,16 +282,22 @@ internal class SmtpTransport : IDisposable
         {
             throw new SocketException((int)SocketError.NotConnected);
         }
+        IdleTimeout idleTimeout = new IdleTimeout(ioTimeout * 1000);
+        idleTimeout.RecordActivity();
         System.IAsyncResult asyncResult = this.dataStream.BeginRead(buffer, offset, count, null, null);
         while (asyncResult.AsyncWaitHandle.WaitOne(50, false) == false)
         {
+            if (idleTimeout.IsTimedOut() == true)
+            {
+                throw new SocketException((int)SocketError.TimedOut);
+            }
             this.OnWaiting();
         }
         return this.dataStream.EndRead(asyncResult);
     }
 
     /// <summary>
-    /// Blocking write with the same 50 ms polling and cancellation as ReadData.
+    /// Blocking write with the same 50 ms polling, cancellation and idle limit as ReadData.
     /// </summary>
     public void WriteData(byte[] buffer, int offset, int count)
     {
@@ -300,9 +306,15 @@ internal class SmtpTransport : IDisposable
         {
             throw new SocketException((int)SocketError.NotConnected);
         }
+        IdleTimeout idleTimeout = new IdleTimeout(ioTimeout * 1000);
+        idleTimeout.RecordActivity();
         System.IAsyncResult asyncResult = this.dataStream.BeginWrite(buffer, offset, count, null, null);
         while (asyncResult.AsyncWaitHandle.WaitOne(50, false) == false)
         {
+            if (idleTimeout.IsTimedOut() == true)
+            {
+                throw new SocketException((int)SocketError.TimedOut);
+            }
             this.OnWaiting();
         }
         this.dataStream.EndWrite(asyncResult);

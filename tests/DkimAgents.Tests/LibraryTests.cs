@@ -30,7 +30,8 @@ namespace DkimAgents.Tests
                 string body = Encoding.ASCII.GetString(mail);
                 body = body.Substring(body.IndexOf("\r\n\r\n") + 4).TrimEnd('\r', '\n') + "\r\n";
                 Assert.Contains("bh=" + Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(body))), header);
-                Assert.Contains(" i=alice@example.org", header);
+                Assert.StartsWith("DKIM-Signature: v=1; a=rsa-sha256; c=relaxed/simple;", header);
+                Assert.Contains(" i=alice@example.org;", header);
 
                 byte[] signature = Convert.FromBase64String(dkim.Signature);
                 dkim.Signature = string.Empty;
@@ -39,6 +40,8 @@ namespace DkimAgents.Tests
                 byte[] hashed = DkimCanonicalizer.CanonicalizeSignedHeader(dkim, parser.Headers.GetBytes());
                 Assert.True(rsa.VerifyData(hashed, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
                 Assert.StartsWith("from:Alice <alice@example.org>\r\nto:Bob <bob@example.com>\r\nsubject:Quarterly figures\r\n", Encoding.ASCII.GetString(hashed));
+                // What was signed ends as a verifier canonicalizes the header it receives.
+                Assert.EndsWith(Encoding.ASCII.GetString(DkimCanonicalizer.CanonicalizeDkimHeader(DkimCanonAlgorithms.relaxed, new Header(header))), Encoding.ASCII.GetString(hashed));
             }
         }
 
@@ -64,6 +67,24 @@ namespace DkimAgents.Tests
             parser.SaveAs(copy, false);
             Assert.Equal(mail, File.ReadAllBytes(copy));
             File.Delete(copy);
+        }
+
+        [Fact]
+        public void EditedTextIsRebuiltWithTheAttachmentBesideIt()
+        {
+            MailParser parser = new MailParser();
+            parser.Load(Encoding.ASCII.GetBytes("From: alice@example.org\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n"
+                + "--b1\r\nContent-Type: text/plain; charset=us-ascii\r\n\r\nSee the file.\r\n"
+                + "--b1\r\nContent-Type: application/octet-stream; name=\"a.bin\"\r\nContent-Transfer-Encoding: base64\r\nContent-Disposition: attachment; filename=\"a.bin\"\r\n\r\nAAEC\r\n--b1--\r\n"));
+
+            parser.TextBody = "Changed.\r\n";
+            Assert.Single(parser.Attachments);
+            Assert.Equal("Changed.\r\n", parser.TextBody);
+
+            parser.UpdateToSource();
+            Assert.Equal("multipart/mixed", parser.RootMimePart.ContentType);
+            Assert.Equal("Changed.\r\n", parser.TextBody);
+            Assert.Equal(new byte[] { 0, 1, 2 }, Assert.Single(parser.Attachments).ToMimePart().Content);
         }
 
         /// <summary>
@@ -104,8 +125,8 @@ namespace DkimAgents.Tests
         {
             Assert.Equal("text/plain; charset=utf-8; format=flowed;", new TagValueCollection("text/plain; charset=utf-8; format=flowed").ToString());
 
-            DmarcConfiguration dmarc = new DmarcConfiguration("v=DMARC1; p=reject; adkim=r");
-            Assert.Equal(DmarcAlignmentMode.relaxed, dmarc.DkimAlignmentMode);
+            DmarcConfiguration dmarc = new DmarcConfiguration("v=DMARC1; p=reject; adkim=r; aspf=r");
+            Assert.Equal((DmarcAlignmentMode.relaxed, DmarcAlignmentMode.relaxed), (dmarc.DkimAlignmentMode, dmarc.SpfAlignmentMode));
         }
 
         [Fact]
@@ -122,6 +143,7 @@ namespace DkimAgents.Tests
         [Theory]
         [InlineData("from mail.example.org (mail.example.org [192.0.2.10]) by mx.example.com (Postfix) with ESMTPS id 4Abc12; Fri, 11 Dec 2026 09:30:05 +0000", "mail.example.org", "192.0.2.10", "mx.example.com", "ESMTPS")]
         [InlineData("from [IPv6:2001:db8::1] (helo=laptop) by relay.example.com with esmtpa; Fri, 11 Dec 2026 09:30:05 +0000", "[IPv6:2001:db8::1]", "2001:db8::1", "relay.example.com", "esmtpa")]
+        [InlineData("by mx.example.com (Postfix, from userid 1000) id 4Abc12; Fri, 11 Dec 2026 09:30:05 +0000", "", "", "mx.example.com", "")]
         public void ReceivedHeadersGiveTheHops(string value, string remoteDomain, string remoteAddress, string localDomain, string protocol)
         {
             ReceivedTimeStamp received = new ReceivedTimeStamp(value);

@@ -522,10 +522,10 @@ namespace JalvaRia.Net.Dkim
 			// relaxed の場合は小文字のヘッダ名を付加する
 			if (dkimConfiguration.HeaderCanonAlgorithms == DkimCanonAlgorithms.relaxed)
 			{
-				// Under relaxed the lowercase name goes first, because CanonicalizeHeaderPart
-				// keeps only the text after the first colon.
+				// Under relaxed the lowercase name and its colon go first, because
+				// CanonicalizeHeaderPart keeps only the text after the first colon.
 				headerByte.Append(
-					Encoding.UTF8.GetBytes(HeaderName.DKIMSignature.ToLower()));
+					Encoding.UTF8.GetBytes(HeaderName.DKIMSignature.ToLower() + ":"));
 			}
 
 			// Under relaxed, folding whitespace from FWS is collapsed to single spaces.

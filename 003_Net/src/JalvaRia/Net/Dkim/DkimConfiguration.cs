@@ -214,12 +214,12 @@ namespace JalvaRia.Net.Dkim
 		public string ToDkimHeaderString()
 		{
 			// The result starts with the header name itself, which matters to
-			// GetCopyDomainKeyHeader under simple.
+			// GetCopyDomainKeyHeader under simple. Every tag ends with ';'.
 			StringBuilder builder = new StringBuilder()
 
 				.Append(HeaderName.DKIMSignature)
 
-				.Append(String.Format("{0} {1}", AlgorithmName, Canonicalization));
+				.Append(String.Format(": v=1; a={0}; c={1};", AlgorithmName, Canonicalization));
 
 			// l = を処理
 			if (!StringUtils.IsNullOrBlank(BodyLength))
@@ -244,14 +244,14 @@ namespace JalvaRia.Net.Dkim
 				// value.
 				if ((Identity.Length + 4 + selectorAndDomain.Length) < 72)
 				{
-					builder.Append(String.Format(" i={0}", Identity));
+					builder.Append(String.Format(" i={0};", Identity));
 				}
 				else
 				{
 					// A long identity goes onto its own folded line.
 					builder.Append(StringTrimer.FWS);
 
-					builder.Append(String.Format("i={0}", Identity));
+					builder.Append(String.Format("i={0};", Identity));
 				}
 			}
 
@@ -270,7 +270,7 @@ namespace JalvaRia.Net.Dkim
 			builder.Append(StringTrimer.FWS);
 
 			// bh を追加する
-			builder.Append(String.Format("bh={0}", BodyHash));
+			builder.Append(String.Format("bh={0};", BodyHash));
 
 			//改行文字の追加
 			builder.Append(StringTrimer.FWS);

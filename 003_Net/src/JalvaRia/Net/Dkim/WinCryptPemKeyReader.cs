@@ -376,13 +376,13 @@ public class WinCryptPemKeyReader
 			   hKey = UIntPtr.Zero;
 		try
 		{
-			// A null container name selects the default container. The code first tries to open an
-			// existing machine keyset, and creates one only if that fails.
+			// A verify context holds no container, so the new key pair lives only in memory and no
+			// stored key is replaced. Creating a machine keyset is only the fallback.
 			if (!CryptAcquireContext(ref hCryptProv,
 									null,
 									MS_DEF_PROV,
 									PROV_RSA_FULL,
-									CRYPT_MACHINE_KEYSET)) //couldn't acquire machine keyset
+									CRYPT_VERIFYCONTEXT)) //couldn't acquire a verify context
 			{
 				if (!CryptAcquireContext(ref hCryptProv, null, MS_DEF_PROV, PROV_RSA_FULL, CRYPT_MACHINE_KEYSET | CRYPT_NEWKEYSET))
 					throw new Win32Exception();

@@ -144,10 +144,10 @@ namespace JalvaRia.Net.Dmarc
             }
             set
             {
-                // Only "relaxed", ignoring case, selects relaxed; anything else, empty included,
-                // means strict.
+                // Only the record's "r", ignoring case, selects relaxed; anything else, empty
+                // included, means strict.
                 _aspf = value ?? string.Empty;
-                this.spfAlignmentMode = (string.Compare(_aspf, "relaxed", true) == 0) ? DmarcAlignmentMode.relaxed : DmarcAlignmentMode.strict;
+                this.spfAlignmentMode = (string.Compare(_aspf, "r", true) == 0) ? DmarcAlignmentMode.relaxed : DmarcAlignmentMode.strict;
             }
         }
 

@@ -480,11 +480,12 @@ namespace JalvaRia.Net.Mail
                 // overflows.
                 if (((lineLength + part.Length) > numberToBreak) && (builder.Length > 0))
                 {
+                    // Whitespace before a fold is dropped; a part that stays on the line keeps
+                    // its trailing space, so words are still separated.
+                    builder.Length = builder.ToString().TrimEnd().Length;
                     builder.Append(StringTable.bfd(0x2B32));
                     lineLength = 0;
                 }
-                // An empty char array trims whitespace from the end of the part.
-                part = part.TrimEnd(new char[0]);
                 builder.Append(part);
                 lineLength += part.Length;
                 startIndex = index;

@@ -485,7 +485,9 @@ namespace JalvaRia.Net.Mail
                     return;
                 }
                 this.charset = value;
-                this.ContentTypeHeader.SubTags[HeaderName.Charset].Value = value;
+                // Set through the indexer, which adds a missing tag; the TagValue its getter
+                // returns for a missing tag is not in the collection.
+                this.ContentTypeHeader.SubTags[HeaderName.Charset] = new TagValue(HeaderName.Charset, value);
                 this.ContentTypeHeader.UpdateSubValues(false);
             }
         }
@@ -522,9 +524,9 @@ namespace JalvaRia.Net.Mail
                 }
                 // The name is written into both headers so either lookup finds it.
                 this.name = value;
-                this.ContentTypeHeader.SubTags[HeaderName.Name].Value = value;
+                this.ContentTypeHeader.SubTags[HeaderName.Name] = new TagValue(HeaderName.Name, value);
                 this.ContentTypeHeader.UpdateSubValues(false);
-                this.ContentDispositionHeader.SubTags[HeaderName.Name].Value = value;
+                this.ContentDispositionHeader.SubTags[HeaderName.Name] = new TagValue(HeaderName.Name, value);
                 this.ContentDispositionHeader.UpdateSubValues(false);
             }
         }
@@ -728,7 +730,7 @@ namespace JalvaRia.Net.Mail
                     return;
                 }
                 this.boundary = value;
-                this.ContentTypeHeader.SubTags[HeaderName.Boundary].Value = value;
+                this.ContentTypeHeader.SubTags[HeaderName.Boundary] = new TagValue(HeaderName.Boundary, value);
                 this.ContentTypeHeader.UpdateSubValues(false);
             }
         }

@@ -115,11 +115,10 @@ namespace JalvaRia.Net.Mail
 
 					index = index + values.Length;
 				}
-				// When "from" is missing, index is -1 and the loop stops, so "by" is not looked
-				// for and the keyword search below starts from the beginning.
-				curItemIndex = index;
-				if (curItemIndex == -1)
-					break;
+				// A missing part leaves the start where it was, so "by" is still looked for when
+				// "from" is missing, as on a local delivery hop.
+				if (index != -1)
+					curItemIndex = index;
 			}
 
 			ParseItem2(items, curItemIndex);
@@ -130,8 +129,7 @@ namespace JalvaRia.Net.Mail
 			for (int i = 0; i < _Items.Length; i++)
 			{
 				string key = _Items[i];
-				// A negative start means no from/by part was found, so the whole token list is
-				// searched.
+				// A start of 0 means no from/by part was found, so the whole token list is searched.
 				int index = this.IndexOf(items, key, startIndex < 0 ? 0 : startIndex);
 				if (index != -1)
 				{

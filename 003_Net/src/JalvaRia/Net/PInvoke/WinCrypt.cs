@@ -566,8 +566,8 @@ namespace JalvaRia.Net.PInvoke
          size = Marshal.SizeOf(input);
          destination = new byte[size];
          ptrDest = Marshal.AllocHGlobal(size);
-         // StructureToPtr runs with fDeleteOld true on newly allocated memory.
-         Marshal.StructureToPtr(input, ptrDest, true);
+         // The memory is new, so there is no old structure for StructureToPtr to delete.
+         Marshal.StructureToPtr(input, ptrDest, false);
          Marshal.Copy(ptrDest, destination, 0, size);
          Marshal.FreeHGlobal(ptrDest);
          return destination;

@@ -37,9 +37,9 @@ namespace JalvaRia.Net.Queue
 
         public void Remove(MailItem item)
         {
-            // Searches without the comparer, so the default comparison of MailItem is used, not
-            // the delivery-time order used by Append.
-            int index = items.BinarySearch(item);
+            // Finds this very item; a search by delivery time could hit another item due at the
+            // same time.
+            int index = items.IndexOf(item);
 
             if (index >= 0)
             {

@@ -25,7 +25,8 @@ namespace JalvaRia.Net.Smime
             // Create a reference to a structure that holds the information for the
             // signer that will initiate the signature.
 
-            var SIGNED_SECURE_CERTIFICATE = new CmsSigner();
+            // The first certificate signs; all of them go into the message.
+            var SIGNED_SECURE_CERTIFICATE = new CmsSigner(SIGNED_BY_CERTIFICATE[0]);
 
             foreach (var cert in SIGNED_BY_CERTIFICATE)
             {

@@ -162,7 +162,7 @@ namespace JalvaRia.Net.Spf
                 StringBuilder sb = new StringBuilder();
                 foreach (byte b in address)
                 {
-                    sb.Append(b.ToString("x"));
+                    sb.Append(b.ToString("x2"));
                 }
                 char[] chars = sb.ToString().ToCharArray();
 

@@ -140,16 +140,24 @@ namespace JalvaRia.Net.Client.Smtp
         }
 
         /// <summary>
-        /// Runs every stage in order on the calling thread; an exception from any stage propagates
-        /// and skips Quit and Close.
+        /// Runs every stage in order on the calling thread; an exception from any stage closes the
+        /// session and propagates, skipping Quit.
         /// </summary>
         public void SendMail(SmtpServer server, MailMessage mail)
         {
             SmtpSession session = new SmtpSession(server);
             SetEventHandlers(session);
-            session.Connect();
-            session.Authenticate();
-            session.Send(mail);
+            try
+            {
+                session.Connect();
+                session.Authenticate();
+                session.Send(mail);
+            }
+            catch
+            {
+                session.Close();
+                throw;
+            }
             session.Quit();
             session.Close();
 
@@ -188,7 +196,7 @@ namespace JalvaRia.Net.Client.Smtp
             SetEventHandlers(session);
 
             SimpleAsyncResult result = new SimpleAsyncResult(requestCallback, state);
-            SmtpSendOperation operation = new SmtpSendOperation(session, mail, keepConnectionOpen);
+            SmtpSendOperation operation = new SmtpSendOperation(session, mail, !keepConnectionOpen);
             // Tag must be set before BeginConnect, because the connect callback may run before
             // this method returns.
             result.Tag = operation;

@@ -1,15 +1,16 @@
 namespace JalvaRia.Net.NF20Extension.Tasks;
 
 /// <summary>
-/// None is not the zero value here. AttachedToParent is 0.
+/// Bit flags with None as the zero value, so options can be combined.
 /// </summary>
+[System.Flags]
 public enum TaskCreationOptions
 {
-	AttachedToParent,
-	DenyChildAttach,
-	HideScheduler,
-	LongRunning,
-	None,
-	PreferFairness,
-	RunContinuationsAsynchronously
+	AttachedToParent = 4,
+	DenyChildAttach = 8,
+	HideScheduler = 16,
+	LongRunning = 2,
+	None = 0,
+	PreferFairness = 1,
+	RunContinuationsAsynchronously = 64
 }
