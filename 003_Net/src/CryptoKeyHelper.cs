@@ -483,17 +483,27 @@ internal class CryptoKeyHelper
 
         keyInfo = new byte[n];
 
-        if (!CryptApi.CryptExportPublicKeyInfo(
-                hProv,
-                keySpec,
-                CryptApi.CryptFlag65 | CryptApi.CryptFlag67,
-                keyInfo,
-                ref n))
+        // The exported structure points into its own buffer, so the buffer stays pinned until it
+        // is encoded.
+        GCHandle pinned = GCHandle.Alloc(keyInfo, GCHandleType.Pinned);
+        try
         {
-            throw new Win32Exception();
-        }
+            if (!CryptApi.CryptExportPublicKeyInfo(
+                    hProv,
+                    keySpec,
+                    CryptApi.CryptFlag65 | CryptApi.CryptFlag67,
+                    keyInfo,
+                    ref n))
+            {
+                throw new Win32Exception();
+            }
 
-        return base64fromBCRYPT_BUFFER(EncodeObject(keyInfo, CryptApi.CryptHandle8), format);
+            return base64fromBCRYPT_BUFFER(EncodeObject(keyInfo, CryptApi.CryptHandle8), format);
+        }
+        finally
+        {
+            pinned.Free();
+        }
     }
 
     /// <summary>

@@ -61,12 +61,15 @@ internal class LineSplitter
                 _new_line_pos = tempRead;
                 break;
             }
-            // An LF followed by another LF moves back one byte, so the split point is the second
-            // LF. A zero byte in buffer[1] stands for no data.
-            if (buffer[0] == 10 && buffer[1] != 0)
+            // An LF followed by another LF moves back over the byte read after it, so the split
+            // point is just past the second LF, also when nothing or a zero byte follows it.
+            if (buffer[0] == 10)
             {
                 _new_line_pos = tempRead;
-                _new_line_pos--;
+                if (len == 2)
+                {
+                    _new_line_pos--;
+                }
                 break;
             }
         }

@@ -372,11 +372,11 @@ class MimeBodyBuilder
     {
         MimePart ret = part; 
 
-        // Parts with a Content-ID are treated as inline images and wrapped with the body in
-        // multipart/related.
+        // With an HTML body, parts with a Content-ID are treated as inline images and wrapped with
+        // the body in multipart/related; without one, BuildAttachments takes them all.
         MimePart[] imageParts = this.Attachments.FindAll(mp => mp.ContentID.Length > 0);
 
-        if (imageParts.Length == 0)
+        if (imageParts.Length == 0 || currentPrivateMimePart == null)
         {
             return ret;
         }

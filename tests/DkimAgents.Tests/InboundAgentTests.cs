@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using JalvaRia.Net.Dkim;
 using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Smtp;
 using MimeKit;
@@ -84,6 +85,9 @@ namespace DkimAgents.Tests
             Assert.Null(Receive(Altered, "192.0.2.10", out receivedSpf, out authenticationResults));
 
             Assert.Contains("dkim=fail header.d=example.org", authenticationResults);
+            // Checking every signature keeps the authenticator's settings.
+            DkimAuthenticationContext context = Assert.Single(new DkimAuthenticator { IgnoreBodyHashError = true }.AuthenticateAll(Altered));
+            Assert.Equal((DkimResult.pass, false), (context.Result, context.BodyHashVerified));
         }
 
         [Fact]

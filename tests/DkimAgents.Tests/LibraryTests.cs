@@ -75,7 +75,7 @@ namespace DkimAgents.Tests
             MailParser parser = new MailParser();
             parser.Load(Encoding.ASCII.GetBytes("From: alice@example.org\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n"
                 + "--b1\r\nContent-Type: text/plain; charset=us-ascii\r\n\r\nSee the file.\r\n"
-                + "--b1\r\nContent-Type: application/octet-stream; name=\"a.bin\"\r\nContent-Transfer-Encoding: base64\r\nContent-Disposition: attachment; filename=\"a.bin\"\r\n\r\nAAEC\r\n--b1--\r\n"));
+                + "--b1\r\nContent-Type: application/octet-stream; name=\"a.bin\"\r\nContent-ID: <a1@example.org>\r\nContent-Transfer-Encoding: base64\r\nContent-Disposition: attachment; filename=\"a.bin\"\r\n\r\nAAEC\r\n--b1--\r\n"));
 
             parser.TextBody = "Changed.\r\n";
             Assert.Single(parser.Attachments);
@@ -85,6 +85,10 @@ namespace DkimAgents.Tests
             Assert.Equal("multipart/mixed", parser.RootMimePart.ContentType);
             Assert.Equal("Changed.\r\n", parser.TextBody);
             Assert.Equal(new byte[] { 0, 1, 2 }, Assert.Single(parser.Attachments).ToMimePart().Content);
+            // Each delimiter starts its own line.
+            MimeKit.MimeMessage rebuilt = MimeKit.MimeMessage.Load(new MemoryStream(parser.RootMimePart.EncodedContent));
+            Assert.Equal("Changed.", rebuilt.TextBody.TrimEnd());
+            Assert.Single(rebuilt.Attachments);
         }
 
         /// <summary>
@@ -124,9 +128,24 @@ namespace DkimAgents.Tests
         public void TagListsAndDmarcRecordsAreWrittenAsTheyAreRead()
         {
             Assert.Equal("text/plain; charset=utf-8; format=flowed;", new TagValueCollection("text/plain; charset=utf-8; format=flowed").ToString());
+            Assert.Equal("charset=utf-8", string.Format("{0}", new TagValue("charset", "utf-8")));
+            Header disposition = new Header("Content-Disposition", "attachment");
+            disposition.PrimaryValue = "inline";
+            disposition.UpdateSubValues();
+            Assert.Equal("Content-Disposition: inline", disposition.ToString());
 
             DmarcConfiguration dmarc = new DmarcConfiguration("v=DMARC1; p=reject; adkim=r; aspf=r");
             Assert.Equal((DmarcAlignmentMode.relaxed, DmarcAlignmentMode.relaxed), (dmarc.DkimAlignmentMode, dmarc.SpfAlignmentMode));
+            dmarc.SpfAlignmentMode = DmarcAlignmentMode.relaxed;
+            Assert.Equal("v=DMARC1; adkim=r; aspf=r; p=reject; ", dmarc.ToDmarcText());
+        }
+
+        [Fact]
+        public void QuotedPrintableEncodesTheRangeWithItsLineBreaks()
+        {
+            byte[] text = Encoding.ASCII.GetBytes("xxa=b\r\n\r\ncyy");
+
+            Assert.Equal("a=3Db\r\n\r\nc", new QuotedPrintable().Encode(text, 2, 8));
         }
 
         [Fact]
@@ -143,6 +162,7 @@ namespace DkimAgents.Tests
         [Theory]
         [InlineData("from mail.example.org (mail.example.org [192.0.2.10]) by mx.example.com (Postfix) with ESMTPS id 4Abc12; Fri, 11 Dec 2026 09:30:05 +0000", "mail.example.org", "192.0.2.10", "mx.example.com", "ESMTPS")]
         [InlineData("from [IPv6:2001:db8::1] (helo=laptop) by relay.example.com with esmtpa; Fri, 11 Dec 2026 09:30:05 +0000", "[IPv6:2001:db8::1]", "2001:db8::1", "relay.example.com", "esmtpa")]
+        [InlineData("from mail.example.org (helo=mail) by mx.example.com with ESMTP; Fri, 11 Dec 2026 09:30:05 +0000", "mail.example.org", "", "mx.example.com", "ESMTP")]
         [InlineData("by mx.example.com (Postfix, from userid 1000) id 4Abc12; Fri, 11 Dec 2026 09:30:05 +0000", "", "", "mx.example.com", "")]
         public void ReceivedHeadersGiveTheHops(string value, string remoteDomain, string remoteAddress, string localDomain, string protocol)
         {

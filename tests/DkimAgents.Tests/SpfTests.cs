@@ -19,6 +19,7 @@ namespace DkimAgents.Tests
         [InlineData("ptr.spf.test", "198.51.100.40", SpfResult.pass)]
         [InlineData("include.spf.test", "192.0.2.10", SpfResult.pass)]
         [InlineData("include.spf.test", "192.0.2.11", SpfResult.softfail)]
+        [InlineData("includefail.spf.test", "198.51.100.21", SpfResult.none)]
         [InlineData("exists6.spf.test", "2001:db8::25", SpfResult.pass)]
         public void MechanismsMatchTheSenderAddress(string domain, string senderIP, SpfResult result)
         {

@@ -675,10 +675,9 @@ namespace JalvaRia.Net.Data
         #region public string ToString()
 
         /// <summary>
-        /// This does not override object.ToString because it lacks override, so string formatting
-        /// through object still shows the type name.
+        /// Overrides object.ToString, so string formatting through object gives the text too.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             return this.ToString(Encoding.UTF8);
         }

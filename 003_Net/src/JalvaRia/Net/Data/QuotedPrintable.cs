@@ -58,8 +58,8 @@ namespace JalvaRia.Net.Data
 
 			StringBuilder buffer = new StringBuilder();
 
-			// Reads the whole array; index and length are only used for the empty check above.
-			BytesReader reader = (BytesReader)data;
+			// Reads only the requested range of the array.
+			BytesReader reader = (BytesReader)data.AsSpan(index, length).ToArray();
 			
 			int lineLen = 0;
 			while(true){
@@ -115,13 +115,8 @@ namespace JalvaRia.Net.Data
 
 				// There is more lines
 				if(lineEnd != null){
-					// Line end is not written, add it
-					if((buffer.Length == 0 || buffer[buffer.Length-1] != '\n') && this._numberToBreak > 0){
-						buffer.Append(this._lineBreaker);
-					}
-					else{
-						buffer.Append('\n');
-					}
+					// Line end is not written, add it, empty lines and no soft breaks included
+					buffer.Append(this._lineBreaker);
 					lineLen = 0;
 				}
 				// This is last line

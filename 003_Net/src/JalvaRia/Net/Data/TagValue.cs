@@ -48,10 +48,9 @@ namespace JalvaRia.Net.Data
         }
 
         /// <summary>
-        /// This hides object.ToString rather than overriding it, so calls through an object
-        /// reference do not reach it.
+        /// Overrides object.ToString, so formatting through an object reference gives name=value.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             // An empty tag yields the bare value, used for text that precedes the pairs.
             if (tagName.Length == 0)

@@ -85,7 +85,7 @@ namespace JalvaRia.Net.Data
         /// <summary>
         /// Convert <see cref="TagValueCollection"/> to string
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
 

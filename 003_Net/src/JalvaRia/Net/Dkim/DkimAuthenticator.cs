@@ -108,7 +108,10 @@ namespace JalvaRia.Net.Dkim
             {
                 int taskIndex = index;//required since its a closure 
                 AsyncAction task = AsyncAction.SharedGate.StartNew(new JalvaRia.Net.NF20Extension.Tasks.Action(()=>{
-                    DkimAuthenticator authenticator = new DkimAuthenticator();
+                    // Each worker takes this authenticator's DNS provider and flags.
+                    DkimAuthenticator authenticator = new DkimAuthenticator(_dnsProvider);
+                    authenticator.IgnoreBodyHashError = this.IgnoreBodyHashError;
+                    authenticator.TryVerifyUnwrap = this.TryVerifyUnwrap;
                     contextArray[taskIndex] = authenticator.AuthenticateOne(dkimHeaders[taskIndex], mp);
                 }), TaskCreationOptions.LongRunning);
                 tasks.Add(task);

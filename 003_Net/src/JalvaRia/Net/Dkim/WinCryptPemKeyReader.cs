@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Text;
+using System.Runtime.InteropServices;
 using JalvaRia.Net.PInvoke;
 
 using static JalvaRia.Net.PInvoke.WinCrypt;
@@ -458,12 +459,22 @@ public class WinCryptPemKeyReader
 
 		publicKeyInfo = new byte[publicKeyInfoLength];
 
-		if (!CryptExportPublicKeyInfo(hProv, keySpec, X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, publicKeyInfo, ref publicKeyInfoLength))
-			throw new Win32Exception();
+		// The CERT_PUBLIC_KEY_INFO points into its own buffer, so the buffer stays pinned until
+		// it is encoded.
+		GCHandle pinned = GCHandle.Alloc(publicKeyInfo, GCHandleType.Pinned);
+		try
+		{
+			if (!CryptExportPublicKeyInfo(hProv, keySpec, X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, publicKeyInfo, ref publicKeyInfoLength))
+				throw new Win32Exception();
 
-		// The CERT_PUBLIC_KEY_INFO is DER-encoded and then turned into text. ImportPublicKey
-		// undoes both steps.
-		return bytesToBase64(encodeCertObj(publicKeyInfo, X509_PUBLIC_KEY_INFO), keyFormat);
+			// The CERT_PUBLIC_KEY_INFO is DER-encoded and then turned into text. ImportPublicKey
+			// undoes both steps.
+			return bytesToBase64(encodeCertObj(publicKeyInfo, X509_PUBLIC_KEY_INFO), keyFormat);
+		}
+		finally
+		{
+			pinned.Free();
+		}
 	}
 	
 	/// <summary>

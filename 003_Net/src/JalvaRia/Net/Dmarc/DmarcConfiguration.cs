@@ -113,9 +113,9 @@ namespace JalvaRia.Net.Dmarc
             set
             {
                 dkimAlignmentMode = value;
-                // Writes the word "strict" or "relaxed" back into the text form, so reading adkim
-                // after this setter returns that word.
-                _adkim = (dkimAlignmentMode == DmarcAlignmentMode.strict) ? "strict" : "relaxed";
+                // Writes the record's letter "s" or "r" back into the text form, so reading adkim
+                // after this setter returns that letter.
+                _adkim = (dkimAlignmentMode == DmarcAlignmentMode.strict) ? "s" : "r";
             }
         }
 
@@ -129,9 +129,9 @@ namespace JalvaRia.Net.Dmarc
             set
             {
                 spfAlignmentMode = value;
-                // As with DkimAlignmentMode, the enum value sets the text form to the word
-                // "strict" or "relaxed".
-                _aspf = (spfAlignmentMode == DmarcAlignmentMode.strict) ? "strict" : "relaxed";
+                // As with DkimAlignmentMode, the enum value sets the text form to the letter "s"
+                // or "r".
+                _aspf = (spfAlignmentMode == DmarcAlignmentMode.strict) ? "s" : "r";
             }
         }
 

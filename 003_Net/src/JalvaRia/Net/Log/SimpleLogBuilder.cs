@@ -98,7 +98,8 @@ namespace JalvaRia.Net.Log
 		/// </summary>
 		public string Log
 		{
-			get { return _LogBuilder.ToString(); }
+			// Read under the writers' lock, so a concurrent Write or Clear is not seen half done.
+			get { lock (this) { return _LogBuilder.ToString(); } }
 		}
 
 		/// <summary>

@@ -204,13 +204,10 @@ namespace JalvaRia.Net.Mail
             for(int i=0;i<toRemove.Count;i++){
                 this.SubTags.Remove(toRemove[i]);
             }
-            // With no subtags left, Value keeps its text and only loses a trailing ';'. It is not
-            // rebuilt from PrimaryValue.
+            // With no subtags left, Value is rebuilt from PrimaryValue alone, which has no trailing
+            // ';'.
             if(this.SubTags.Count == 0){
-                // cut last ;
-                if(this.Value.Length > 0 && this.Value[this.Value.Length - 1] == ';'){
-                    this.Value = this.Value.Substring(0, this.Value.Length - 1);
-                }
+                this.value = this.PrimaryValue;
                 return;
             }
             StringBuilder retVal = new StringBuilder();

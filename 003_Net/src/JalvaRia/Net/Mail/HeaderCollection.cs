@@ -157,9 +157,8 @@ namespace JalvaRia.Net.Mail
                 }
                 // Folded line, append it to current
                 else if(line[0] == ' ' || line[0] == '\t'){
-                    // Unfolds by joining lines with a space. The continuation line keeps its own
-                    // leading whitespace too.
-                    curLine.Append(' ');
+                    // Unfolds by dropping only the line break; the continuation line keeps its own
+                    // leading whitespace.
                     curLine.Append(line);
                 }
                 else{

@@ -115,9 +115,9 @@ namespace JalvaRia.Net.Mail
         /// <summary>
         /// Words are unfolded without spaces only when the value has no encoded words at all.
         /// Adjacent encoded words that share a charset have their bytes gathered in one stream and
-        /// decoded together, so a multibyte character split across two words still decodes. Plain
-        /// text between words is trimmed, which means whitespace between two encoded words is
-        /// dropped.
+        /// decoded together, so a multibyte character split across two words still decodes.
+        /// Whitespace between two encoded words is dropped, while plain text keeps the spaces
+        /// around it.
         /// </summary>
         public static string Decode(string value, Encoding decodeEncoding)
         {
@@ -133,8 +133,8 @@ namespace JalvaRia.Net.Mail
             {
                 // Non-empty plain text flushes the pending bytes first, so the output keeps the
                 // original order.
-                string plainText = value.Substring(startIndex, index - startIndex).Trim();
-                if (plainText.Length > 0)
+                string plainText = value.Substring(startIndex, index - startIndex);
+                if (plainText.Trim().Length > 0)
                 {
                     if (stream != null)
                     {
@@ -144,11 +144,12 @@ namespace JalvaRia.Net.Mail
                     }
                     builder.Append(plainText);
                 }
-                int previousStart = startIndex;
+                int previousStart = index;
                 startIndex = index += StringTable.bfd(0x2BED).Length;
                 index = value.IndexOf('?', startIndex);
                 // A malformed word with no charset or method terminator stops the loop and rewinds
-                // to the text before it. That text is then appended as-is after the trailing trim.
+                // to its start, past the plain text already appended. The rest is then appended
+                // as-is after the trailing trim.
                 if (index == -1)
                 {
                     startIndex = previousStart;
@@ -205,8 +206,8 @@ namespace JalvaRia.Net.Mail
             }
             if ((value.Length - startIndex) > 0)
             {
-                string rest = value.Substring(startIndex).Trim();
-                if (rest.Length > 0)
+                string rest = value.Substring(startIndex).TrimEnd();
+                if (rest.Trim().Length > 0)
                 {
                     builder.Append(rest);
                 }
@@ -335,6 +336,11 @@ namespace JalvaRia.Net.Mail
                             {
                                 maxLength = 12;
                             }
+                        }
+                        // A surrogate pair stays in one word: the chunk ends before its high half.
+                        if (position - 1 > startIndex && char.IsHighSurrogate(value[position - 1]))
+                        {
+                            position--;
                         }
                         builder.Append(StringTable.bfd(0x2BA3));
                         builder.Append(headerName);

@@ -227,12 +227,13 @@ namespace JalvaRia.Net.Mail
                 }
 
                 // Reference comparison skips the event when the same instance is assigned again;
-                // the new part's Parent is never updated here.
+                // a new part gets this container's Parent, as Add gives it.
                 if ((object)Storage[index] == (object)value)
                 {
                     return;
                 }
 
+                value.Parent = Parent;
                 Storage[index] = value;
 
                 OnChanged();

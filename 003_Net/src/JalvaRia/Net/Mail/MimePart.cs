@@ -260,6 +260,13 @@ namespace JalvaRia.Net.Mail
                 // Each child supplies its own complete headers and body, built recursively.
                 temp = this.Children[i].EncodedContent;
                 ms.Write(temp, 0, temp.Length);
+                // A child that does not end in a line break gets one, so the next delimiter
+                // starts its own line.
+                if (temp.Length == 0 || temp[temp.Length - 1] != '\n')
+                {
+                    temp = Encoding.UTF8.GetBytes("\r\n");
+                    ms.Write(temp, 0, temp.Length);
+                }
             }
             temp = Encoding.UTF8.GetBytes("--");
             ms.Write(temp, 0, temp.Length);

@@ -206,7 +206,7 @@ namespace JalvaRia.Net.Mail
 				switch (value[i])
 				{
 					case '(':
-					case ']':
+					case '[':
 						// For a parenthesis the returned index is one past the matching close, so
 						// the token keeps its closing character and the following space is
 						// skipped.
@@ -286,11 +286,11 @@ namespace JalvaRia.Net.Mail
 				// it.
 				if(string.Compare("IPv6:", 0, address, 0, "IPv6:".Length, true) == 0)
 					address = address.Substring("IPv6:".Length);
-				// On no match the loop runs out and the last token tried is returned, which need
-				// not be an IP address.
+				// A token that is no IP address is not kept, so on no match the address is empty.
 				if (IPAddress.TryParse(address, out IPAddress tryIP)){
 					break;
 				}
+				address = String.Empty;
 			}
 			return new string[] { name, address };
 		}

@@ -59,7 +59,7 @@ namespace JalvaRia.Net.Smime
                 PKCS_METHOD.Decrypt();
             }
             // 出力結果を返します。
-            return PKCS_METHOD.Encode();
+            return PKCS_METHOD.ContentInfo.Content;
         }
     }
 }

@@ -1006,8 +1006,13 @@ namespace JalvaRia.Net.Spf
             {
                 // An include counts as a hit only when the included record ended in pass. Its
                 // Result is then overwritten by this term's own qualifier, so "-include" turns an
-                // inner pass into fail.
+                // inner pass into fail; on no match the inner result is dropped again.
+                SpfResult before = Context.Result;
                 result = EvalMechInclude(qualifierRemovedMechanism) && Context.Result == SpfResult.pass;
+                if (!result)
+                {
+                    Context.Result = before;
+                }
             }
 
             if (result)

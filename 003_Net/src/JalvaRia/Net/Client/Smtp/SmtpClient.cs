@@ -165,7 +165,7 @@ namespace JalvaRia.Net.Client.Smtp
 
         /// <summary>
         /// When keepConnectionOpen is true the returned session stays connected and the caller
-        /// becomes responsible for Quit and Close.
+        /// becomes responsible for Quit and Close. A failing stage closes the session either way.
         /// </summary>
         public SmtpSession SendMail(SmtpServer server, MailMessage mail,bool keepConnectionOpen)
         {
@@ -173,9 +173,17 @@ namespace JalvaRia.Net.Client.Smtp
 
             SetEventHandlers(session);
 
-            session.Connect();
-            session.Authenticate();
-            session.Send(mail);
+            try
+            {
+                session.Connect();
+                session.Authenticate();
+                session.Send(mail);
+            }
+            catch
+            {
+                session.Close();
+                throw;
+            }
             if (!keepConnectionOpen)
             {
                 session.Quit();
