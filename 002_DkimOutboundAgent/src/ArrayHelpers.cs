@@ -2,11 +2,10 @@ internal class ArrayHelpers
 {
     public static bool Contains<T>(T[] array, T value)
     {
-        // Throws on a null array; a null element also throws, since Equals is called on the
-        // element, not on value.
+        // Throws on a null array; the default comparer takes null elements and values.
         for (int i = 0; i < array.Length; i++)
         {
-            if (array[i].Equals(value))
+            if (System.Collections.Generic.EqualityComparer<T>.Default.Equals(array[i], value))
             {
                 return true;
             }
@@ -47,9 +46,8 @@ internal class ArrayHelpers
     {
         System.Collections.Generic.List<T> result = new System.Collections.Generic.List<T>();
 
-        // Walks backwards, so the result lists matches in reverse of their order in the input
-        // array.
-        for (int i = array.Length - 1; i >= 0; i--)
+        // The result lists matches in their order in the input array.
+        for (int i = 0; i < array.Length; i++)
         {
             if (match(array[i]))
             {
