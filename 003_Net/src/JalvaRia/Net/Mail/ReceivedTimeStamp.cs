@@ -130,7 +130,7 @@ namespace JalvaRia.Net.Mail
 			{
 				string key = _Items[i];
 				// A start of 0 means no from/by part was found, so the whole token list is searched.
-				int index = this.IndexOf(items, key, startIndex < 0 ? 0 : startIndex);
+				int index = this.IndexOf(items, key, startIndex);
 				if (index != -1)
 				{
 					index++;
