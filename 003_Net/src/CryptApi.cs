@@ -8,295 +8,291 @@ using System.Text;
 /// </summary>
 internal class CryptApi {
     /// <summary>
-    /// CryptFlag01 and CryptFlag02 carry the same value, 0x00008000, so either can be passed where
-    /// that bit is expected.
+    /// CRYPT_DECODE_ALLOC_FLAG and CRYPT_ENCODE_ALLOC_FLAG carry the same value, 0x00008000; the
+    /// first goes to CryptDecodeObjectEx, the second to CryptEncodeObjectEx.
     /// </summary>
-    public static readonly uint CryptFlag01 = 0x00008000;
-    public static readonly uint CryptFlag02 = 0x00008000;
-    public static readonly uint CryptFlag03 = 0;
-    public static readonly uint CryptFlag04 = 524295;
-    public static readonly uint CryptFlag05 = 131079;
-    public static readonly uint CryptFlag06 = 2;
+    public static readonly uint CRYPT_DECODE_ALLOC_FLAG = 0x00008000;
+    public static readonly uint CRYPT_ENCODE_ALLOC_FLAG = 0x00008000;
+    public static readonly uint CERT_FIND_ANY = 0;
+    public static readonly uint CERT_FIND_SUBJECT_STR = 524295;
+    public static readonly uint CERT_FIND_SUBJECT_NAME = 131079;
+    public static readonly uint CERT_KEY_PROV_INFO_PROP_ID = 2;
     /// <summary>
     /// Compared against native return or error codes; 0x80092004 does not fit in an int, which is
     /// one reason these fields are declared uint.
     /// </summary>
-    public static readonly uint CryptFlag07 = 0x80092004;
-    public static readonly uint CryptFlag08 = 1;
-    public static readonly uint CryptFlag09 = 2;
+    public static readonly uint CRYPT_E_NOT_FOUND = 0x80092004;
+    public static readonly uint CRYPT_ACQUIRE_CACHE_FLAG = 1;
+    public static readonly uint CRYPT_ACQUIRE_USE_PROV_INFO_FLAG = 2;
+    public static readonly uint CRYPT_ACQUIRE_COMPARE_KEY_FLAG = 4;
+    public static readonly uint CRYPT_ACQUIRE_NO_HEALING = 8;
+    public static readonly uint CRYPT_ACQUIRE_SILENT_FLAG = 64;
+    public static readonly uint CRYPT_ACQUIRE_NCRYPT_KEY_FLAGS_MASK = 458752;
+    public static readonly uint CRYPT_ACQUIRE_ALLOW_NCRYPT_KEY_FLAG = 65536;
+    public static readonly uint CRYPT_ACQUIRE_PREFER_NCRYPT_KEY_FLAG = 131072;
+    public static readonly uint CRYPT_ACQUIRE_ONLY_NCRYPT_KEY_FLAG = 262144;
+    public static readonly uint CALG_SHA1 = 32772;
+    public static readonly uint CALG_SHA_256 = 32780;
     /// <summary>
-    /// From here the flags form a plain count from 1 to 44, so each name maps to one fixed small
-    /// integer and none may be renumbered.
+    /// The CryptGetKeyParam parameters form a plain count from 1 to 44.
     /// </summary>
-    public static readonly uint CryptFlag10 = 4;
-    public static readonly uint CryptFlag11 = 8;
-    public static readonly uint CryptFlag12 = 64;
-    public static readonly uint CryptFlag13 = 458752;
-    public static readonly uint CryptFlag14 = 65536;
-    public static readonly uint CryptFlag15 = 131072;
-    public static readonly uint CryptFlag16 = 262144;
-    public static readonly uint CryptFlag17 = 32772;
-    public static readonly uint CryptFlag18 = 32780;
-    public static readonly uint CryptFlag19 = 1;
-    public static readonly uint CryptFlag20 = 2;
-    public static readonly uint CryptFlag21 = 3;
-    public static readonly uint CryptFlag22 = 4;
-    public static readonly uint CryptFlag23 = 5;
-    public static readonly uint CryptFlag24 = 6;
-    public static readonly uint CryptFlag25 = 7;
-    public static readonly uint CryptFlag26 = 8;
-    public static readonly uint CryptFlag27 = 9;
-    public static readonly uint CryptFlag28 = 10;
-    public static readonly uint CryptFlag29 = 11;
-    public static readonly uint CryptFlag30 = 12;
-    public static readonly uint CryptFlag31 = 13;
-    public static readonly uint CryptFlag32 = 14;
-    public static readonly uint CryptFlag33 = 15;
-    public static readonly uint CryptFlag34 = 16;
-    public static readonly uint CryptFlag35 = 17;
-    public static readonly uint CryptFlag36 = 18;
-    public static readonly uint CryptFlag37 = 19;
-    public static readonly uint CryptFlag38 = 20;
-    public static readonly uint CryptFlag39 = 21;
-    public static readonly uint CryptFlag40 = 22;
-    public static readonly uint CryptFlag41 = 23;
-    public static readonly uint CryptFlag42 = 24;
-    public static readonly uint CryptFlag43 = 25;
-    public static readonly uint CryptFlag44 = 26;
-    public static readonly uint CryptFlag45 = 27;
-    public static readonly uint CryptFlag46 = 28;
-    public static readonly uint CryptFlag47 = 29;
-    public static readonly uint CryptFlag48 = 30;
-    public static readonly uint CryptFlag49 = 31;
-    public static readonly uint CryptFlag50 = 32;
-    public static readonly uint CryptFlag51 = 33;
-    public static readonly uint CryptFlag52 = 34;
-    public static readonly uint CryptFlag53 = 35;
+    public static readonly uint KP_IV = 1;
+    public static readonly uint KP_SALT = 2;
+    public static readonly uint KP_PADDING = 3;
+    public static readonly uint KP_MODE = 4;
+    public static readonly uint KP_MODE_BITS = 5;
+    public static readonly uint KP_PERMISSIONS = 6;
+    public static readonly uint KP_ALGID = 7;
+    public static readonly uint KP_BLOCKLEN = 8;
+    public static readonly uint KP_KEYLEN = 9;
+    public static readonly uint KP_SALT_EX = 10;
+    public static readonly uint KP_P = 11;
+    public static readonly uint KP_G = 12;
+    public static readonly uint KP_Q = 13;
+    public static readonly uint KP_X = 14;
+    public static readonly uint KP_Y = 15;
+    public static readonly uint KP_RA = 16;
+    public static readonly uint KP_RB = 17;
+    public static readonly uint KP_INFO = 18;
+    public static readonly uint KP_EFFECTIVE_KEYLEN = 19;
+    public static readonly uint KP_SCHANNEL_ALG = 20;
+    public static readonly uint KP_CLIENT_RANDOM = 21;
+    public static readonly uint KP_SERVER_RANDOM = 22;
+    public static readonly uint KP_RP = 23;
+    public static readonly uint KP_PRECOMP_MD5 = 24;
+    public static readonly uint KP_PRECOMP_SHA = 25;
+    public static readonly uint KP_CERTIFICATE = 26;
+    public static readonly uint KP_CLEAR_KEY = 27;
+    public static readonly uint KP_PUB_EX_LEN = 28;
+    public static readonly uint KP_PUB_EX_VAL = 29;
+    public static readonly uint KP_KEYVAL = 30;
+    public static readonly uint KP_ADMIN_PIN = 31;
+    public static readonly uint KP_KEYEXCHANGE_PIN = 32;
+    public static readonly uint KP_SIGNATURE_PIN = 33;
+    public static readonly uint KP_PREHASH = 34;
+    public static readonly uint KP_ROUNDS = 35;
+    public static readonly uint KP_OAEP_PARAMS = 36;
+    public static readonly uint KP_CMS_KEY_INFO = 37;
+    public static readonly uint KP_CMS_DH_KEY_INFO = 38;
+    public static readonly uint KP_PUB_PARAMS = 39;
+    public static readonly uint KP_VERIFY_PARAMS = 40;
+    public static readonly uint KP_HIGHEST_VERSION = 41;
+    public static readonly uint KP_GET_USE_COUNT = 42;
+    public static readonly uint KP_PIN_ID = 43;
+    public static readonly uint KP_PIN_INFO = 44;
     /// <summary>
     /// Several small values repeat in later groups (1 and 2 appear again below); each group is a
     /// separate set of codes, so equal numbers in different groups are not interchangeable.
     /// </summary>
-    public static readonly uint CryptFlag54 = 36;
-    public static readonly uint CryptFlag55 = 37;
-    public static readonly uint CryptFlag56 = 38;
-    public static readonly uint CryptFlag57 = 39;
-    public static readonly uint CryptFlag58 = 40;
-    public static readonly uint CryptFlag59 = 41;
-    public static readonly uint CryptFlag60 = 42;
-    public static readonly uint CryptFlag61 = 43;
-    public static readonly uint CryptFlag62 = 44;
-    public static readonly uint CryptFlag63 = 1;
-    public static readonly uint CryptFlag64 = 2;
-    public static readonly uint CryptFlag65 = 1;
-    public static readonly uint CryptFlag66 = 2;
-    public static readonly uint CryptFlag67 = 65536;
-    public static readonly uint CryptFlag68 = 131072;
-    public static readonly uint CryptFlag69 = 1;
-    public static readonly uint CryptFlag70 = 2;
-    public static readonly uint CryptFlag71 = 3;
-    public static readonly uint CryptFlag72 = 4;
-    public static readonly uint CryptFlag73 = 5;
-    public static readonly uint CryptFlag74 = 6;
-    public static readonly uint CryptFlag75 = 12;
-    public static readonly uint CryptFlag76 = 13;
-    public static readonly uint CryptFlag77 = 14;
-    public static readonly uint CryptFlag78 = 15;
-    public static readonly uint CryptFlag79 = 16;
-    public static readonly uint CryptFlag80 = 17;
-    public static readonly uint CryptFlag81 = 18;
-    public static readonly uint CryptFlag82 = 20;
-    public static readonly uint CryptFlag83 = 21;
-    public static readonly uint CryptFlag84 = 22;
-    public static readonly uint CryptFlag85 = 23;
-    public static readonly uint CryptFlag86 = 24;
+    public static readonly uint CRYPT_ASN_ENCODING = 1;
+    public static readonly uint CRYPT_NDR_ENCODING = 2;
+    public static readonly uint X509_ASN_ENCODING = 1;
+    public static readonly uint X509_NDR_ENCODING = 2;
+    public static readonly uint PKCS_7_ASN_ENCODING = 65536;
+    public static readonly uint PKCS_7_NDR_ENCODING = 131072;
+    public static readonly uint PROV_RSA_FULL = 1;
+    public static readonly uint PROV_RSA_SIG = 2;
+    public static readonly uint PROV_DSS = 3;
+    public static readonly uint PROV_FORTEZZA = 4;
+    public static readonly uint PROV_MS_EXCHANGE = 5;
+    public static readonly uint PROV_SSL = 6;
+    public static readonly uint PROV_RSA_SCHANNEL = 12;
+    public static readonly uint PROV_DSS_DH = 13;
+    public static readonly uint PROV_EC_ECDSA_SIG = 14;
+    public static readonly uint PROV_EC_ECNRA_SIG = 15;
+    public static readonly uint PROV_EC_ECDSA_FULL = 16;
+    public static readonly uint PROV_EC_ECNRA_FULL = 17;
+    public static readonly uint PROV_DH_SCHANNEL = 18;
+    public static readonly uint PROV_SPYRUS_LYNKS = 20;
+    public static readonly uint PROV_RNG = 21;
+    public static readonly uint PROV_INTEL_SEC = 22;
+    public static readonly uint PROV_REPLACE_OWF = 23;
+    public static readonly uint PROV_RSA_AES = 24;
 
     /// <summary>
     /// Resolved through StringTable when the class is first used; the text is never spelled out
     /// here, so a change to the table index changes what is passed to the native calls.
     /// </summary>
-    public static readonly string EncodedLabel01 = StringTable.bfd(10384);
-    public static readonly string EncodedLabel02 = StringTable.bfd(10327);
-    public static readonly string EncodedLabel03 = StringTable.bfd(10271);
-    public static readonly string EncodedLabel04 = StringTable.bfd(10673);
-    public static readonly string EncodedLabel05 = StringTable.bfd(9436);
-    public static readonly string EncodedLabel06 = StringTable.bfd(9390);
-    public static readonly string EncodedLabel07 = StringTable.bfd(9348);
-    public static readonly string EncodedLabel08 = StringTable.bfd(9265);
-    public static readonly string EncodedLabel09 = StringTable.bfd(9717);
-    public static readonly string EncodedLabel10 = StringTable.bfd(9670);
-    public static readonly string EncodedLabel11 = StringTable.bfd(9628);
+    public static readonly string MS_DEF_PROV = StringTable.bfd(10384);
+    public static readonly string MS_ENHANCED_PROV = StringTable.bfd(10327);
+    public static readonly string MS_STRONG_PROV = StringTable.bfd(10271);
+    public static readonly string MS_DEF_RSA_SIG_PROV = StringTable.bfd(10673);
+    public static readonly string MS_DEF_RSA_SCHANNEL_PROV = StringTable.bfd(9436);
+    public static readonly string MS_DEF_DSS_PROV = StringTable.bfd(9390);
+    public static readonly string MS_DEF_DSS_DH_PROV = StringTable.bfd(9348);
+    public static readonly string MS_ENH_DSS_DH_PROV = StringTable.bfd(9265);
+    public static readonly string MS_DEF_DH_SCHANNEL_PROV = StringTable.bfd(9717);
+    public static readonly string MS_SCARD_PROV = StringTable.bfd(9670);
+    public static readonly string MS_ENH_RSA_AES_PROV = StringTable.bfd(9628);
 
     /// <summary>
-    /// 0xF0000000 selects the top four bits of a 32-bit value; for example 0x80000001 masked with
-    /// it gives 0x80000000.
+    /// CryptAcquireContext flags, and PFXImportCertStore's PKCS12_NO_PERSIST_KEY.
     /// </summary>
-    public static readonly uint CryptMaskHigh = 0xF0000000;
-    public static readonly uint CryptMask08 = 0x00000008;
-    public static readonly uint CryptMask16 = 0x00000010;
-    public static readonly uint CryptMask32 = 0x00000020;
-    public static readonly uint CryptMask64 = 0x00000040;
-    public static readonly uint CryptMask32768 = 0x00008000;
+    public static readonly uint CRYPT_VERIFYCONTEXT = 0xF0000000;
+    public static readonly uint CRYPT_NEWKEYSET = 0x00000008;
+    public static readonly uint CRYPT_DELETEKEYSET = 0x00000010;
+    public static readonly uint CRYPT_MACHINE_KEYSET = 0x00000020;
+    public static readonly uint CRYPT_SILENT = 0x00000040;
+    public static readonly uint PKCS12_NO_PERSIST_KEY = 0x00008000;
 
     /// <summary>
     /// Handle-typed constants are UIntPtr so they can be passed wherever a native call takes a
     /// pointer-sized value, and they widen to 64 bits in a 64-bit process.
     /// </summary>
-    public static readonly UIntPtr CryptHandle0 = new UIntPtr(0);
-    public static readonly UIntPtr CryptHandle1 = new UIntPtr(1);
-    public static readonly UIntPtr CryptHandle2 = new UIntPtr(2);
-    public static readonly UIntPtr CryptHandle3 = new UIntPtr(3);
-    public static readonly UIntPtr CryptHandle4 = new UIntPtr(4);
-    public static readonly UIntPtr CryptHandle5 = new UIntPtr(5);
-    public static readonly UIntPtr CryptHandle6 = new UIntPtr(6);
-    public static readonly UIntPtr CryptHandle7 = new UIntPtr(7);
-    public static readonly UIntPtr CryptHandle8 = new UIntPtr(8);
-    public static readonly UIntPtr CryptHandle9 = new UIntPtr(9);
-    public static readonly UIntPtr CryptHandle10 = new UIntPtr(10);
-    public static readonly UIntPtr CryptHandle11 = new UIntPtr(11);
-    public static readonly UIntPtr CryptHandle12 = new UIntPtr(12);
-    public static readonly UIntPtr CryptHandle13 = new UIntPtr(13);
-    public static readonly UIntPtr CryptHandle14 = new UIntPtr(14);
-    public static readonly UIntPtr CryptHandle15 = new UIntPtr(15);
-    public static readonly UIntPtr CryptHandle16 = new UIntPtr(16);
-    public static readonly UIntPtr CryptHandle17 = new UIntPtr(17);
-    public static readonly UIntPtr CryptHandle18 = new UIntPtr(18);
-    public static readonly UIntPtr CryptHandle19 = new UIntPtr(19);
-    public static readonly UIntPtr CryptHandle20 = new UIntPtr(20);
-    public static readonly UIntPtr CryptHandle21 = new UIntPtr(21);
-    public static readonly UIntPtr CryptHandle22 = new UIntPtr(22);
-    public static readonly UIntPtr CryptHandle23 = new UIntPtr(23);
-    public static readonly UIntPtr CryptHandle24 = new UIntPtr(24);
+    public static readonly UIntPtr CRYPT_ENCODE_DECODE_NONE = new UIntPtr(0);
+    public static readonly UIntPtr X509_CERT = new UIntPtr(1);
+    public static readonly UIntPtr X509_CERT_TO_BE_SIGNED = new UIntPtr(2);
+    public static readonly UIntPtr X509_CERT_CRL_TO_BE_SIGNED = new UIntPtr(3);
+    public static readonly UIntPtr X509_CERT_REQUEST_TO_BE_SIGNED = new UIntPtr(4);
+    public static readonly UIntPtr X509_EXTENSIONS = new UIntPtr(5);
+    public static readonly UIntPtr X509_NAME_VALUE = new UIntPtr(6);
+    public static readonly UIntPtr X509_NAME = new UIntPtr(7);
+    public static readonly UIntPtr X509_PUBLIC_KEY_INFO = new UIntPtr(8);
+    public static readonly UIntPtr X509_AUTHORITY_KEY_ID = new UIntPtr(9);
+    public static readonly UIntPtr X509_KEY_ATTRIBUTES = new UIntPtr(10);
+    public static readonly UIntPtr X509_KEY_USAGE_RESTRICTION = new UIntPtr(11);
+    public static readonly UIntPtr X509_ALTERNATE_NAME = new UIntPtr(12);
+    public static readonly UIntPtr X509_BASIC_CONSTRAINTS = new UIntPtr(13);
+    public static readonly UIntPtr X509_KEY_USAGE = new UIntPtr(14);
+    public static readonly UIntPtr X509_BASIC_CONSTRAINTS2 = new UIntPtr(15);
+    public static readonly UIntPtr X509_CERT_POLICIES = new UIntPtr(16);
+    public static readonly UIntPtr PKCS_UTC_TIME = new UIntPtr(17);
+    public static readonly UIntPtr PKCS_TIME_REQUEST = new UIntPtr(18);
+    public static readonly UIntPtr RSA_CSP_PUBLICKEYBLOB = new UIntPtr(19);
+    public static readonly UIntPtr X509_UNICODE_NAME = new UIntPtr(20);
+    public static readonly UIntPtr X509_KEYGEN_REQUEST_TO_BE_SIGNED = new UIntPtr(21);
+    public static readonly UIntPtr PKCS_ATTRIBUTE = new UIntPtr(22);
+    public static readonly UIntPtr PKCS_CONTENT_INFO_SEQUENCE_OF_ANY = new UIntPtr(23);
+    public static readonly UIntPtr X509_UNICODE_NAME_VALUE = new UIntPtr(24);
     /// <summary>
     /// The alias fields copy an existing constant, so each alias always holds the same value as the
     /// field it names.
     /// </summary>
-    public static readonly UIntPtr CryptHandle6Alias = CryptHandle6;
-    public static readonly UIntPtr CryptHandle24Alias = CryptHandle24;
-    public static readonly UIntPtr CryptHandle25 = new UIntPtr(25);
-    public static readonly UIntPtr CryptHandle26 = new UIntPtr(26);
-    public static readonly UIntPtr CryptHandle27 = new UIntPtr(27);
-    public static readonly UIntPtr CryptHandle28 = new UIntPtr(28);
-    public static readonly UIntPtr CryptHandle29 = new UIntPtr(29);
-    public static readonly UIntPtr CryptHandle30 = new UIntPtr(30);
-    public static readonly UIntPtr CryptHandle31 = new UIntPtr(31);
-    public static readonly UIntPtr CryptHandle32 = new UIntPtr(32);
-    public static readonly UIntPtr CryptHandle32Alias = CryptHandle32;
-    public static readonly UIntPtr CryptHandle29Alias = CryptHandle29;
-    public static readonly UIntPtr CryptHandle33 = new UIntPtr(33);
-    public static readonly UIntPtr CryptHandle34 = new UIntPtr(34);
-    public static readonly UIntPtr CryptHandle35 = new UIntPtr(35);
-    public static readonly UIntPtr CryptHandle36 = new UIntPtr(36);
-    public static readonly UIntPtr CryptHandle37 = new UIntPtr(37);
-    public static readonly UIntPtr CryptHandle38 = new UIntPtr(38);
-    public static readonly UIntPtr CryptHandle38Alias = CryptHandle38;
-    public static readonly UIntPtr CryptHandle39 = new UIntPtr(39);
-    public static readonly UIntPtr CryptHandle40 = new UIntPtr(40);
-    public static readonly UIntPtr CryptHandle41 = new UIntPtr(41);
-    public static readonly UIntPtr CryptHandle42 = new UIntPtr(42);
+    public static readonly UIntPtr X509_ANY_STRING = X509_NAME_VALUE;
+    public static readonly UIntPtr X509_UNICODE_ANY_STRING = X509_UNICODE_NAME_VALUE;
+    public static readonly UIntPtr X509_OCTET_STRING = new UIntPtr(25);
+    public static readonly UIntPtr X509_BITS = new UIntPtr(26);
+    public static readonly UIntPtr X509_INTEGER = new UIntPtr(27);
+    public static readonly UIntPtr X509_MULTI_BYTE_INTEGER = new UIntPtr(28);
+    public static readonly UIntPtr X509_ENUMERATED = new UIntPtr(29);
+    public static readonly UIntPtr X509_CHOICE_OF_TIME = new UIntPtr(30);
+    public static readonly UIntPtr X509_AUTHORITY_KEY_ID2 = new UIntPtr(31);
+    public static readonly UIntPtr X509_AUTHORITY_INFO_ACCESS = new UIntPtr(32);
+    public static readonly UIntPtr X509_SUBJECT_INFO_ACCESS = X509_AUTHORITY_INFO_ACCESS;
+    public static readonly UIntPtr X509_CRL_REASON_CODE = X509_ENUMERATED;
+    public static readonly UIntPtr PKCS_CONTENT_INFO = new UIntPtr(33);
+    public static readonly UIntPtr X509_SEQUENCE_OF_ANY = new UIntPtr(34);
+    public static readonly UIntPtr X509_CRL_DIST_POINTS = new UIntPtr(35);
+    public static readonly UIntPtr X509_ENHANCED_KEY_USAGE = new UIntPtr(36);
+    public static readonly UIntPtr PKCS_CTL = new UIntPtr(37);
+    public static readonly UIntPtr X509_MULTI_BYTE_UINT = new UIntPtr(38);
+    public static readonly UIntPtr X509_DSS_PUBLICKEY = X509_MULTI_BYTE_UINT;
+    public static readonly UIntPtr X509_DSS_PARAMETERS = new UIntPtr(39);
+    public static readonly UIntPtr X509_DSS_SIGNATURE = new UIntPtr(40);
+    public static readonly UIntPtr PKCS_RC2_CBC_PARAMETERS = new UIntPtr(41);
+    public static readonly UIntPtr PKCS_SMIME_CAPABILITIES = new UIntPtr(42);
     /// <summary>
-    /// Built as a new UIntPtr rather than copied from CryptHandle42, but it carries the same value,
-    /// 42.
+    /// Built as a new UIntPtr rather than copied from PKCS_SMIME_CAPABILITIES, but it carries the
+    /// same value, 42.
     /// </summary>
-    public static readonly UIntPtr CryptHandle42Alias = new UIntPtr(42);
-    public static readonly UIntPtr CryptHandle43 = new UIntPtr(43);
-    public static readonly UIntPtr CryptHandle44 = new UIntPtr(44);
-    public static readonly UIntPtr CryptHandle45 = new UIntPtr(45);
-    public static readonly UIntPtr CryptHandle46 = new UIntPtr(46);
-    public static readonly UIntPtr CryptHandle38Alias2 = CryptHandle38;
-    public static readonly UIntPtr CryptHandle47 = new UIntPtr(47);
-    public static readonly UIntPtr CryptHandle48 = new UIntPtr(48);
-    public static readonly UIntPtr CryptHandle49 = new UIntPtr(49);
+    public static readonly UIntPtr X509_QC_STATEMENTS_EXT = new UIntPtr(42);
+    public static readonly UIntPtr PKCS_RSA_PRIVATE_KEY = new UIntPtr(43);
+    public static readonly UIntPtr PKCS_PRIVATE_KEY_INFO = new UIntPtr(44);
+    public static readonly UIntPtr PKCS_ENCRYPTED_PRIVATE_KEY_INFO = new UIntPtr(45);
+    public static readonly UIntPtr X509_PKIX_POLICY_QUALIFIER_USERNOTICE = new UIntPtr(46);
+    public static readonly UIntPtr X509_DH_PUBLICKEY = X509_MULTI_BYTE_UINT;
+    public static readonly UIntPtr X509_DH_PARAMETERS = new UIntPtr(47);
+    public static readonly UIntPtr PKCS_ATTRIBUTES = new UIntPtr(48);
+    public static readonly UIntPtr PKCS_SORTED_CTL = new UIntPtr(49);
     /// <summary>
-    /// Built as a new UIntPtr with the same value as CryptHandle47.
+    /// Built as a new UIntPtr with the same value as X509_DH_PARAMETERS.
     /// </summary>
-    public static readonly UIntPtr CryptHandle47Alias = new UIntPtr(47);
-    public static readonly UIntPtr CryptHandle50 = new UIntPtr(50);
-    public static readonly UIntPtr CryptHandle51 = new UIntPtr(51);
-    public static readonly UIntPtr CryptHandle52 = new UIntPtr(52);
-    public static readonly UIntPtr CryptHandle53 = new UIntPtr(53);
-    public static readonly UIntPtr CryptHandle54 = new UIntPtr(54);
-    public static readonly UIntPtr CryptHandle55 = new UIntPtr(55);
-    public static readonly UIntPtr CryptHandle56 = new UIntPtr(56);
-    public static readonly UIntPtr CryptHandle57 = new UIntPtr(57);
-    public static readonly UIntPtr CryptHandle58 = new UIntPtr(58);
-    public static readonly UIntPtr CryptHandle59 = new UIntPtr(59);
-    public static readonly UIntPtr CryptHandle60 = new UIntPtr(60);
-    public static readonly UIntPtr CryptHandle61 = new UIntPtr(61);
-    public static readonly UIntPtr CryptHandle62 = new UIntPtr(62);
-    public static readonly UIntPtr CryptHandle63 = new UIntPtr(63);
-    public static readonly UIntPtr CryptHandle64 = new UIntPtr(64);
-    public static readonly UIntPtr CryptHandle65 = new UIntPtr(65);
-    public static readonly UIntPtr CryptHandle66 = new UIntPtr(66);
-    public static readonly UIntPtr CryptHandle67 = new UIntPtr(67);
-    public static readonly UIntPtr CryptHandle68 = new UIntPtr(68);
-    public static readonly UIntPtr CryptHandle69 = new UIntPtr(69);
-    public static readonly UIntPtr CryptHandle70 = new UIntPtr(70);
-    public static readonly UIntPtr CryptHandle71 = new UIntPtr(71);
-    public static readonly UIntPtr CryptHandle72 = new UIntPtr(72);
-    public static readonly UIntPtr CryptHandle73 = new UIntPtr(73);
-    public static readonly UIntPtr CryptHandle74 = new UIntPtr(74);
-    public static readonly UIntPtr CryptHandle75 = new UIntPtr(75);
-    public static readonly UIntPtr CryptHandle76 = new UIntPtr(76);
-    public static readonly UIntPtr CryptHandle77 = new UIntPtr(77);
+    public static readonly UIntPtr X509_ECC_SIGNATURE = new UIntPtr(47);
+    public static readonly UIntPtr X942_DH_PARAMETERS = new UIntPtr(50);
+    public static readonly UIntPtr X509_BITS_WITHOUT_TRAILING_ZEROES = new UIntPtr(51);
+    public static readonly UIntPtr X942_OTHER_INFO = new UIntPtr(52);
+    public static readonly UIntPtr X509_CERT_PAIR = new UIntPtr(53);
+    public static readonly UIntPtr X509_ISSUING_DIST_POINT = new UIntPtr(54);
+    public static readonly UIntPtr X509_NAME_CONSTRAINTS = new UIntPtr(55);
+    public static readonly UIntPtr X509_POLICY_MAPPINGS = new UIntPtr(56);
+    public static readonly UIntPtr X509_POLICY_CONSTRAINTS = new UIntPtr(57);
+    public static readonly UIntPtr X509_CROSS_CERT_DIST_POINTS = new UIntPtr(58);
+    public static readonly UIntPtr CMC_DATA = new UIntPtr(59);
+    public static readonly UIntPtr CMC_RESPONSE = new UIntPtr(60);
+    public static readonly UIntPtr CMC_STATUS = new UIntPtr(61);
+    public static readonly UIntPtr CMC_ADD_EXTENSIONS = new UIntPtr(62);
+    public static readonly UIntPtr CMC_ADD_ATTRIBUTES = new UIntPtr(63);
+    public static readonly UIntPtr X509_CERTIFICATE_TEMPLATE = new UIntPtr(64);
+    public static readonly UIntPtr OCSP_SIGNED_REQUEST = new UIntPtr(65);
+    public static readonly UIntPtr OCSP_REQUEST = new UIntPtr(66);
+    public static readonly UIntPtr OCSP_RESPONSE = new UIntPtr(67);
+    public static readonly UIntPtr OCSP_BASIC_SIGNED_RESPONSE = new UIntPtr(68);
+    public static readonly UIntPtr OCSP_BASIC_RESPONSE = new UIntPtr(69);
+    public static readonly UIntPtr X509_LOGOTYPE_EXT = new UIntPtr(70);
+    public static readonly UIntPtr X509_BIOMETRIC_EXT = new UIntPtr(71);
+    public static readonly UIntPtr CNG_RSA_PUBLIC_KEY_BLOB = new UIntPtr(72);
+    public static readonly UIntPtr X509_OBJECT_IDENTIFIER = new UIntPtr(73);
+    public static readonly UIntPtr X509_ALGORITHM_IDENTIFIER = new UIntPtr(74);
+    public static readonly UIntPtr PKCS_RSA_SSA_PSS_PARAMETERS = new UIntPtr(75);
+    public static readonly UIntPtr PKCS_RSAES_OAEP_PARAMETERS = new UIntPtr(76);
+    public static readonly UIntPtr ECC_CMS_SHARED_INFO = new UIntPtr(77);
     /// <summary>
     /// These two values sit apart from the 0 to 77 run above.
     /// </summary>
-    public static readonly UIntPtr CryptHandle500 = new UIntPtr(500);
-    public static readonly UIntPtr CryptHandle501 = new UIntPtr(501);
+    public static readonly UIntPtr PKCS7_SIGNER_INFO = new UIntPtr(500);
+    public static readonly UIntPtr CMS_SIGNER_INFO = new UIntPtr(501);
 
     /// <summary>
-    /// CryptOption01 to CryptOption19 are single-bit values that may be OR-ed together;
-    /// CryptOption07 and CryptOption08 repeat the bits of CryptOption05 and CryptOption06.
+    /// CryptGenKey flags, CRYPT_EXPORTABLE to RSA2028BIT_KEY, are single-bit values that may be
+    /// OR-ed together; CRYPT_RECIPIENT and CRYPT_INITIATOR repeat the bits of CRYPT_NO_SALT and
+    /// CRYPT_PREGEN.
     /// </summary>
-    public static readonly uint CryptOption01 = 0x00000001;
-    public static readonly uint CryptOption02 = 0x00000002;
-    public static readonly uint CryptOption03 = 0x00000004;
-    public static readonly uint CryptOption04 = 0x00000008;
-    public static readonly uint CryptOption05 = 0x00000010;
-    public static readonly uint CryptOption06 = 0x00000040;
-    public static readonly uint CryptOption07 = 0x00000010;
-    public static readonly uint CryptOption08 = 0x00000040;
-    public static readonly uint CryptOption09 = 128;
-    public static readonly uint CryptOption10 = 256;
-    public static readonly uint CryptOption11 = 512;
-    public static readonly uint CryptOption12 = 1024;
-    public static readonly uint CryptOption13 = 2048;
-    public static readonly uint CryptOption14 = 4096;
-    public static readonly uint CryptOption15 = 8192;
-    public static readonly uint CryptOption16 = 16384;
-    public static readonly uint CryptOption17 = 32768;
-    public static readonly uint CryptOption18 = 0x04000000;
-    public static readonly uint CryptOption19 = 0x08000000;
-    public static readonly uint CryptOption20 = 1;
-    public static readonly uint CryptOption21 = 6;
-    public static readonly uint CryptOption22 = 7;
-    public static readonly uint CryptOption23 = 8;
-    public static readonly uint CryptOption24 = 9;
-    public static readonly uint CryptOption25 = 10;
-    public static readonly uint CryptOption26 = 11;
-    public static readonly uint CryptOption27 = 12;
-    public static readonly uint CryptOption28 = 1;
-    public static readonly uint CryptOption29 = 2;
-    public static readonly uint CryptOption30 = 0;
-    public static readonly uint CryptOption31 = 1;
-    public static readonly uint CryptOption32 = 2;
-    public static readonly uint CryptOption33 = 3;
-    public static readonly uint CryptOption34 = 4;
-    public static readonly uint CryptOption35 = 5;
-    public static readonly uint CryptOption36 = 6;
-    public static readonly uint CryptOption37 = 7;
-    public static readonly uint CryptOption38 = 8;
-    /// <summary>
-    /// The top four single bits, CryptOption43 to CryptOption46, are all covered by CryptMaskHigh.
-    /// </summary>
-    public static readonly uint CryptOption39 = 9;
-    public static readonly uint CryptOption40 = 10;
-    public static readonly uint CryptOption41 = 11;
-    public static readonly uint CryptOption42 = 12;
-    public static readonly uint CryptOption43 = 0x10000000;
-    public static readonly uint CryptOption44 = 0x20000000;
-    public static readonly uint CryptOption45 = 0x40000000;
-    public static readonly uint CryptOption46 = 0x80000000;
+    public static readonly uint CRYPT_EXPORTABLE = 0x00000001;
+    public static readonly uint CRYPT_USER_PROTECTED = 0x00000002;
+    public static readonly uint CRYPT_CREATE_SALT = 0x00000004;
+    public static readonly uint CRYPT_UPDATE_KEY = 0x00000008;
+    public static readonly uint CRYPT_NO_SALT = 0x00000010;
+    public static readonly uint CRYPT_PREGEN = 0x00000040;
+    public static readonly uint CRYPT_RECIPIENT = 0x00000010;
+    public static readonly uint CRYPT_INITIATOR = 0x00000040;
+    public static readonly uint CRYPT_ONLINE = 128;
+    public static readonly uint CRYPT_SF = 256;
+    public static readonly uint CRYPT_CREATE_IV = 512;
+    public static readonly uint CRYPT_KEK = 1024;
+    public static readonly uint CRYPT_DATA_KEY = 2048;
+    public static readonly uint CRYPT_VOLATILE = 4096;
+    public static readonly uint CRYPT_SGCKEY = 8192;
+    public static readonly uint CRYPT_ARCHIVABLE = 16384;
+    public static readonly uint CRYPT_FORCE_KEY_PROTECTION_HIGH = 32768;
+    public static readonly uint RSA1024BIT_KEY = 0x04000000;
+    public static readonly uint RSA2028BIT_KEY = 0x08000000;
+    public static readonly uint SIMPLEBLOB = 1;
+    public static readonly uint PUBLICKEYBLOB = 6;
+    public static readonly uint PRIVATEKEYBLOB = 7;
+    public static readonly uint PLAINTEXTKEYBLOB = 8;
+    public static readonly uint OPAQUEKEYBLOB = 9;
+    public static readonly uint PUBLICKEYBLOBEX = 10;
+    public static readonly uint SYMMETRICWRAPKEYBLOB = 11;
+    public static readonly uint KEYSTATEBLOB = 12;
+    public static readonly uint AT_KEYEXCHANGE = 1;
+    public static readonly uint AT_SIGNATURE = 2;
+    public static readonly uint CRYPT_STRING_BASE64HEADER = 0;
+    public static readonly uint CRYPT_STRING_BASE64 = 1;
+    public static readonly uint CRYPT_STRING_BINARY = 2;
+    public static readonly uint CRYPT_STRING_BASE64REQUESTHEADER = 3;
+    public static readonly uint CRYPT_STRING_HEX = 4;
+    public static readonly uint CRYPT_STRING_HEXASCII = 5;
+    public static readonly uint CRYPT_STRING_BASE64_ANY = 6;
+    public static readonly uint CRYPT_STRING_ANY = 7;
+    public static readonly uint CRYPT_STRING_HEX_ANY = 8;
+    public static readonly uint CRYPT_STRING_BASE64X509CRLHEADER = 9;
+    public static readonly uint CRYPT_STRING_HEXADDR = 10;
+    public static readonly uint CRYPT_STRING_HEXASCIIADDR = 11;
+    public static readonly uint CRYPT_STRING_HEXRAW = 12;
+    public static readonly uint CRYPT_STRING_HASHDATA = 0x10000000;
+    public static readonly uint CRYPT_STRING_STRICT = 0x20000000;
+    public static readonly uint CRYPT_STRING_NOCRLF = 0x40000000;
+    public static readonly uint CRYPT_STRING_NOCR = 0x80000000;
 
     /// <summary>
     /// Length-and-pointer pair passed by reference to PFXImportCertStore. Data must point to memory

@@ -10,33 +10,33 @@ using System.Text;
 /// </summary>
 internal class CryptoKeyHelper
 {
-    private static string base64fromBCRYPT_BUFFER(
+    private static string BytesToBase64(
         byte[] buffer,
-        uint idbyteFormat)
+        uint format)
     {
         StringBuilder sb = null;
-        uint dwSkip = 0;
+        uint length = 0;
 
         if (CryptApi.CryptBinaryToStringW(
             buffer,
             (uint)buffer.Length,
-            idbyteFormat,
+            format,
             sb,
-            ref dwSkip) == false)
+            ref length) == false)
         {
             throw new Win32Exception();
         }
 
         // The size reported by the first call includes the terminating null character, so the
         // builder capacity covers it.
-        sb = new StringBuilder((int)dwSkip);
+        sb = new StringBuilder((int)length);
 
         if (CryptApi.CryptBinaryToStringW(
             buffer,
             (uint)buffer.Length,
-            idbyteFormat,
+            format,
             sb,
-            ref dwSkip) == false)
+            ref length) == false)
         {
             throw new Win32Exception();
         }
@@ -44,9 +44,9 @@ internal class CryptoKeyHelper
         return sb.ToString();
     }
 
-    private static byte[] BCRYPT_BUFFERfrombase64(
+    private static byte[] Base64ToBytes(
        string value,
-       uint idbyteFormat)
+       uint format)
     {
         byte[] buffer = null;
         uint n = 0;
@@ -58,7 +58,7 @@ internal class CryptoKeyHelper
         if (CryptApi.CryptStringToBinaryW(
                 value,
                 (uint)value.Length,
-                idbyteFormat,
+                format,
                 buffer,
                 ref n,
                 ref dwSkip,
@@ -72,7 +72,7 @@ internal class CryptoKeyHelper
         if (CryptApi.CryptStringToBinaryW(
                     value,
                     (uint)value.Length,
-                    idbyteFormat,
+                    format,
                     buffer,
                     ref n,
                     ref dwSkip,
@@ -90,7 +90,7 @@ internal class CryptoKeyHelper
         uint cb = 0;
 
         if (CryptApi.CryptEncodeObjectEx(
-                    CryptApi.CryptFlag65 | CryptApi.CryptFlag67,
+                    CryptApi.X509_ASN_ENCODING | CryptApi.PKCS_7_ASN_ENCODING,
                     structType,
                     data,
                     0,
@@ -104,7 +104,7 @@ internal class CryptoKeyHelper
         buffer = new byte[cb];
 
         if (CryptApi.CryptEncodeObjectEx(
-                CryptApi.CryptFlag65 | CryptApi.CryptFlag67,
+                CryptApi.X509_ASN_ENCODING | CryptApi.PKCS_7_ASN_ENCODING,
                 structType,
                 data,
                 0,
@@ -123,7 +123,7 @@ internal class CryptoKeyHelper
         uint cb = 0;
 
         if (CryptApi.CryptDecodeObjectEx(
-                    CryptApi.CryptFlag65 | CryptApi.CryptFlag67,
+                    CryptApi.X509_ASN_ENCODING | CryptApi.PKCS_7_ASN_ENCODING,
                     structType,
                     binblob,
                     (uint)binblob.Length,
@@ -138,7 +138,7 @@ internal class CryptoKeyHelper
         buffer = new byte[cb];
 
         if (CryptApi.CryptDecodeObjectEx(
-                CryptApi.CryptFlag65 | CryptApi.CryptFlag67,
+                CryptApi.X509_ASN_ENCODING | CryptApi.PKCS_7_ASN_ENCODING,
                 structType,
                 binblob,
                 (uint)binblob.Length,
@@ -153,16 +153,16 @@ internal class CryptoKeyHelper
     }
 
     /// <summary>
-    /// Decodes Base64 text into a key structure and imports it into the given context; the caller
+    /// Decodes Base64 text as an RSA private key and imports it into the given context; the caller
     /// owns the returned key handle and must destroy it.
     /// </summary>
-    public static UIntPtr ImportPublicKey(
+    public static UIntPtr ImportPrivateKey(
         UIntPtr hCrtProvider,
         string value)
     {
         byte[] keyBlob = DecodeObject(
-            BCRYPT_BUFFERfrombase64(value, CryptApi.CryptOption36),
-            CryptApi.CryptHandle43);
+            Base64ToBytes(value, CryptApi.CRYPT_STRING_BASE64_ANY),
+            CryptApi.PKCS_RSA_PRIVATE_KEY);
 
         UIntPtr RsaKey = UIntPtr.Zero;
 
@@ -171,7 +171,7 @@ internal class CryptoKeyHelper
                 keyBlob,
                 (uint)keyBlob.Length,
                 UIntPtr.Zero,
-                CryptApi.CryptOption01,
+                CryptApi.CRYPT_EXPORTABLE,
                 ref RsaKey) == false)
         {
             throw new Win32Exception();
@@ -180,22 +180,22 @@ internal class CryptoKeyHelper
     }
 
     /// <summary>
-    /// Unlike ImportPublicKey, this decodes the text as a public key info structure and imports it
+    /// Unlike ImportPrivateKey, this decodes the text as a public key info structure and imports it
     /// with CryptImportPublicKeyInfo.
     /// </summary>
-    public static UIntPtr ImportPrivateKey(
+    public static UIntPtr ImportPublicKey(
         UIntPtr hCrtProvider,
         string value)
     {
         byte[] keyInfo = DecodeObject(
-            BCRYPT_BUFFERfrombase64(value, CryptApi.CryptOption36),
-            CryptApi.CryptHandle8);
+            Base64ToBytes(value, CryptApi.CRYPT_STRING_BASE64_ANY),
+            CryptApi.X509_PUBLIC_KEY_INFO);
 
         UIntPtr RsaKey = UIntPtr.Zero;
 
         if (CryptApi.CryptImportPublicKeyInfo(
                 hCrtProvider,
-                CryptApi.CryptFlag65 | CryptApi.CryptFlag67,
+                CryptApi.X509_ASN_ENCODING | CryptApi.PKCS_7_ASN_ENCODING,
                 keyInfo,
                 ref RsaKey) == false)
         {
@@ -220,7 +220,7 @@ internal class CryptoKeyHelper
 
         return CryptApi.CertGetCertificateContextProperty(
             pCertContext,
-            CryptApi.CryptFlag06,
+            CryptApi.CERT_KEY_PROV_INFO_PROP_ID,
             data,
             ref n);
     }
@@ -241,7 +241,7 @@ internal class CryptoKeyHelper
 
         if (!CryptApi.CertGetCertificateContextProperty(
                 pCertContext,
-                CryptApi.CryptFlag06,
+                CryptApi.CERT_KEY_PROV_INFO_PROP_ID,
                 data,
                 ref n))
         {
@@ -252,7 +252,7 @@ internal class CryptoKeyHelper
 
         if (!CryptApi.CertGetCertificateContextProperty(
                 pCertContext,
-                CryptApi.CryptFlag06,
+                CryptApi.CERT_KEY_PROV_INFO_PROP_ID,
                 data,
                 ref n))
         {
@@ -260,7 +260,7 @@ internal class CryptoKeyHelper
         }
 
         CryptApi.KeyProviderInfo info = CryptApi.BytesToStruct<CryptApi.KeyProviderInfo>(data);
-        uint deleteFlags = CryptApi.CryptMask16 | flags;
+        uint deleteFlags = CryptApi.CRYPT_DELETEKEYSET | flags;
         UIntPtr hProv = UIntPtr.Zero;
 
         CryptApi.CryptAcquireContextW(
@@ -275,7 +275,7 @@ internal class CryptoKeyHelper
     /// Returns {public key text, private key text} for the first certificate in the file that has
     /// an associated private key container.
     /// </summary>
-    public static string[] GetFileIdentity(
+    public static string[] ExportKeyPairFromPfx(
         string pfxPath,
         string password,
         uint importFlags = 32u,
@@ -292,7 +292,7 @@ internal class CryptoKeyHelper
         {
             pfxBlob = LoadPfxBlob(pfxPath);
 
-            hStore = CryptApi.PFXImportCertStore(ref pfxBlob, password, importFlags | CryptApi.CryptOption01);
+            hStore = CryptApi.PFXImportCertStore(ref pfxBlob, password, importFlags | CryptApi.CRYPT_EXPORTABLE);
             if (hStore == UIntPtr.Zero)
             {
                 throw new Win32Exception();
@@ -304,9 +304,9 @@ internal class CryptoKeyHelper
             // only the last match needs freeing.
             while ((pCertContext = CryptApi.CertFindCertificateInStore(
                         hStore,
-                        CryptApi.CryptFlag67 | CryptApi.CryptFlag65,
+                        CryptApi.PKCS_7_ASN_ENCODING | CryptApi.X509_ASN_ENCODING,
                         0,
-                        CryptApi.CryptFlag03,
+                        CryptApi.CERT_FIND_ANY,
                         findPara,
                         pCertContext)) != UIntPtr.Zero)
             {
@@ -320,14 +320,14 @@ internal class CryptoKeyHelper
             // than the last Win32 error.
             if (pCertContext == UIntPtr.Zero)
             {
-                throw new Win32Exception((int)CryptApi.CryptFlag07);
+                throw new Win32Exception((int)CryptApi.CRYPT_E_NOT_FOUND);
             }
 
             uint keySpec = 0;
 
             if (!CryptApi.CryptAcquireCertificatePrivateKey(
                     pCertContext,
-                    CryptApi.CryptFlag09,
+                    CryptApi.CRYPT_ACQUIRE_USE_PROV_INFO_FLAG,
                     UIntPtr.Zero,
                     ref hProv,
                     ref keySpec,
@@ -398,10 +398,10 @@ internal class CryptoKeyHelper
     }
 
     /// <summary>
-    /// Despite its name, this generates a new key pair in a verify context, which holds no
-    /// container, and returns {public key text, private key text}.
+    /// Generates a new key pair in a verify context, which holds no container, and returns
+    /// {public key text, private key text}.
     /// </summary>
-    public static string[] GetContainerNames(
+    public static string[] GenerateKeyPair(
         uint keyFlags = 0x04000000u,
         uint keySpec = 1u,
         uint format = 1u)
@@ -414,9 +414,9 @@ internal class CryptoKeyHelper
             bool r = CryptApi.CryptAcquireContextW(
                     ref hContext,
                     null,
-                    CryptApi.EncodedLabel01,
-                    CryptApi.CryptFlag69,
-                    CryptApi.CryptMaskHigh);
+                    CryptApi.MS_DEF_PROV,
+                    CryptApi.PROV_RSA_FULL,
+                    CryptApi.CRYPT_VERIFYCONTEXT);
 
             // If the first acquire fails, it is retried with an extra flag added to the same
             // flags.
@@ -425,15 +425,15 @@ internal class CryptoKeyHelper
                 if (!CryptApi.CryptAcquireContextW(
                         ref hContext,
                         null,
-                        CryptApi.EncodedLabel01,
-                        CryptApi.CryptFlag69,
-                        CryptApi.CryptMask32 | CryptApi.CryptMask08))
+                        CryptApi.MS_DEF_PROV,
+                        CryptApi.PROV_RSA_FULL,
+                        CryptApi.CRYPT_MACHINE_KEYSET | CryptApi.CRYPT_NEWKEYSET))
                 {
                     throw new Win32Exception();
                 }
             }
 
-            if (!CryptApi.CryptGenKey(hContext, keySpec, keyFlags | CryptApi.CryptOption01, ref hKey))
+            if (!CryptApi.CryptGenKey(hContext, keySpec, keyFlags | CryptApi.CRYPT_EXPORTABLE, ref hKey))
             {
                 throw new Win32Exception();
             }
@@ -456,12 +456,12 @@ internal class CryptoKeyHelper
         }
     }
 
-    public string ReadBlobText(UIntPtr hProv, uint keySpec = 1u, uint format = 1u)
+    public string ExportPublicKey(UIntPtr hProv, uint keySpec = 1u, uint format = 1u)
     {
         return ExportPublicKeyText(hProv, keySpec, format);
     }
 
-    public string ReadHandleName(UIntPtr hKey, uint format = 1u)
+    public string ExportPrivateKey(UIntPtr hKey, uint format = 1u)
     {
         return ExportPrivateKeyText(hKey, format);
     }
@@ -474,7 +474,7 @@ internal class CryptoKeyHelper
         if (!CryptApi.CryptExportPublicKeyInfo(
                 hProv,
                 keySpec,
-                CryptApi.CryptFlag65 | CryptApi.CryptFlag67,
+                CryptApi.X509_ASN_ENCODING | CryptApi.PKCS_7_ASN_ENCODING,
                 keyInfo,
                 ref n))
         {
@@ -491,14 +491,14 @@ internal class CryptoKeyHelper
             if (!CryptApi.CryptExportPublicKeyInfo(
                     hProv,
                     keySpec,
-                    CryptApi.CryptFlag65 | CryptApi.CryptFlag67,
+                    CryptApi.X509_ASN_ENCODING | CryptApi.PKCS_7_ASN_ENCODING,
                     keyInfo,
                     ref n))
             {
                 throw new Win32Exception();
             }
 
-            return base64fromBCRYPT_BUFFER(EncodeObject(keyInfo, CryptApi.CryptHandle8), format);
+            return BytesToBase64(EncodeObject(keyInfo, CryptApi.X509_PUBLIC_KEY_INFO), format);
         }
         finally
         {
@@ -517,7 +517,7 @@ internal class CryptoKeyHelper
         if (!CryptApi.CryptExportKey(
                 hKey,
                 UIntPtr.Zero,
-                CryptApi.CryptOption22,
+                CryptApi.PRIVATEKEYBLOB,
                 0,
                 keyBlob,
                 ref n))
@@ -530,7 +530,7 @@ internal class CryptoKeyHelper
         if (!CryptApi.CryptExportKey(
                 hKey,
                 UIntPtr.Zero,
-                CryptApi.CryptOption22,
+                CryptApi.PRIVATEKEYBLOB,
                 0,
                 keyBlob,
                 ref n))
@@ -538,6 +538,6 @@ internal class CryptoKeyHelper
             throw new Win32Exception();
         }
 
-        return base64fromBCRYPT_BUFFER(EncodeObject(keyBlob, CryptApi.CryptHandle43), format);
+        return BytesToBase64(EncodeObject(keyBlob, CryptApi.PKCS_RSA_PRIVATE_KEY), format);
     }
 }

@@ -62,12 +62,12 @@ internal class DkimHashing
 
     static byte[] SHA1Hash_CryptAPI(byte[] buffer, int offset, int count)
     {
-        return CryptApiHash(CryptApi.CryptFlag17, buffer, offset, count);
+        return CryptApiHash(CryptApi.CALG_SHA1, buffer, offset, count);
     }
 
     static byte[] SHA256Hash_CryptAPI(byte[] buffer, int offset, int count)
     {
-        return CryptApiHash(CryptApi.CryptFlag18, buffer, offset, count);
+        return CryptApiHash(CryptApi.CALG_SHA_256, buffer, offset, count);
     }
 
     /// <summary>
@@ -90,15 +90,15 @@ internal class DkimHashing
 
         try
         {
-            string providerName = CryptApi.EncodedLabel11;
-            uint providerType = CryptApi.CryptFlag86;
+            string providerName = CryptApi.MS_ENH_RSA_AES_PROV;
+            uint providerType = CryptApi.PROV_RSA_AES;
             // When the first provider cannot be opened, a second provider name and type are tried
             // before giving up.
-            if (!CryptApi.CryptAcquireContextW(ref phProvider, null, providerName, providerType, CryptApi.CryptMaskHigh))
+            if (!CryptApi.CryptAcquireContextW(ref phProvider, null, providerName, providerType, CryptApi.CRYPT_VERIFYCONTEXT))
             {
-                providerName = CryptApi.EncodedLabel01;
-                providerType = CryptApi.CryptFlag69;
-                if (!CryptApi.CryptAcquireContextW(ref phProvider, null, providerName, providerType, CryptApi.CryptMaskHigh))
+                providerName = CryptApi.MS_DEF_PROV;
+                providerType = CryptApi.PROV_RSA_FULL;
+                if (!CryptApi.CryptAcquireContextW(ref phProvider, null, providerName, providerType, CryptApi.CRYPT_VERIFYCONTEXT))
                 {
                     throw new Win32Exception();
                 }

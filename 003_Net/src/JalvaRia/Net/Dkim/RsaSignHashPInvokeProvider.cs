@@ -11,9 +11,9 @@ namespace JalvaRia.Net.Dkim
         : IRsaSignHashProvider, 
         IDisposable
     {
-        private UIntPtr rsaP = UIntPtr.Zero;
-        private UIntPtr hMsg = UIntPtr.Zero;
-        private UIntPtr pRsakey = UIntPtr.Zero;
+        private UIntPtr hProv = UIntPtr.Zero;
+        private UIntPtr hHash = UIntPtr.Zero;
+        private UIntPtr hKey = UIntPtr.Zero;
         private DkimHashAlgorithm dkimHashAlgorithm = DkimHashAlgorithm.sha1;
 
         #region IDisposable Members
@@ -60,20 +60,20 @@ namespace JalvaRia.Net.Dkim
         /// </summary>
         private void ClearInternal()
         {
-            if (pRsakey != UIntPtr.Zero)
+            if (hKey != UIntPtr.Zero)
             {
-                CryptApi.CryptDestroyKey(pRsakey);
-                this.pRsakey = UIntPtr.Zero;
+                CryptApi.CryptDestroyKey(hKey);
+                this.hKey = UIntPtr.Zero;
             }
-            if (this.hMsg != UIntPtr.Zero)
+            if (this.hHash != UIntPtr.Zero)
             {
-                CryptApi.CryptDestroyHash(hMsg);
-                this.hMsg = UIntPtr.Zero;
+                CryptApi.CryptDestroyHash(hHash);
+                this.hHash = UIntPtr.Zero;
             }
-            if (rsaP != UIntPtr.Zero)
+            if (hProv != UIntPtr.Zero)
             { 
-                CryptApi.CryptReleaseContext(rsaP, 0);
-                rsaP = UIntPtr.Zero;
+                CryptApi.CryptReleaseContext(hProv, 0);
+                hProv = UIntPtr.Zero;
             }            
         }
         
@@ -81,25 +81,25 @@ namespace JalvaRia.Net.Dkim
         /// The hash object is created lazily on first use, so Algorithm must be set before the
         /// first BlockUpdate; changing it afterwards has no effect until the hash is cleared.
         /// </summary>
-        private UIntPtr MsgHash
+        private UIntPtr HashHandle
         {
             get
             {
-                if (hMsg == UIntPtr.Zero)
+                if (hHash == UIntPtr.Zero)
                 {
                     if (!CryptApi.CryptCreateHash(
-                        rsaP,
+                        hProv,
                         (this.Algorithm == DkimHashAlgorithm.sha1) ?
-                            CryptApi.CryptFlag17 :
-                            CryptApi.CryptFlag18,
+                            CryptApi.CALG_SHA1 :
+                            CryptApi.CALG_SHA_256,
                         UIntPtr.Zero,
                         0,
-                        ref hMsg))
+                        ref hHash))
                     {
                         throw new Win32Exception();
                     }
                 }
-                return hMsg;
+                return hHash;
             }
         }
         
@@ -137,7 +137,7 @@ namespace JalvaRia.Net.Dkim
                 Buffer.BlockCopy(input, offset, inputData, 0, inputData.Length);
             }
 
-            if (!CryptApi.CryptHashData(MsgHash, inputData, (uint)count, 0))
+            if (!CryptApi.CryptHashData(HashHandle, inputData, (uint)count, 0))
             {
                 throw new Win32Exception();
             }
@@ -148,21 +148,21 @@ namespace JalvaRia.Net.Dkim
         {
             // The first call with a null buffer only asks for the signature length; if signing
             // with the first key spec fails, the second key spec is tried before giving up.
-            uint keySpec = CryptApi.CryptOption28;
+            uint keySpec = CryptApi.AT_KEYEXCHANGE;
             uint signatureLength = 0;
             byte[] buffer = null;
              
-            if (CryptApi.CryptSignHashW(this.MsgHash, keySpec, null, 0, buffer, ref signatureLength) == false)
+            if (CryptApi.CryptSignHashW(this.HashHandle, keySpec, null, 0, buffer, ref signatureLength) == false)
             {
-                keySpec = CryptApi.CryptOption29;
-                if (CryptApi.CryptSignHashW(this.MsgHash, keySpec, null, 0, buffer, ref signatureLength) == false)
+                keySpec = CryptApi.AT_SIGNATURE;
+                if (CryptApi.CryptSignHashW(this.HashHandle, keySpec, null, 0, buffer, ref signatureLength) == false)
                 {
                     throw new Win32Exception();
                 }
             }
               
             buffer = new byte[signatureLength];
-            if (CryptApi.CryptSignHashW(this.MsgHash, keySpec, null, 0, buffer, ref signatureLength) == false)
+            if (CryptApi.CryptSignHashW(this.HashHandle, keySpec, null, 0, buffer, ref signatureLength) == false)
             {
                 throw new Win32Exception();
             }
@@ -179,26 +179,24 @@ namespace JalvaRia.Net.Dkim
 
             // Falls back to a second provider when the first cannot be acquired; both failing
             // raises the last Win32 error.
-            if (!CryptApi.CryptAcquireContextW(ref rsaP, null, CryptApi.EncodedLabel11, CryptApi.CryptFlag86, CryptApi.CryptMaskHigh))
+            if (!CryptApi.CryptAcquireContextW(ref hProv, null, CryptApi.MS_ENH_RSA_AES_PROV, CryptApi.PROV_RSA_AES, CryptApi.CRYPT_VERIFYCONTEXT))
             {
-                if (!CryptApi.CryptAcquireContextW(ref rsaP, null, CryptApi.EncodedLabel01, CryptApi.CryptFlag69, CryptApi.CryptMaskHigh))
+                if (!CryptApi.CryptAcquireContextW(ref hProv, null, CryptApi.MS_DEF_PROV, CryptApi.PROV_RSA_FULL, CryptApi.CRYPT_VERIFYCONTEXT))
                 {
                     throw new Win32Exception();
                 }
             }
 
-            // The branch names look swapped, but forSigning true imports the text through
-            // ImportPublicKey and false through ImportPrivateKey; callers must pass the key format
-            // each path expects.
+            // Signing imports the text as a private key, verifying as a public key.
             if (forSigning)
             {
-                this.pRsakey = CryptoKeyHelper.ImportPublicKey(
-                    this.rsaP, key);
+                this.hKey = CryptoKeyHelper.ImportPrivateKey(
+                    this.hProv, key);
             }
             else
             {
-                this.pRsakey = CryptoKeyHelper.ImportPrivateKey(
-                    this.rsaP, key);
+                this.hKey = CryptoKeyHelper.ImportPublicKey(
+                    this.hProv, key);
             }
         }
 
@@ -207,10 +205,10 @@ namespace JalvaRia.Net.Dkim
             // A null signature throws before the call; the result is returned as false on any
             // failure rather than raising the Win32 error.
             bool verified = CryptApi.CryptVerifySignatureW(
-                MsgHash,
+                HashHandle,
                 signature,
                 (uint)signature.Length,
-                pRsakey,
+                hKey,
                 null,
                 0
                 );
