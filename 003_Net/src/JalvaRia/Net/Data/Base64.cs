@@ -97,7 +97,7 @@ namespace JalvaRia.Net.Data
 			for (int i = 0; i < value.Length; i++)
 			{
 				// Check to see if legit 8bit char type
-				if ((((int)value[i]) >= 0 && ((int)value[i]) <= 127))
+				if (value[i] <= 127)
 				{
 					// Check to see if there's a valid value from the CCITT's
 					// BASE64 Alphabet table.

@@ -237,19 +237,19 @@ namespace JalvaRia.Net.Data
 
         #endregion
 
-        #region private void ReduceAllocationSize()
+        #region private void IncreaseAllocationSize()
 
         /// <summary>
         /// Doubles the growth step so repeated appends reallocate less often. Example: 256 becomes
         /// 512, then 1024; once doubling would reach 20480, it is pinned at 20480.
         /// </summary>
-        private void ReduceAllocationSize()
+        private void IncreaseAllocationSize()
         {
             // Limit maximum block size to 20 KB, so we are staying away from large object heap.
             if (m_MinAllocSize * 2 < m_MaxAllocSize)
                 m_MinAllocSize *= 2;
             else
-                m_MinAllocSize = 20480;
+                m_MinAllocSize = m_MaxAllocSize;
         }
 
         #endregion
@@ -321,7 +321,7 @@ namespace JalvaRia.Net.Data
 
                 // Only bulk appends that reallocate double the growth step; single-byte appends
                 // never change it.
-                this.ReduceAllocationSize();
+                this.IncreaseAllocationSize();
                 return;
             }
 
@@ -490,13 +490,13 @@ namespace JalvaRia.Net.Data
         {
             // The copy shares the same byte array and only has its own position and end. Writing
             // bytes through one is seen by the other, but appends that reallocate split them.
-            BytesReader word = new BytesReader(m_Buffer);
+            BytesReader copy = new BytesReader(m_Buffer);
             // Seek is done before m_Written is set, which is safe only because the constructor
             // sets m_Written to the full array length, and that is at least m_Position.
-            word.Seek(m_Position, SeekOrigin.Begin);
-            word.m_Written = m_Written;
+            copy.Seek(m_Position, SeekOrigin.Begin);
+            copy.m_Written = m_Written;
 
-            return word;
+            return copy;
         }
 
         #endregion

@@ -10,32 +10,32 @@ namespace JalvaRia.Net.Data
         /// <summary>
         /// Line Feed = \n
         /// </summary>
-        public static byte LF = (byte)10;
+        public static byte LF = 10;
 
         /// <summary>
         /// Carriage return
         /// </summary>
-        public static byte CR = (byte)13;
+        public static byte CR = 13;
 
         /// <summary>
         /// Space chracater
         /// </summary>
-        public static byte SP = (byte)32;
+        public static byte SP = 32;
 
         /// <summary>
         /// TAB character
         /// </summary>
-        public static byte TAB = (byte)9;
+        public static byte TAB = 9;
 
         /// <summary>
         /// Colon character.
         /// </summary>
-        public static byte Colon = (byte)58;
+        public static byte Colon = 58;
 
         /// <summary>
         /// Semicolon character.
         /// </summary>
-        public static byte Semicolon = (byte)59;
+        public static byte Semicolon = 59;
 
         /// <summary>
         /// <Space><TAB>
@@ -55,6 +55,6 @@ namespace JalvaRia.Net.Data
         /// <summary>
         /// Double quote, Space, TAB, CR and LF
         /// </summary>
-        public static byte[] SpaceLineQuote = new byte[] { 32, 34, 9, 13, 10 };
+        public static byte[] SpaceLineQuote = new byte[] { SP, 34, TAB, CR, LF };
     }
 }

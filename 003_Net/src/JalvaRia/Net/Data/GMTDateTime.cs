@@ -62,9 +62,7 @@ namespace JalvaRia.Net.Data
 
             // Throws FormatException if the fixed-up string still cannot be parsed, and null input
             // throws at Trim.
-            DateTimeOffset retVal = DateTimeOffset.Parse(temp);
-
-			return retVal;
+            return DateTimeOffset.Parse(temp);
 		}
 		#endregion
 

@@ -59,7 +59,7 @@ namespace JalvaRia.Net.Data
 			StringBuilder buffer = new StringBuilder();
 
 			// Reads only the requested range of the array.
-			BytesReader reader = (BytesReader)data.AsSpan(index, length).ToArray();
+			BytesReader reader = data.AsSpan(index, length).ToArray();
 			
 			int lineLen = 0;
 			while(true){

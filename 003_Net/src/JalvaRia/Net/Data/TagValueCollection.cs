@@ -105,9 +105,7 @@ namespace JalvaRia.Net.Data
                     sb.Append(" ");
             }
 
-            string text = sb.ToString();
-
-            return text;
+            return sb.ToString();
         }
 
         
@@ -214,26 +212,22 @@ namespace JalvaRia.Net.Data
             // it is not added.
             get 
             {
-                string tag = index;
                 // Tag lookup ignores case.
-                var item = items.Find((a) => string.Compare(a.Tag, tag, true) == 0);
+                var item = items.Find((a) => string.Compare(a.Tag, index, true) == 0);
 
                 if (item == null)
-                    return new TagValue(tag, string.Empty);
+                    return new TagValue(index, string.Empty);
 
                 return item;
             } 
             set
             {
-                TagValue tv = value;
-                if (tv == null)
+                if (value == null)
                     throw new ArgumentNullException(nameof(value));
-
-                string tag = index;
 
                 // Replaces the first case-insensitive match, otherwise appends; Changed fires
                 // either way.
-                int r = items.FindIndex((a) => string.Compare(a.Tag, tag, true) == 0);
+                int r = items.FindIndex((a) => string.Compare(a.Tag, index, true) == 0);
                 if (r >= 0 && r < Count)
                     items[r] = value;
                 else
@@ -313,8 +307,7 @@ namespace JalvaRia.Net.Data
 
             // The indexer never returns null, so a missing tag yields a detached item that Remove
             // does not find, returning false.
-            var tagVal = this[tagName];
-            TagValue tv = tagVal;
+            TagValue tv = this[tagName];
             if (tv != null)
             {
                 if (items.Remove(tv))

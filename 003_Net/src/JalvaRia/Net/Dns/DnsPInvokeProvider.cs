@@ -14,28 +14,27 @@ namespace JalvaRia.Net.Dns
     public class DnsPInvokeProvider : IDnsQueryProvider
     {
         private const int _DNS_ERROR_INVALID_NAME = 123;
-        private const int _ERROR_INVALID_NAME = 9001;
-        private const int _DNS_ERROR_NO_TCPIP = 9002;
-        private const int _ERROR_INVALID_PARAMETER = 9005;
-        private const int _DNS_INFO_NO_RECORDS = 9560; // #define DNS_INFO_NO_RECORDS            9560
+        private const int _DNS_ERROR_RCODE_FORMAT_ERROR = 9001;
+        private const int _DNS_ERROR_RCODE_SERVER_FAILURE = 9002;
+        private const int _DNS_ERROR_RCODE_REFUSED = 9005;
+        private const int _DNS_ERROR_INVALID_NAME_CHAR = 9560;
 
-        private static readonly int[] _permFail = new int[] { _DNS_ERROR_INVALID_NAME, _DNS_ERROR_NO_TCPIP, _ERROR_INVALID_NAME, _ERROR_INVALID_PARAMETER, _DNS_INFO_NO_RECORDS };
+        private static readonly int[] _permFail = new int[] { _DNS_ERROR_INVALID_NAME, _DNS_ERROR_RCODE_SERVER_FAILURE, _DNS_ERROR_RCODE_FORMAT_ERROR, _DNS_ERROR_RCODE_REFUSED, _DNS_ERROR_INVALID_NAME_CHAR };
 
-        private const int _DNS_ERROR_TIMEOUT = 9003;
-        private const int _DNS_ERROR_RCODE_NAME_ERROR = 9501;
+        private const int _DNS_ERROR_RCODE_NAME_ERROR = 9003;
+        private const int _DNS_INFO_NO_RECORDS = 9501;
 
         /// <summary>
         /// Codes in this list are swallowed when SuppressNoNameError is true, so the query returns
         /// no records instead of throwing; zero is listed but a zero result never reaches the
         /// check.
         /// </summary>
-        private static readonly int[] _tempFail = new int[] { 0, _DNS_ERROR_TIMEOUT, _DNS_ERROR_RCODE_NAME_ERROR };
+        private static readonly int[] _tempFail = new int[] { 0, _DNS_ERROR_RCODE_NAME_ERROR, _DNS_INFO_NO_RECORDS };
         
         private bool _suppressNoNameError = true;
 
         /// <summary>
-        /// This public field is separate from _DNS_ERROR_TIMEOUT and plays no part in the error
-        /// lists below.
+        /// This public field plays no part in the error lists above.
         /// </summary>
         public readonly int DNS_ERROR_TIMEOUT = 1460;
 
@@ -94,7 +93,7 @@ namespace JalvaRia.Net.Dns
                     }
                     else
                     {
-                        throw new DnsPermErrorException( _DNS_ERROR_NO_TCPIP, "Invalid DNS server IP address." );
+                        throw new DnsPermErrorException( _DNS_ERROR_RCODE_SERVER_FAILURE, "Invalid DNS server IP address." );
                     }
                 }
                 else
@@ -111,7 +110,7 @@ namespace JalvaRia.Net.Dns
         private static extern int DnsQuery
         (
             [MarshalAs( UnmanagedType.LPWStr )] string recordName,
-            StreamTier type,
+            DnsRecordType type,
             DnsQueryOptions options,
             IntPtr dnsServerList,
             ref IntPtr queryResultsSet,
@@ -148,7 +147,7 @@ namespace JalvaRia.Net.Dns
         public DNS_A_DATA[] QueryA( string input, DnsQueryOptions options )
         {
             List<DNS_A_DATA> records = new List<DNS_A_DATA>();
-            IntPtr ptrQueryResult = this.PerformQuery( input, StreamTier.A, options );
+            IntPtr ptrQueryResult = this.PerformQuery( input, DnsRecordType.A, options );
             IntPtr record;
 
             // The first pointer-sized field of each record is the link to the next one; the chain
@@ -157,7 +156,7 @@ namespace JalvaRia.Net.Dns
             {
                 // Records of other types in the same chain are skipped, so only records of the
                 // requested type are returned.
-                if(DnsPInvokeProvider.ReadQueryType( record ) == (int)StreamTier.A)
+                if(DnsPInvokeProvider.ReadQueryType( record ) == (int)DnsRecordType.A)
                     records.Add( ReadA( record ) );
             }
 
@@ -191,12 +190,12 @@ namespace JalvaRia.Net.Dns
         public DNS_AAAA_DATA[] QueryAAAA( string input, DnsQueryOptions options )
         {
             List<DNS_AAAA_DATA> records = new List<DNS_AAAA_DATA>();
-            IntPtr ptrQueryResult = this.PerformQuery( input, StreamTier.AAAA, options );
+            IntPtr ptrQueryResult = this.PerformQuery( input, DnsRecordType.AAAA, options );
             IntPtr record;
 
             for(record = ptrQueryResult; record != IntPtr.Zero; record = Marshal.ReadIntPtr( record ))
             {
-                if(DnsPInvokeProvider.ReadQueryType( record ) == (int)StreamTier.AAAA)
+                if(DnsPInvokeProvider.ReadQueryType( record ) == (int)DnsRecordType.AAAA)
                     records.Add( ReadAAAA( record ) );
             }
 
@@ -224,11 +223,11 @@ namespace JalvaRia.Net.Dns
         public DNS_MX_DATA[] QueryMX( string input, DnsQueryOptions options )
         {
             List<DNS_MX_DATA> records = new List<DNS_MX_DATA>();
-            IntPtr ptrQueryResult = this.PerformQuery( input, StreamTier.MX, options );
+            IntPtr ptrQueryResult = this.PerformQuery( input, DnsRecordType.MX, options );
             IntPtr record;
 
             for(record = ptrQueryResult; record != IntPtr.Zero; record = Marshal.ReadIntPtr( record ))
-                if(DnsPInvokeProvider.ReadQueryType( record ) == (int)StreamTier.MX)
+                if(DnsPInvokeProvider.ReadQueryType( record ) == (int)DnsRecordType.MX)
                     records.Add( ReadMX( record ) );
 
             DnsPInvokeProvider.DnsRecordListFree( ptrQueryResult, 1 );
@@ -295,11 +294,11 @@ namespace JalvaRia.Net.Dns
         public DNS_PTR_DATA[] QueryPTR( string input, DnsQueryOptions options )
         {
             List<DNS_PTR_DATA> records = new List<DNS_PTR_DATA>();
-            IntPtr ptrQueryResult = this.PerformQuery( this.ReverseIp( input ), StreamTier.PTR, options );
+            IntPtr ptrQueryResult = this.PerformQuery( this.ReverseIp( input ), DnsRecordType.PTR, options );
             IntPtr record;
 
             for(record = ptrQueryResult; record != IntPtr.Zero; record = Marshal.ReadIntPtr( record ))
-                if(DnsPInvokeProvider.ReadQueryType( record ) == (int)StreamTier.PTR)
+                if(DnsPInvokeProvider.ReadQueryType( record ) == (int)DnsRecordType.PTR)
                     records.Add( ReadPTR( record ) );
 
             DnsPInvokeProvider.DnsRecordListFree( ptrQueryResult, 1 );
@@ -336,11 +335,11 @@ namespace JalvaRia.Net.Dns
         public DNS_TXT_DATA[] QueryTXT( string input, DnsQueryOptions options )
         {
             List<DNS_TXT_DATA> records = new List<DNS_TXT_DATA>();
-            IntPtr ptrQueryResult = this.PerformQuery( input, StreamTier.TXT, options );
+            IntPtr ptrQueryResult = this.PerformQuery( input, DnsRecordType.TXT, options );
             IntPtr record;
 
             for(record = ptrQueryResult; record != IntPtr.Zero; record = Marshal.ReadIntPtr( record ))
-                if(DnsPInvokeProvider.ReadQueryType( record ) == (int)StreamTier.TXT)
+                if(DnsPInvokeProvider.ReadQueryType( record ) == (int)DnsRecordType.TXT)
                     records.Add( ReadTXT( record ) );
 
             DnsPInvokeProvider.DnsRecordListFree( ptrQueryResult, 1 );
@@ -348,7 +347,7 @@ namespace JalvaRia.Net.Dns
             return records.ToArray();
         }
 
-        private IntPtr PerformQuery( string input, StreamTier type, DnsQueryOptions options )
+        private IntPtr PerformQuery( string input, DnsRecordType type, DnsQueryOptions options )
         {
             IntPtr ptrQueryResult = IntPtr.Zero;
             IntPtr reserved = IntPtr.Zero;

@@ -148,11 +148,11 @@ namespace JalvaRia.Net.Dns
             public void StartWorker()
             {
                 // One thread per query; nothing limits how many lookups can run at the same time.
-                Thread proc = new Thread(new ThreadStart(PorcCore));
+                Thread proc = new Thread(new ThreadStart(RunQuery));
                 proc.Start();
             }
 
-            private void PorcCore()
+            private void RunQuery()
             {
                 try
                 {

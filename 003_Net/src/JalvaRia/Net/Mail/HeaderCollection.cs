@@ -54,7 +54,7 @@ namespace JalvaRia.Net.Mail
 
             // Two cursors are copied from this reader. headerBegin marks the start of the current
             // header, and lineEnd scans for line breaks.
-            BytesReader reader = (BytesReader)valueBytes;
+            BytesReader reader = valueBytes;
 
             BytesReader headerBegin = reader.Copy();
             BytesReader lineEnd = reader.Copy();
@@ -81,8 +81,7 @@ namespace JalvaRia.Net.Mail
                     try{
                         // A header that fails to construct, such as one with a blank name, is
                         // dropped and parsing continues. Each Add raises Changed.
-                        Header retVal = new Header(headerBytes);
-                        this.Add(retVal);
+                        this.Add(new Header(headerBytes));
                     }
                     catch{ // Just skip bad header
                     }
@@ -109,8 +108,7 @@ namespace JalvaRia.Net.Mail
                 byte[] headerBytes = headerBegin.PeekToEnd();
                 // Add header
                 try{
-                    Header retVal = new Header(headerBytes);
-                    this.Add(retVal);
+                    this.Add(new Header(headerBytes));
                 }
                 catch{ // Just skip bad header
                 }
@@ -170,8 +168,7 @@ namespace JalvaRia.Net.Mail
                     if(separatorIndex != -1 && separatorIndex != 0){
                         // Add header
                         try{
-                            Header header2 = new Header(header);
-                            this.Add(header2);
+                            this.Add(new Header(header));
                         }
                         // Just skip bad header
                         catch{
@@ -192,8 +189,7 @@ namespace JalvaRia.Net.Mail
                 if(header.IndexOf(':') != -1){
                     // Add header
                     try{
-                        Header header2 = new Header(header);
-                        this.Add(header2);
+                        this.Add(new Header(header));
                     }
                     // Just skip bad header
                     catch{
@@ -251,16 +247,15 @@ namespace JalvaRia.Net.Mail
                 // Names are matched case-insensitively. Matches are copied to an array before
                 // removal so the list is not changed during the search. Changed is raised once per
                 // removed header.
-                Header[] retVal = this.headers.FindAll(delegate(Header h){ return string.Compare(h.Name,name,true) == 0; }).ToArray();
-                for(int i=0;i<retVal.Length;i++){
-                    Header header = retVal[i];
-                    this.Remove(header);
+                Header[] matches = this.headers.FindAll(delegate(Header h){ return string.Compare(h.Name,name,true) == 0; }).ToArray();
+                for(int i=0;i<matches.Length;i++){
+                    this.Remove(matches[i]);
                 }
             }
             else{
-                Header retVal = this.headers.Find(delegate(Header h){ return string.Compare(h.Name,name,true) == 0; });
-                if(retVal != null){
-                    this.Remove(retVal);
+                Header match = this.headers.Find(delegate(Header h){ return string.Compare(h.Name,name,true) == 0; });
+                if(match != null){
+                    this.Remove(match);
                 }
             }
         }
