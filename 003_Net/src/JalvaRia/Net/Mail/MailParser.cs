@@ -172,8 +172,7 @@ namespace JalvaRia.Net.Mail
             {
                 // The collection is cleared in place, so a reference to ReplyToList held by a
                 // caller sees the change.
-                MailAddressCollection list = ReplyToList;
-                list.Clear();
+                ReplyToList.Clear();
 
                 if (value != null)
                     ReplyToList.Add(value);
@@ -265,9 +264,8 @@ namespace JalvaRia.Net.Mail
                         string[] split = h.Value.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                         for (int i = 0; i < split.Length; i++)
                         {
-                            string trim = split[i];
                             // Trim strips brackets at both ends only, e.g. "<a@b>" becomes "a@b".
-                            references.Add(trim.Trim(new[] { '<', '>' }));
+                            references.Add(split[i].Trim(new[] { '<', '>' }));
                         }
                     }
                 }
@@ -416,11 +414,11 @@ namespace JalvaRia.Net.Mail
         {
             get 
             {
-                return MimeParser.Html;
+                return BodyBuilder.Html;
             }
             set 
             {
-                MimeParser.Html = value == null ? string.Empty : value;
+                BodyBuilder.Html = value == null ? string.Empty : value;
             }
         }
         /// <summary>
@@ -430,11 +428,11 @@ namespace JalvaRia.Net.Mail
         {
             get 
             {
-                return MimeParser.PlainText;
+                return BodyBuilder.PlainText;
             }
             set 
             {
-                MimeParser.PlainText = value == null ? string.Empty : value;
+                BodyBuilder.PlainText = value == null ? string.Empty : value;
             }
         }
 
@@ -447,7 +445,7 @@ namespace JalvaRia.Net.Mail
         ///     <para>이메일에 지정된 Charset으로 인코딩 정보를 가져옵니다.</para>
         /// </summary>
         /// <returns></returns>
-        private Encoding GetVisiblityEncoding()
+        private Encoding GetCharsetEncoding()
         {
             Header h = Headers.Find(a => string.Compare(a.Name, HeaderName.ContentType, true) == 0);
             string c = h != null ? HeaderEncoder.DetectCharset(h.Value) : string.Empty;
@@ -470,9 +468,9 @@ namespace JalvaRia.Net.Mail
         #region >>>> Local Properties ... MIME Structure Properties & Method <<<< 
 
         /// <summary>
-        /// MimeParser
+        /// BodyBuilder
         /// </summary>
-        private MimeBodyBuilder MimeParser
+        private MimeBodyBuilder BodyBuilder
         {
             get
             {
@@ -505,7 +503,7 @@ namespace JalvaRia.Net.Mail
                 if (attachments == null)
                 {
                     attachments = new AttachmentCollection();
-                    foreach (MimePart part in MimeParser.Attachments)
+                    foreach (MimePart part in BodyBuilder.Attachments)
                     {
                         attachments.Add(part.ToAttachment());
                     }
@@ -525,24 +523,24 @@ namespace JalvaRia.Net.Mail
         {
             // A pass that adds any new attachment returns before removal, so one change event
             // either adds or removes, never both.
-            bool sent = false;
+            bool added = false;
             foreach (Attachment a in attachments)
             {
                 MimePart mp = a.ToMimePart();
-                if (MimeParser.Attachments.DepthContains(mp) == false)
+                if (BodyBuilder.Attachments.DepthContains(mp) == false)
                 {
-                    MimeParser.Attachments.Add(mp);
-                    MimeParser.IsModified = true;
-                    sent = true;
+                    BodyBuilder.Attachments.Add(mp);
+                    BodyBuilder.IsModified = true;
+                    added = true;
                 }
             }
             
-            if (sent)
+            if (added)
             {
                 return;
             }
 
-            MimePart[] mps = MimeParser.Attachments.ToArrayWithChildren();
+            MimePart[] mps = BodyBuilder.Attachments.ToArrayWithChildren();
             for (int i = 0; i < mps.Length; i++)
             {
                 MimePart mp = mps[i];
@@ -550,8 +548,8 @@ namespace JalvaRia.Net.Mail
                 // anywhere in the MIME tree.
                 if (attachments.ContainsMimePart(mp) == false)
                 {
-                    MimeParser.Attachments.Remove(mp);
-                    MimeParser.IsModified = true;
+                    BodyBuilder.Attachments.Remove(mp);
+                    BodyBuilder.IsModified = true;
                     RootMimePart.Children.DepthRemove(mp);
                 }
             }
@@ -620,14 +618,14 @@ namespace JalvaRia.Net.Mail
             // Clear drops every cached property, so a value read before Load is re-read from the
             // new message, not kept.
             Clear();
-            BytesReader reader = (BytesReader)input;
+            BytesReader reader = input;
             rootMimePart = new MimePart(reader);
             // Headers is copied before the root part's header list is pruned on the next line, so
             // every parsed header stays readable through the properties.
             Headers.AddRange(rootMimePart.Headers);
             // The charset from the top-level Content-Type overrides any EncodingForParse set
             // before Load; an unknown or missing charset falls back to UTF-8.
-            EncodingForParse = GetVisiblityEncoding();
+            EncodingForParse = GetCharsetEncoding();
             // Only MIME-Version and the Content- headers stay on the root part, which needs its
             // Content-Type to find its parts; the rest now live in Headers, so the root part's
             // headers are not written twice when the message is rebuilt.
@@ -719,9 +717,9 @@ namespace JalvaRia.Net.Mail
             get
             {
                 if (RootMimePart.source != null
-                 && RootMimePart.source.LineEnd != null)
+                 && RootMimePart.source.Body != null)
                 {
-                    return RootMimePart.source.LineEnd.PeekToEnd();
+                    return RootMimePart.source.Body.PeekToEnd();
                 }
                 
                 return new byte[0];
@@ -733,27 +731,20 @@ namespace JalvaRia.Net.Mail
         /// </summary>
         private void SetHeadersDirectly()
         {
-            HeaderCollection source1 = Headers;
-            string key1 = HeaderName.Bcc;
-            string value1 = Bcc.Count > 0 ?
-                Bcc.ToEncodedString(HeaderEncodingType.EncodingAuto, HeaderName.Bcc) : string.Empty;
-            bool flag1 = true;
             // The true flag is passed to every ReplaceOrAdd here, each given an empty value when
             // the property is empty.
-            source1.ReplaceOrAdd(key1, value1, flag1);
-
-            HeaderCollection source2 = Headers;
-            string key2 = HeaderName.Cc;
-            string value2 = Cc.Count > 0 ?
-                Cc.ToEncodedString(HeaderEncodingType.EncodingAuto, HeaderName.Cc) : string.Empty;
-            bool flag2 = true;
-            source2.ReplaceOrAdd(key2, value2, flag2);
-
-            HeaderCollection source3 = Headers;
-            string key3 = HeaderName.From;
-            string value3 = From.ToEncodedString(HeaderEncodingType.EncodingAuto, HeaderName.From);
-            bool flag3 = true;
-            source3.ReplaceOrAdd(key3, value3, flag3);
+            Headers.ReplaceOrAdd(
+                HeaderName.Bcc, 
+                Bcc.Count > 0 ? Bcc.ToEncodedString(HeaderEncodingType.EncodingAuto, HeaderName.Bcc) : string.Empty, 
+                true);
+            Headers.ReplaceOrAdd(
+                HeaderName.Cc, 
+                Cc.Count > 0 ? Cc.ToEncodedString(HeaderEncodingType.EncodingAuto, HeaderName.Cc) : string.Empty, 
+                true);
+            Headers.ReplaceOrAdd(
+                HeaderName.From, 
+                From.ToEncodedString(HeaderEncodingType.EncodingAuto, HeaderName.From), 
+                true);
 
             Headers.ReplaceOrAdd(
                 HeaderName.InReplyTo, 
@@ -818,7 +809,7 @@ namespace JalvaRia.Net.Mail
             // An empty line separates the header block from the body bytes, which are taken
             // unchanged from the current source.
             mail.Append(BytesTrimer.CRLF);
-            mail.Append(RootMimePart.source.LineEnd.PeekToEnd());
+            mail.Append(RootMimePart.source.Body.PeekToEnd());
             // Reparsing the rebuilt bytes resets every cached property to what was written.
             Load(mail.PeekToEnd());
         }
@@ -878,7 +869,7 @@ namespace JalvaRia.Net.Mail
         {
             // The body builder's edits replace the tree first, so SetMIMEDirectly encodes the
             // edited HTML, text and attachments.
-            rootMimePart = MimeParser.Build();
+            rootMimePart = BodyBuilder.Build();
 
             SetMIMEDirectly();
             UpdateMIMEToSource();

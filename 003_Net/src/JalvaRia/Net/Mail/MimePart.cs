@@ -27,7 +27,7 @@ namespace JalvaRia.Net.Mail
         private string contentDescription;
         private string contentId;
         private string boundary;
-        internal LineSplitter source;
+        internal HeaderBodySplitter source;
         private TransferEncodingType transferEncoding = TransferEncodingType.EncodingBase64;
 
 
@@ -87,7 +87,7 @@ namespace JalvaRia.Net.Mail
                     {
                         // Headers are parsed from the whole raw block; a part built in memory
                         // starts from the template header set.
-                        headers = new HeaderCollection(source.Remainder.PeekToEnd());
+                        headers = new HeaderCollection(source.Headers.PeekToEnd());
                     }
                     else
                     {
@@ -131,7 +131,7 @@ namespace JalvaRia.Net.Mail
         /// </summary>
         internal MimePart(BytesReader reader)
         {
-            source = new LineSplitter(reader);
+            source = new HeaderBodySplitter(reader);
         }
 
 
@@ -294,7 +294,7 @@ namespace JalvaRia.Net.Mail
             {
                 // The new raw data takes effect only for parts that rebuild from source; an
                 // already cached encoded or decoded value is not cleared here.
-                this.source = new LineSplitter((BytesReader)value); 
+                this.source = new HeaderBodySplitter(value); 
             }
         }
 
@@ -312,8 +312,7 @@ namespace JalvaRia.Net.Mail
             {
                 // An empty payload is marked binary and anything else base64, so setting Content
                 // always rewrites the Content-Transfer-Encoding header.
-                TransferEncodingType transferEncodingType = value.Length == 0 ? TransferEncodingType.EncodingBinary : TransferEncodingType.EncodingBase64;
-                this.TransferEncoding = transferEncodingType;
+                this.TransferEncoding = value.Length == 0 ? TransferEncodingType.EncodingBinary : TransferEncodingType.EncodingBase64;
                 // Dropping the source makes later reads and encoding use the new bytes instead of
                 // the raw data.
                 this.source = null;
@@ -337,9 +336,8 @@ namespace JalvaRia.Net.Mail
                 return;
             }
 
-            // LineEnd is the body that follows the headers, so only that is decoded.
-            byte[] temp = this.source.LineEnd.PeekToEnd();
-            byte[] encoded = temp;
+            // Body is the part that follows the headers, so only that is decoded.
+            byte[] encoded = this.source.Body.PeekToEnd();
 
             TransferEncodingType enc = TransferEncodingConverter.ParseEncodingType(this.ContentTransferEncoding);
             if (enc == TransferEncodingType.EncodingBase64)
@@ -759,7 +757,7 @@ namespace JalvaRia.Net.Mail
 
             // The scan works on a copy positioned at the body, so the source reader itself is not
             // moved.
-            BytesReader readed = source.LineEnd.Copy();
+            BytesReader readed = source.Body.Copy();
 
             BytesReader tempBlock = null;
             // Parsing scans for each '-', then for a second '-' followed by the boundary, compared
@@ -807,8 +805,7 @@ namespace JalvaRia.Net.Mail
                     {
                         // A child spans from the previous block start up to the first dash of the
                         // current boundary, so boundaryStart minus tempBlock is its length.
-                        MimePart temp = new MimePart(tempBlock.Copy(boundaryStart - tempBlock));
-                        children.Add(temp);
+                        children.Add(new MimePart(tempBlock.Copy(boundaryStart - tempBlock)));
                         byte[] dd = new byte[2];
                         readed.Read(dd, 0, dd.Length);
                         // Two dashes right after the boundary mark the closing delimiter;
@@ -829,9 +826,7 @@ namespace JalvaRia.Net.Mail
             // the final child.
             if (tempBlock != null)
             {
-                BytesReader bb = tempBlock.Copy();
-
-                children.Add(new MimePart(bb));
+                children.Add(new MimePart(tempBlock.Copy()));
             }
         }
 
@@ -849,9 +844,9 @@ namespace JalvaRia.Net.Mail
             // header edits reach the raw data.
             BytesReader b = new BytesReader(this.Headers.GetBytes());
             b.Append(BytesTrimer.CRLF);
-            b.Append(this.source.LineEnd.PeekToEnd());
+            b.Append(this.source.Body.PeekToEnd());
 
-            this.source = new LineSplitter(b);
+            this.source = new HeaderBodySplitter(b);
         }
 
         /// <summary>
@@ -962,13 +957,13 @@ namespace JalvaRia.Net.Mail
                 return subType;
             }
 
-            StringBuilder sb1 = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
             foreach (TagValue pair in header.SubTags)
             {
-                sb1.Append(string.Format("\"{0}\" \"{1}\" ", pair.Tag, pair.Value));
+                sb.Append(string.Format("\"{0}\" \"{1}\" ", pair.Tag, pair.Value));
             }
 
-            return string.Format("\"{0}\" ({1})", subType, sb1.ToString().TrimEnd());
+            return string.Format("\"{0}\" ({1})", subType, sb.ToString().TrimEnd());
         }
 
         #endregion

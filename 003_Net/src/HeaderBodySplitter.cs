@@ -2,14 +2,14 @@ using System;
 using JalvaRia.Net.Data;
 
 /// <summary>
-/// Splits the first line off a reader: Remainder is that line, and LineEnd points at the line
-/// break.
+/// Splits a message or part at the blank line after its headers: Headers is the header block, and
+/// Body starts after the blank line.
 /// </summary>
-internal class LineSplitter
+internal class HeaderBodySplitter
 {
     private BytesReader filedata;
-    private BytesReader _new_line_pos;
-    private BytesReader _line;
+    private BytesReader bodyStart;
+    private BytesReader headerBlock;
 
     public BytesReader Source
     {
@@ -19,35 +19,35 @@ internal class LineSplitter
         }
     }
 
-    public BytesReader LineEnd
+    public BytesReader Body
     {
         get
         {
-            return this._new_line_pos;
+            return this.bodyStart;
         }
     }
 
-    public BytesReader Remainder
+    public BytesReader Headers
     {
         get
         {
-            return this._line;
+            return this.headerBlock;
         }
     }
 
-    public LineSplitter(BytesReader dataR)
+    public HeaderBodySplitter(BytesReader dataR)
     {
         filedata = dataR;
-        this.Parsenext();
+        this.Split();
 
     }
 
-    private void Parsenext()
+    private void Split()
     {
         BytesReader tempRead = filedata.Copy();
 
         // Finds each LF in turn; after ++ the two bytes that follow are looked at.
-        while ((tempRead = tempRead.IndexOf((char)10)) != null)
+        while ((tempRead = tempRead.IndexOf(StringTrimer.LF)) != null)
         {
             ++tempRead;
 
@@ -56,28 +56,28 @@ internal class LineSplitter
             int len = tempRead.Read(buffer, 0, 2);
             // An LF followed by CRLF means a blank line comes next, so the split point is at that
             // CR.
-            if (buffer[0] == 13 && buffer[1] == 10)
+            if (buffer[0] == BytesTrimer.CR && buffer[1] == BytesTrimer.LF)
             {
-                _new_line_pos = tempRead;
+                bodyStart = tempRead;
                 break;
             }
             // An LF followed by another LF moves back over the byte read after it, so the split
             // point is just past the second LF, also when nothing or a zero byte follows it.
-            if (buffer[0] == 10)
+            if (buffer[0] == BytesTrimer.LF)
             {
-                _new_line_pos = tempRead;
+                bodyStart = tempRead;
                 if (len == 2)
                 {
-                    _new_line_pos--;
+                    bodyStart--;
                 }
                 break;
             }
         }
 
-        // With no match, the whole unread data becomes Remainder, and LineEnd stays null.
-        int dataLen = _new_line_pos != null ?
-                            _new_line_pos - filedata :
+        // With no match, the whole unread data becomes Headers, and Body stays null.
+        int dataLen = bodyStart != null ?
+                            bodyStart - filedata :
                             filedata.Length;
-        this._line = filedata.Copy(dataLen);
+        this.headerBlock = filedata.Copy(dataLen);
     }
 }
