@@ -11,19 +11,19 @@ using JalvaRia.Net.Mail;
 class MimeBodyBuilder
 {
     private MimePart rootPart;
-    private bool htmlBodyUpdated;
-    private bool isPhtmlChanged;
+    private bool isModified;
+    private bool isHtmlChanged;
     /// <summary>
-    /// Collects every leaf part that is not the chosen plain or HTML body, filled by GetChildParts.
+    /// Collects every leaf part that is not the chosen plain or HTML body, filled by CollectOtherParts.
     /// </summary>
-    private MimeContainer currentChild = new MimeContainer(null);
+    private MimeContainer otherParts = new MimeContainer(null);
     private System.Text.Encoding currentBodyEncoding = System.Text.Encoding.UTF8;
-    private string phtmlBody;
-    private bool isPrivatePhtmlChanged;
-    private string privateMailBody;
-    private MimePart pormalMimePart;
-    private MimePart currentPInlineMimePart;
-    private MimePart currentPrivateMimePart;
+    private string htmlBody;
+    private bool isPlainTextChanged;
+    private string plainTextBody;
+    private MimePart plainTextMimePart;
+    private MimePart bodyRootPart;
+    private MimePart htmlMimePart;
     private bool inited;
 
     public MimeBodyBuilder(MimePart rootPart, System.Text.Encoding bodyEncoding)
@@ -36,11 +36,11 @@ class MimeBodyBuilder
     {
         get
         {
-            return htmlBodyUpdated;
+            return isModified;
         }
         set
         {
-            htmlBodyUpdated = value;
+            isModified = value;
         }
     }
 
@@ -49,7 +49,7 @@ class MimeBodyBuilder
         get
         {
             GetTextBodyParts();
-            return currentChild;
+            return otherParts;
         }
     }
 
@@ -57,7 +57,7 @@ class MimeBodyBuilder
     {
         get
         {
-            return isPhtmlChanged;
+            return isHtmlChanged;
         }
     }
 
@@ -67,48 +67,48 @@ class MimeBodyBuilder
         {
             // Lazily read from the parsed tree once; reading resets the change flag so only values
             // set by callers are later written back.
-            if (phtmlBody == null)
+            if (htmlBody == null)
             {
                 GetTextBodyParts();
-                isPhtmlChanged = false;
-                if (phtmlBody == null)
+                isHtmlChanged = false;
+                if (htmlBody == null)
                 {
-                    phtmlBody = string.Empty;
+                    htmlBody = string.Empty;
                 }
             }
-            return phtmlBody;
+            return htmlBody;
         }
         set
         {
-            isPhtmlChanged = true;
-            phtmlBody = value;
+            isHtmlChanged = true;
+            htmlBody = value;
         }
     }
 
     public bool PlainTextChanged
     {
-        get { return isPrivatePhtmlChanged; }
+        get { return isPlainTextChanged; }
     }
 
     public string PlainText
     {
         get
         {
-            if (privateMailBody == null)
+            if (plainTextBody == null)
             {
                 GetTextBodyParts();
-                isPrivatePhtmlChanged = false;
-                if (privateMailBody == null)
+                isPlainTextChanged = false;
+                if (plainTextBody == null)
                 {
-                    privateMailBody = string.Empty;
+                    plainTextBody = string.Empty;
                 }
             }
-            return privateMailBody;
+            return plainTextBody;
         }
         set
         {
-            privateMailBody = value;
-            isPrivatePhtmlChanged = true;
+            plainTextBody = value;
+            isPlainTextChanged = true;
         }
     }
 
@@ -117,7 +117,7 @@ class MimeBodyBuilder
         get 
         {
             Parse();
-            return pormalMimePart;
+            return plainTextMimePart;
         }
     }
 
@@ -126,7 +126,7 @@ class MimeBodyBuilder
         get 
         {
             Parse();
-            return currentPrivateMimePart;
+            return htmlMimePart;
         }
     }
 
@@ -142,25 +142,25 @@ class MimeBodyBuilder
 
         inited = true;
 
-        // Order matters: the body parts must be chosen before GetChildParts, which excludes them
-        // from the leftover list.
-        currentPInlineMimePart = GetHtmlBodyPart(rootPart);
-        List<MimePart> bodyParts = CollectChildParts(currentPInlineMimePart);
-        FindesMimeParts(bodyParts);
-        GetChildParts(rootPart);
+        // Order matters: the body parts must be chosen before CollectOtherParts, which excludes
+        // them from the leftover list.
+        bodyRootPart = FindBodyRoot(rootPart);
+        List<MimePart> bodyParts = CollectChildParts(bodyRootPart);
+        FindBodyParts(bodyParts);
+        CollectOtherParts(rootPart);
     }
 
     private void GetTextBodyParts()
     {
         Parse();
         // Text that a caller set is kept; only unchanged bodies are read from the parts.
-        if (PlainTextPart != null && !isPrivatePhtmlChanged)
+        if (PlainTextPart != null && !isPlainTextChanged)
         {
-            privateMailBody = PlainTextPart.ReadText(currentBodyEncoding);
+            plainTextBody = PlainTextPart.ReadText(currentBodyEncoding);
         }
-        if (HtmlPart != null && !isPhtmlChanged)
+        if (HtmlPart != null && !isHtmlChanged)
         {
-            phtmlBody = HtmlPart.ReadText(currentBodyEncoding);
+            htmlBody = HtmlPart.ReadText(currentBodyEncoding);
         }
     }
 
@@ -168,10 +168,9 @@ class MimeBodyBuilder
     /// Follows only the first child at each level until it reaches multipart/alternative or a
     /// non-attachment leaf.
     /// </summary>
-    private MimePart GetHtmlBodyPart(MimePart part)
+    private MimePart FindBodyRoot(MimePart part)
     {
-        MimePart retPart = part;
-        if (retPart == null)
+        if (part == null)
         {
             return null;
         }
@@ -181,7 +180,7 @@ class MimeBodyBuilder
         }
         if (part.HasChildren)
         {
-            return GetHtmlBodyPart(part.Children[0]);
+            return FindBodyRoot(part.Children[0]);
         }
         if (part.IsAttachment)
         {
@@ -193,14 +192,13 @@ class MimeBodyBuilder
     private List<MimePart> CollectChildParts(MimePart part)
     {
         List<MimePart> allChildParts = new List<MimePart>();
-        MimePart currentPart = part;
-        if (currentPart == null)
+        if (part == null)
         {
             return allChildParts;
         }
-        if (!currentPart.HasChildren)
+        if (!part.HasChildren)
         {
-            if (currentPart.IsAttachment)
+            if (part.IsAttachment)
             {
                 return allChildParts;
             }
@@ -221,15 +219,13 @@ class MimeBodyBuilder
         return allChildParts;
     }
 
-    private void FindesMimeParts(List<MimePart> allChildParts)
+    private void FindBodyParts(List<MimePart> allChildParts)
     {
         foreach (MimePart childPart in allChildParts)
         {
             string ctype = childPart.ContentType;
 
-            bool isAttach = childPart.IsAttachment;
-
-            if (isAttach) continue;
+            if (childPart.IsAttachment) continue;
 
             // A part with no content type is treated as plain text; the first match of each kind
             // wins.
@@ -237,28 +233,27 @@ class MimeBodyBuilder
                 String.Compare(ctype, HeaderName.ContentTypeText, true) == 0 ||
                 ctype.Length == 0)
             {
-                if (pormalMimePart == null)
+                if (plainTextMimePart == null)
                 {
-                    pormalMimePart = childPart;
+                    plainTextMimePart = childPart;
                 }
             }
-            else if (String.Compare(ctype, 0, "text/html", 0, "text/html".Length, true) == 0 ||
-                String.Compare(ctype, 0, HeaderName.ContentTypeTextHtml, 0, HeaderName.ContentTypeTextHtml.Length, true) == 0)
+            else if (String.Compare(ctype, 0, HeaderName.ContentTypeTextHtml, 0, HeaderName.ContentTypeTextHtml.Length, true) == 0)
             {
-                if (currentPrivateMimePart == null)
+                if (htmlMimePart == null)
                 {
-                    currentPrivateMimePart = childPart;
+                    htmlMimePart = childPart;
                 }
             }
 
-            if (currentPrivateMimePart != null && pormalMimePart != null)
+            if (htmlMimePart != null && plainTextMimePart != null)
             {
                 break;
             }
         }
     }
 
-    private void GetChildParts(MimePart part)
+    private void CollectOtherParts(MimePart part)
     {
         if (part == null)
         {
@@ -266,22 +261,22 @@ class MimeBodyBuilder
         }
         if (!part.HasChildren)
         {
-            if ((part == pormalMimePart) || (part == currentPrivateMimePart))
+            if ((part == plainTextMimePart) || (part == htmlMimePart))
             {
                 return;
             }
-            this.currentChild.Add(part);
+            this.otherParts.Add(part);
             return;
         }
         foreach (MimePart childPart in part.Children)
         {
-            GetChildParts(childPart);
+            CollectOtherParts(childPart);
         }
     }
 
     public MimePart Build()
     {
-        MimePart ret = GetHtmlPart();
+        MimePart ret = BuildAlternative();
 
         ret = BuildInlineImages(ret);
 
@@ -290,7 +285,7 @@ class MimeBodyBuilder
         return ret;
     }
 
-    private MimePart GetHtmlPart()
+    private MimePart BuildAlternative()
     {
         Parse();
 
@@ -308,14 +303,14 @@ class MimeBodyBuilder
         {
             plainPart = new MimePart();
             plainPart.ContentType = HeaderName.ContentTypeTextPlain;
-            pormalMimePart = plainPart;
+            plainTextMimePart = plainPart;
         }
 
         if (htmlPart == null && Html.Length > 0)
         {
             htmlPart = new MimePart();
             htmlPart.ContentType = HeaderName.ContentTypeTextHtml;
-            currentPrivateMimePart = htmlPart;
+            htmlMimePart = htmlPart;
         }
 
         // Body text is rewritten only when the caller set it, always as UTF-8, regardless of the
@@ -370,21 +365,19 @@ class MimeBodyBuilder
 
     private MimePart BuildInlineImages(MimePart part)
     {
-        MimePart ret = part; 
-
         // With an HTML body, parts with a Content-ID are treated as inline images and wrapped with
         // the body in multipart/related; without one, BuildAttachments takes them all.
         MimePart[] imageParts = this.Attachments.FindAll(mp => mp.ContentID.Length > 0);
 
-        if (imageParts.Length == 0 || currentPrivateMimePart == null)
+        if (imageParts.Length == 0 || htmlMimePart == null)
         {
-            return ret;
+            return part;
         }
         MimePart multipartRelated = new MimePart()
         {
             ContentType = HeaderName.MultiPartRelated,
             Boundary = BoundaryGenerator.NewBoundary(-1),
-            Children = {ret}
+            Children = {part}
         };
 
         multipartRelated.Children.AddRange(imageParts);
@@ -394,15 +387,11 @@ class MimeBodyBuilder
 
     private MimePart BuildAttachments(MimePart part)
     {
-        MimePart pcurrentMimeBodyPart = currentPrivateMimePart;
-        
-        MimePart ret = part;
-
         MimePart[] attachmentParts;
 
         // With an HTML body, Content-ID parts were already placed as inline images, so only the
         // rest go here; without one, every leftover part becomes an attachment.
-        if (pcurrentMimeBodyPart != null)
+        if (htmlMimePart != null)
         {
             attachmentParts = this.Attachments.FindAll(mp => mp.ContentID.Length == 0);
         }
@@ -413,14 +402,14 @@ class MimeBodyBuilder
 
         if (attachmentParts.Length == 0)
         {
-            return ret;
+            return part;
         }
 
         MimePart multipartMixed = new MimePart()
         {
             ContentType = HeaderName.MultiPartMixed,
             Boundary = BoundaryGenerator.NewBoundary(-1),
-            Children = {ret}
+            Children = {part}
         };
         multipartMixed.Children.AddRange(attachmentParts);
         return multipartMixed;

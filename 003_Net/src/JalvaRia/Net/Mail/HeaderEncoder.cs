@@ -17,7 +17,7 @@ namespace JalvaRia.Net.Mail
             TransferEncodingType transferEncoding = TransferEncodingType.Encoding8bit;
             if (method.Length == 1)
             {
-                if (((method[0] == 'B') || (method[0] == 'b')) || (method[0] == 'b'))
+                if ((method[0] == 'B') || (method[0] == 'b'))
                 {
                     transferEncoding = TransferEncodingType.EncodingBase64;
                 }
@@ -26,7 +26,6 @@ namespace JalvaRia.Net.Mail
                     transferEncoding = TransferEncodingType.EncodingQuotedPrintable;
                 }
             }
-            byte[] bytes = null;
             if (transferEncoding == TransferEncodingType.EncodingQuotedPrintable)
             {
                 QuotedPrintable printable = new QuotedPrintable(0, StringTable.bfd(0x2A53));
@@ -51,7 +50,7 @@ namespace JalvaRia.Net.Mail
             TransferEncodingType transferEncoding = TransferEncodingType.Encoding8bit;
             if (method.Length == 1)
             {
-                if (((method[0] == 'B') || (method[0] == 'b')) || (method[0] == 'b'))
+                if ((method[0] == 'B') || (method[0] == 'b'))
                 {
                     transferEncoding = TransferEncodingType.EncodingBase64;
                 }
@@ -224,8 +223,7 @@ namespace JalvaRia.Net.Mail
         {
             if (!isUtf8)
             {
-                char ch = value;
-                if (ch < '\x00ff')
+                if (value < '\x00ff')
                 {
                     return 1;
                 }
@@ -276,7 +274,6 @@ namespace JalvaRia.Net.Mail
             {
                 return value;
             }
-            string result = value;
             if (selectedType == HeaderEncodingType.EncodingQuotedPrintable)
             {
                 return EncodeQuotedPrintableWord(value, headerNameLength, numberToBreak, encoding);
@@ -285,7 +282,7 @@ namespace JalvaRia.Net.Mail
             {
                 return EncodeBase64Words(value, headerNameLength, numberToBreak, encoding);
             }
-            return result;
+            return value;
         }
 
         /// <summary>
@@ -345,7 +342,6 @@ namespace JalvaRia.Net.Mail
                         builder.Append(StringTable.bfd(0x2BA3));
                         builder.Append(headerName);
                         builder.Append(StringTable.bfd(0x2BA6));
-                        value.Substring(startIndex, position - startIndex);
                         byte[] chunkBytes = encoding.GetBytes(value.Substring(startIndex, position - startIndex));
                         builder.Append(base64.Encode(chunkBytes, 0, chunkBytes.Length));
                         builder.Append(StringTable.bfd(0x2B9F));
@@ -366,7 +362,6 @@ namespace JalvaRia.Net.Mail
                     builder.Append(StringTable.bfd(0x2BA3));
                     builder.Append(headerName);
                     builder.Append(StringTable.bfd(0x2BA6));
-                    value.Substring(startIndex, value.Length - startIndex);
                     byte[] lastBytes = encoding.GetBytes(value.Substring(startIndex, value.Length - startIndex));
                     builder.Append(base64.Encode(lastBytes, 0, lastBytes.Length));
                     builder.Append(StringTable.bfd(0x2B9F));
@@ -431,8 +426,7 @@ namespace JalvaRia.Net.Mail
         /// </summary>
         public static string UnfoldHeaderValue(string value, bool leaveSpace = true)
         {
-            int num = value.IndexOf('\n');
-            if (num == -1)
+            if (value.IndexOf('\n') == -1)
             {
                 return value.Trim();
             }
@@ -462,8 +456,7 @@ namespace JalvaRia.Net.Mail
             {
                 throw new ArgumentException(StringTable.bfd(0x2B74));
             }
-            int num = value.IndexOf('\n');
-            if ((num == -1) && ((value.Length + headerNameLength) < numberToBreak))
+            if ((value.IndexOf('\n') == -1) && ((value.Length + headerNameLength) < numberToBreak))
             {
                 return value;
             }

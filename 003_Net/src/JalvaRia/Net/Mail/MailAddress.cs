@@ -30,38 +30,38 @@ namespace JalvaRia.Net.Mail
             this.domainValue = "";
             this.addressValue = "";
             this.nameValue = "";
-            string address2 = "";
+            string addressPart = "";
             string name = "";
             // The last occurrence is used, so marker characters inside the display name do not
             // split it.
-            int num = address.LastIndexOf(StringTable.bfd(0x2B8B));
-            if (num != -1)
+            int index = address.LastIndexOf(StringTable.bfd(0x2B8B));
+            if (index != -1)
             {
-                address2 = address.Substring(num + 1);
-                name = address.Substring(0, num);
+                addressPart = address.Substring(index + 1);
+                name = address.Substring(0, index);
                 // Surrounding characters are trimmed from the name only when it begins with that
                 // character sequence.
                 if (string.Compare(name, 0, StringTable.bfd(0x2B8C), 0, StringTable.bfd(0x2B8C).Length, true) == 0)
                 {
                     name = name.Trim(StringTable.bfd(0x2B8C).ToCharArray());
                 }
-                num = address2.IndexOf('>');
-                if (num != -1)
+                index = addressPart.IndexOf('>');
+                if (index != -1)
                 {
-                    address2 = address2.Substring(0, num);
+                    addressPart = addressPart.Substring(0, index);
                 }
             }
             else
             {
-                address2 = address;
-                if (address2.IndexOf('@') == -1)
+                addressPart = address;
+                if (addressPart.IndexOf('@') == -1)
                 {
-                    name = address2;
+                    name = addressPart;
                     name = name.Trim(StringTable.bfd(0x2B8C).ToCharArray());
                 }
             }
             this.Name = name;
-            this.Address = address2;
+            this.Address = addressPart;
         }
 
         /// <summary>
@@ -74,12 +74,11 @@ namespace JalvaRia.Net.Mail
             {
                 if (this.domainValue == null)
                 {
-                    string str = this.addressValue;
                     this.domainValue = string.Empty;
-                    int index = str.LastIndexOf('@');
+                    int index = this.addressValue.LastIndexOf('@');
                     if (index != -1)
                     {
-                        this.domainValue = str.Substring(index + 1);
+                        this.domainValue = this.addressValue.Substring(index + 1);
                     }
                 }
                 return this.domainValue;
@@ -253,10 +252,10 @@ namespace JalvaRia.Net.Mail
         {
             if (s != null)
             {
-                int num = s.LastIndexOf('@');
-                if (num != -1)
+                int at = s.LastIndexOf('@');
+                if (at != -1)
                 {
-                    return s.Substring(num + 1);
+                    return s.Substring(at + 1);
                 }
             }
             return string.Empty;
@@ -266,10 +265,10 @@ namespace JalvaRia.Net.Mail
         {
             if (s != null)
             {
-                int num = s.LastIndexOf('@');
-                if (num != -1)
+                int at = s.LastIndexOf('@');
+                if (at != -1)
                 {
-                    return s.Substring(num + 1);
+                    return s.Substring(at + 1);
                 }
                 return s;
             }
@@ -280,10 +279,10 @@ namespace JalvaRia.Net.Mail
         {
             if (s != null)
             {
-                int num = s.LastIndexOf('@');
-                if (num != -1)
+                int at = s.LastIndexOf('@');
+                if (at != -1)
                 {
-                    return s.Substring(0, num);
+                    return s.Substring(0, at);
                 }
             }
             return string.Empty;

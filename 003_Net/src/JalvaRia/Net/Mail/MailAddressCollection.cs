@@ -43,9 +43,7 @@ namespace JalvaRia.Net.Mail
             // Fires Changed once per added address, not once for the whole batch.
             for (int i = 0; i < values.Count; i++)
             {
-                MailAddress mailAddr = values[i];
-
-                Add(mailAddr);
+                Add(values[i]);
             }
         }
 
@@ -61,8 +59,7 @@ namespace JalvaRia.Net.Mail
             MailAddress[] addrs = this.list.FindAll(addr => !addr.IsEmpty).ToArray();
             for (int i = 0; i < addrs.Length; i++)
             {
-                MailAddress addr = addrs[i];
-                retStr.Append(addr.ToEncodedString(encodingType, charset));
+                retStr.Append(addrs[i].ToEncodedString(encodingType, charset));
                 // No separator after the last address, so two addresses give "a" NewLine Tab "b".
                 if (i < addrs.Length - 1)
                 {
@@ -160,7 +157,7 @@ namespace JalvaRia.Net.Mail
                 }
                 // Assigning the very same instance is a no-op and raises no Changed; an equal but
                 // distinct instance still replaces it and notifies.
-                if ((object)this.list[index] == (object)value)
+                if (this.list[index] == value)
                 {
                     return;
                 }

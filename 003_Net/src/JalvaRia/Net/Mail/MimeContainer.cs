@@ -163,7 +163,7 @@ namespace JalvaRia.Net.Mail
         {
             if(item == null)
             {
-                throw new ArgumentNullException(Properties.Resources.ASCDescBaseItem);
+                throw new ArgumentNullException(Properties.Resources.ItemParameterName);
             }
 
             return Storage.IndexOf(item);
@@ -223,12 +223,12 @@ namespace JalvaRia.Net.Mail
             {
                 if(value == null)
                 {
-                    throw new ArgumentNullException(Properties.Resources.NativeDescBaseItem);
+                    throw new ArgumentNullException(Properties.Resources.ValueParameterName);
                 }
 
                 // Reference comparison skips the event when the same instance is assigned again;
                 // a new part gets this container's Parent, as Add gives it.
-                if ((object)Storage[index] == (object)value)
+                if (Storage[index] == value)
                 {
                     return;
                 }
@@ -282,7 +282,7 @@ namespace JalvaRia.Net.Mail
         {
             if (item == null)
             {
-                throw new ArgumentNullException(Properties.Resources.InvariantDescItem);
+                throw new ArgumentNullException(Properties.Resources.ItemParameterName);
             }
 
             return Storage.Contains(item);
@@ -295,7 +295,7 @@ namespace JalvaRia.Net.Mail
         {
             if(item == null)
             {
-                throw new ArgumentNullException(Properties.Resources.NativeVSInvariant);
+                throw new ArgumentNullException(Properties.Resources.ItemParameterName);
             }
 
             if(Storage.Contains(item))
@@ -326,7 +326,7 @@ namespace JalvaRia.Net.Mail
         {
             if (item == null)
             {
-                throw new ArgumentNullException(Properties.Resources.InvariantVSNative);
+                throw new ArgumentNullException(Properties.Resources.ItemParameterName);
             }
 
             // The event is raised only when something was actually removed.

@@ -121,10 +121,10 @@ namespace JalvaRia.Net.Mail
 					curItemIndex = index;
 			}
 
-			ParseItem2(items, curItemIndex);
+			ParseKeywordValues(items, curItemIndex);
 		}
 
-		private void ParseItem2(string[] items, int startIndex)
+		private void ParseKeywordValues(string[] items, int startIndex)
 		{
 			for (int i = 0; i < _Items.Length; i++)
 			{
@@ -264,7 +264,7 @@ namespace JalvaRia.Net.Mail
 			return index;
 		}
 
-		private string[] GetFromRemote(string value)
+		private string[] SplitNameAndAddress(string value)
 		{
 			string name = String.Empty;
 			string address = String.Empty;
@@ -375,7 +375,7 @@ namespace JalvaRia.Net.Mail
             {
                 // The parsed value is cached on first read, so later changes to _Data are not seen
                 // until the property is set again.
-                return _RemoteDomain ?? (_RemoteDomain = GetFromRemote(_Data["from"])[0]) ?? String.Empty;
+                return _RemoteDomain ?? (_RemoteDomain = SplitNameAndAddress(_Data["from"])[0]) ?? String.Empty;
             }
             set
             {
@@ -395,7 +395,7 @@ namespace JalvaRia.Net.Mail
 		{
 			get
 			{
-				return _RemoteAddress ?? (_RemoteAddress = GetFromRemote(_Data["from"])[1]) ?? String.Empty;
+				return _RemoteAddress ?? (_RemoteAddress = SplitNameAndAddress(_Data["from"])[1]) ?? String.Empty;
 			}
 			set
 			{
@@ -416,7 +416,7 @@ namespace JalvaRia.Net.Mail
                 {
                     // The "by" part is split the same way as "from", giving the receiving host's
                     // name and address.
-                    _LocalDomain = GetFromRemote(_Data["by"])[0];
+                    _LocalDomain = SplitNameAndAddress(_Data["by"])[0];
                 }
 
                 if (_LocalDomain != null)
@@ -441,7 +441,7 @@ namespace JalvaRia.Net.Mail
             {
                 if (_LocalAddress == null)
                 {
-                    _LocalAddress = GetFromRemote(_Data["by"])[1];
+                    _LocalAddress = SplitNameAndAddress(_Data["by"])[1];
                 }
 
                 if (_LocalAddress != null)

@@ -7,10 +7,7 @@ namespace JalvaRia.Net.Properties
     internal static class Resources
     {
         internal const string TextContentType = "text/";
-        internal const string ASCDescBaseItem = "item";
-        internal const string NativeDescBaseItem = "value";
-        internal const string InvariantDescItem = "item";
-        internal const string NativeVSInvariant = "item";
-        internal const string InvariantVSNative = "item";
+        internal const string ItemParameterName = "item";
+        internal const string ValueParameterName = "value";
     }
 }
