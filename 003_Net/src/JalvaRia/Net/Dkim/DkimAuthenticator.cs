@@ -383,31 +383,31 @@ namespace JalvaRia.Net.Dkim
 
             byte[] canonicalizedHeaderData = CanonicalizeHeader(headerData, headersToCanon, header);
             Context.LogBuilder.Write(Encoding.UTF8.GetString(canonicalizedHeaderData, 0, canonicalizedHeaderData.Length));
-            RsaSignHashPInvokeProvider signer2 = null;
+            RsaSignHashPInvokeProvider signer = null;
 
             bool isVerifyStarted = false;
 
             try
             {
                 Context.LogBuilder.Write("Mail Headers Verifier Created....");
-                signer2 = new RsaSignHashPInvokeProvider();
-                signer2.Algorithm = Context.Dkim.HashAlgorithm;
+                signer = new RsaSignHashPInvokeProvider();
+                signer.Algorithm = Context.Dkim.HashAlgorithm;
                 Context.LogBuilder.Write("Mail Headers Verifier Initiated....");
 
                 isVerifyStarted = true;
-                signer2.Init(false, Context.PublicKey);
+                signer.Init(false, Context.PublicKey);
 
                 isVerifyStarted = false;
                 Context.LogBuilder.Write("Mail Headers Verifier Updating....");
                 
-                signer2.BlockUpdate(canonicalizedHeaderData, 0, canonicalizedHeaderData.Length);
+                signer.BlockUpdate(canonicalizedHeaderData, 0, canonicalizedHeaderData.Length);
 
-                Base64 base642 = new Base64(0, "=");
-                byte[] signBytes = base642.Decode(Context.Dkim.Signature);
+                Base64 base64 = new Base64(0, "=");
+                byte[] signBytes = base64.Decode(Context.Dkim.Signature);
                 Array.Reverse(signBytes);
 
                 Context.LogBuilder.Write("Verifying Mail Headers....");
-                if (signer2.VerifySignature(signBytes))
+                if (signer.VerifySignature(signBytes))
                 {
                     Context.Description = "Mail Headers Matched.";
                     Context.Result = DkimResult.pass;
@@ -427,10 +427,10 @@ namespace JalvaRia.Net.Dkim
             }
             finally
             {
-                if (signer2 != null)
+                if (signer != null)
                 {
-                    signer2.Clear();
-                    signer2 = null;
+                    signer.Clear();
+                    signer = null;
                 }
             }
 
@@ -539,8 +539,6 @@ namespace JalvaRia.Net.Dkim
         }
         private bool VerifyBodyHash(byte[] bodyData)
         {
-            DkimAuthenticationContext c = Context;
-
             string bodyHash = DkimCanonicalizer.ComputeBodyHash(
                 bodyData,
                 Context.Dkim.SignLength,
@@ -548,7 +546,7 @@ namespace JalvaRia.Net.Dkim
                 Context.Dkim.BodyCanonAlgorithms
             );
 
-            c.ExpectedBodyHash = bodyHash;
+            Context.ExpectedBodyHash = bodyHash;
 
             Context.LogBuilder.Write("Expected Body Hash:{0}", Context.ExpectedBodyHash);
             Context.LogBuilder.Write("Supplied Body Hash:{0}", Context.Dkim.BodyHash);
@@ -653,7 +651,7 @@ namespace JalvaRia.Net.Dkim
 
         private byte[] CanonicalizeHeader(byte[] mailData, string[] canonicalizedHeaders, Header header)
         {
-            BytesReader returned = (BytesReader)DkimCanonicalizer.CanonicalizeHeader(
+            BytesReader returned = DkimCanonicalizer.CanonicalizeHeader(
                Context.Dkim.HeaderCanonAlgorithms,
                canonicalizedHeaders,
                mailData

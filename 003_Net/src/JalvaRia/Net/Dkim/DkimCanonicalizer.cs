@@ -85,7 +85,7 @@ namespace JalvaRia.Net.Dkim
 				byte[] temp = new byte[target - start];
 				// The slice includes the LF and any CR before it; CanonicalizeLine trims them off
 				// as trailing whitespace.
-				int read = start.Read(temp, 0, temp.Length);
+				start.Read(temp, 0, temp.Length);
 
 				// 行を正規化してコピー
 				canonReader.Append(CanonicalizeLine(temp));
@@ -257,12 +257,12 @@ namespace JalvaRia.Net.Dkim
 		/// <summary>
 		/// 正規化(simple)を行います。
 		/// </summary>
-		/// <param name="BytesReaders">正規化したいヘッダの配列</param>
+		/// <param name="headers">正規化したいヘッダの配列</param>
 		/// <returns>正規化されたヘッダ部</returns>
-		static byte[] CanonicalizeHeader_Simple(HeaderCollection BytesReaders)
+		static byte[] CanonicalizeHeader_Simple(HeaderCollection headers)
 		{
 			// GetBytes で簡単にできます。
-			return BytesReaders.GetBytes();
+			return headers.GetBytes();
 		}
 
 		/// <summary>
@@ -417,28 +417,28 @@ namespace JalvaRia.Net.Dkim
 			byte[] remoteDkimHeader = Encoding.UTF8.GetBytes(source);
 
 			// DKIM Verify 用にデータを作成する
-			BytesReader BytesReader = new BytesReader();
+			BytesReader canonReader = new BytesReader();
 
 			// relaxed の場合すべて大文字小文字を区別しないためすべて
 			if (canonAlgorithm == DkimCanonAlgorithms.relaxed)
 			{
 				// Under relaxed the lowercase header name and its colon are prepended, as in
 				// CanonicalizeHeader_Relaxed; CanonicalizeHeaderPart keeps only the value.
-				BytesReader.Append(Encoding.UTF8.GetBytes(HeaderName.DKIMSignature.ToLower() + ":"));
+				canonReader.Append(Encoding.UTF8.GetBytes(HeaderName.DKIMSignature.ToLower() + ":"));
 			}
 
 			// ドメインキーの追加
-			BytesReader.Append(canonAlgorithm == DkimCanonAlgorithms.simple
+			canonReader.Append(canonAlgorithm == DkimCanonAlgorithms.simple
 
 				? remoteDkimHeader
 
 				: CanonicalizeHeaderPart(remoteDkimHeader));
 
 			// 操作位置の初期化
-			BytesReader.Seek(0, System.IO.SeekOrigin.Begin);
+			canonReader.Seek(0, System.IO.SeekOrigin.Begin);
 
 			// 値を返します。
-			return BytesReader.PeekToEnd();
+			return canonReader.PeekToEnd();
 		}
 
 		#endregion CanonicalizeDkimHeader
@@ -486,12 +486,10 @@ namespace JalvaRia.Net.Dkim
 				}
 			}
 
-			// This cast needs the returned array to convert to BytesReader; the conversion
-			// operator lives in BytesReader.
-			BytesReader headerByte = (BytesReader)(
+			BytesReader headerByte =
 				dkimConfiguration.HeaderCanonAlgorithms == DkimCanonAlgorithms.simple
 					? CanonicalizeHeader_Simple(readHeaders)
-					: CanonicalizeHeader_Relaxed(readHeaders));
+					: CanonicalizeHeader_Relaxed(readHeaders);
 
 
 			// 最後に配列にDKIM-Signatureを追加する

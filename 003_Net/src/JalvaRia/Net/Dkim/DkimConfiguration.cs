@@ -468,7 +468,7 @@ namespace JalvaRia.Net.Dkim
 
 				// rsa-sha1 の場合は sha-1 、それ以外は sha-256
 				this.hashAlgorithm =
-					String.Compare(this.hashAlgorithms, Manes.Rsa_sha1, true) == 0
+					String.Compare(this.hashAlgorithms, AlgorithmNames.Rsa_sha1, true) == 0
 						? DkimHashAlgorithm.sha1
 						: DkimHashAlgorithm.sha256;
 			}
@@ -635,7 +635,7 @@ namespace JalvaRia.Net.Dkim
 			{
 				hashAlgorithm = value;
 
-				this.hashAlgorithms = hashAlgorithm == DkimHashAlgorithm.sha256 ? Manes.Rsa_sha256 : Manes.Rsa_sha1;
+				this.hashAlgorithms = hashAlgorithm == DkimHashAlgorithm.sha256 ? AlgorithmNames.Rsa_sha256 : AlgorithmNames.Rsa_sha1;
 			}
 		}
 
@@ -683,7 +683,7 @@ namespace JalvaRia.Net.Dkim
 		/// Text before the first '/' is the header algorithm and the rest is the body algorithm;
 		/// with no '/' the body algorithm is simple.
 		/// </summary>
-		private void SetFromCanonicalization(string conon)
+		private void SetFromCanonicalization(string canonicalization)
 		{
 			// Only the first '/' splits the text, so the body part keeps any later '/' characters.
 			const string in_char = "/";
@@ -691,12 +691,10 @@ namespace JalvaRia.Net.Dkim
 			// or unknown text.
 			const string default_canon = "";
 
-			string header = conon;
-
 			// 区切り文字の位置
-			Int32 lastof = header.IndexOf(in_char);
+			Int32 lastof = canonicalization.IndexOf(in_char);
 
-			string headerResult = header;
+			string headerResult = canonicalization;
 
 			string bodyResult = default_canon;
 
@@ -704,20 +702,20 @@ namespace JalvaRia.Net.Dkim
 			if (lastof != -1)
 			{
 				// 最初から文字列を拾う
-				headerResult = header.Substring(0, lastof);
+				headerResult = canonicalization.Substring(0, lastof);
 
 				// /以降をデータとして取得
-				bodyResult = header.Substring(lastof + 1);
+				bodyResult = canonicalization.Substring(lastof + 1);
 			}
 
 			// HeaderCanon の設定
 			// relaxed が指定された場合は 1 デフォルトは 0
 			HeaderCanonAlgorithms = String.Compare(
-				headerResult, Manes.Relaxed, true) == 0 ? DkimCanonAlgorithms.relaxed : DkimCanonAlgorithms.simple;
+				headerResult, AlgorithmNames.Relaxed, true) == 0 ? DkimCanonAlgorithms.relaxed : DkimCanonAlgorithms.simple;
 
 			// BodyCanon の設定
 			BodyCanonAlgorithms = String.Compare(
-				bodyResult, Manes.Relaxed, true) == 0 ? DkimCanonAlgorithms.relaxed : DkimCanonAlgorithms.simple;
+				bodyResult, AlgorithmNames.Relaxed, true) == 0 ? DkimCanonAlgorithms.relaxed : DkimCanonAlgorithms.simple;
 		}
 	}
 }
