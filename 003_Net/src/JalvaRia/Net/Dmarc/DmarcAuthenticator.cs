@@ -235,7 +235,7 @@ namespace JalvaRia.Net.Dmarc
         {
             DkimAuthenticationContext dkimContext = null;
             SpfAuthenticationContext spfContext = null;
-            this.DmarcContext.LogBuilder.Write(StringTable.Get(116957), new object[] { });
+            this.DmarcContext.LogBuilder.Write(StringTable.Get(116957));
             AsyncAction dkimVerifyTask = AsyncAction.SharedGate.StartNew(new NF20Extension.Tasks.Action(delegate()
             {
                 DkimAuthenticator dka = new DkimAuthenticator();
@@ -249,14 +249,14 @@ namespace JalvaRia.Net.Dmarc
                 catch (Exception err)
                 {
                     this.DmarcContext.LogBuilder.Write(StringTable.Get(16038), err.ToString());
-                    this.DmarcContext.LogBuilder.Write(StringTable.Get(16001), new object[] { });
-                    this.DmarcContext.LogBuilder.Write(dka.Context.LogBuilder.Log, new object[] { });
+                    this.DmarcContext.LogBuilder.Write(StringTable.Get(16001));
+                    this.DmarcContext.LogBuilder.Write(dka.Context.LogBuilder.Log);
                     dkimContext = new DkimAuthenticationContext();
                     dkimContext.Result = DkimResult.permerror;
                     dkimContext.Description = StringTable.Get(15980);
                 }
             }), TaskCreationOptions.LongRunning);
-            this.DmarcContext.LogBuilder.Write(StringTable.Get(116915), new object[] { });
+            this.DmarcContext.LogBuilder.Write(StringTable.Get(116915));
             AsyncAction spfVerifyTask = AsyncAction.SharedGate.StartNew(new NF20Extension.Tasks.Action(delegate()
             {
                 SpfAuthenticator spfAuth = new SpfAuthenticator();
@@ -268,18 +268,18 @@ namespace JalvaRia.Net.Dmarc
                 catch (Exception err)
                 {
                     this.DmarcContext.LogBuilder.Write(StringTable.Get(15955), err.ToString());
-                    this.DmarcContext.LogBuilder.Write(StringTable.Get(14323), new object[] { });
+                    this.DmarcContext.LogBuilder.Write(StringTable.Get(14323));
                     this.DmarcContext.LogBuilder.Write(spfAuth.Context.LogBuilder.Log);
                     spfContext = new SpfAuthenticationContext();
                     spfContext.Result = SpfResult.permerror;
                 }
             }), TaskCreationOptions.LongRunning);
-            this.DmarcContext.LogBuilder.Write(StringTable.Get(116880), new object[] { });
+            this.DmarcContext.LogBuilder.Write(StringTable.Get(116880));
             AsyncAction.WaitAllOf(new AsyncAction[] { spfVerifyTask, dkimVerifyTask });
-            this.DmarcContext.LogBuilder.Write(StringTable.Get(116862), new object[] { });
+            this.DmarcContext.LogBuilder.Write(StringTable.Get(116862));
             this.DmarcContext.LogBuilder.Write(spfContext.LogBuilder.Log);
             this.DmarcContext.LogBuilder.Write(dkimContext.LogBuilder.Log);
-            this.DmarcContext.LogBuilder.Write(StringTable.Get(116817), new object[] { });
+            this.DmarcContext.LogBuilder.Write(StringTable.Get(116817));
             return Authenticate(smtpMailFromAddressOrHeloDomain, headerMailFrom, dkimContext, spfContext);
         }
 
@@ -345,14 +345,14 @@ namespace JalvaRia.Net.Dmarc
             {
                 return ctx.Result;
             }
-            string cmp1 = ctx.SenderDomain;
-            string cmp2 = MailAddress.GetDomainOfAddress(headerMailFrom);
-            if (string.Compare(cmp2, cmp1, true) == 0)
+            string spfDomain = ctx.SenderDomain;
+            string headerDomain = MailAddress.GetDomainOfAddress(headerMailFrom);
+            if (string.Compare(headerDomain, spfDomain, true) == 0)
             {
                 return ctx.Result;
             }
 
-            if (!MailAddress.IsParentDomainOf(cmp2, cmp1))
+            if (!MailAddress.IsParentDomainOf(headerDomain, spfDomain))
             {
                 return SpfResult.fail;
             }
@@ -375,20 +375,20 @@ namespace JalvaRia.Net.Dmarc
             {
                 return ctx.Result;
             }
-            string cmp1 = ctx.Dkim.Domain;
-            string cmp2 = string.Empty;
+            string dkimDomain = ctx.Dkim.Domain;
+            string headerDomain = string.Empty;
             int pos = headerMailFrom.IndexOf('@');
             if (pos != -1)
             {
-                cmp2 = headerMailFrom.Substring(pos + 1).Trim();
+                headerDomain = headerMailFrom.Substring(pos + 1).Trim();
             }
 
-            if (string.Compare(cmp2, cmp1, true) == 0)
+            if (string.Compare(headerDomain, dkimDomain, true) == 0)
             {
                 return ctx.Result;
             }
 
-            if (!MailAddress.IsParentDomainOf(cmp1, cmp2))
+            if (!MailAddress.IsParentDomainOf(dkimDomain, headerDomain))
             {
                 return DkimResult.fail;
             }
@@ -442,7 +442,7 @@ namespace JalvaRia.Net.Dmarc
                 this.DmarcContext.LogBuilder.Write(StringTable.Get(117057), err.Message);
                 this.DmarcContext.Result = DmarcResult.permerror;
             }
-            string topDomain = TypeNameMatcher.TrimKnownSuffix(domain);
+            string topDomain = PublicSuffixMatcher.TrimKnownSuffix(domain);
             if (string.Compare(topDomain, domain, true) == 0) return false;
             this.DmarcContext.OrganizationalDomain = topDomain;
             return this.CheckDmarcRecord(topDomain);
