@@ -95,11 +95,11 @@ namespace JalvaRia.Net.Spf
         /// <summary>
         /// Parses a modifier string that following a string "mechanism"
         /// </summary>
-        private LabeledValue ParseMechString(string input)
+        private SpfMechanismArgs ParseMechString(string input)
         {
-            LabeledValue spmech = default(LabeledValue);
-            spmech.Text = string.Empty;
-            spmech.Label = string.Empty;
+            SpfMechanismArgs spmech = default(SpfMechanismArgs);
+            spmech.CidrText = string.Empty;
+            spmech.Target = string.Empty;
 
             string target = input;
 
@@ -109,7 +109,7 @@ namespace JalvaRia.Net.Spf
             // intact.
             if(index != -1)
             {
-                spmech.Text = target.Substring(index + 1).Trim();
+                spmech.CidrText = target.Substring(index + 1).Trim();
                 target = target.Substring(0, index);
             }
 
@@ -117,37 +117,37 @@ namespace JalvaRia.Net.Spf
             // Returns a string that a "mechanism" have
             index = target.IndexOf(':');
             // The first ":" is used, so "ip6:2001:db8::" keeps every colon of the address in
-            // Label. Without a ":", Label stays empty and Values stays null.
+            // Target. Without a ":", Target stays empty and Targets stays null.
             if (index != -1)
             {
-                spmech.Label = target.Substring(index + 1).Trim();
+                spmech.Target = target.Substring(index + 1).Trim();
 
-                if (!(string.IsNullOrEmpty(spmech.Label)) && spmech.Label.IndexOf('%') != -1)
+                if (!(string.IsNullOrEmpty(spmech.Target)) && spmech.Target.IndexOf('%') != -1)
                 {
                     // Macro expansion yields one string per distinct expansion across all sender
-                    // addresses, so Values may hold several domains.
-                    string[] ipStr = ConvertMacro(spmech.Label);
-                    spmech.Values = ipStr;
+                    // addresses, so Targets may hold several domains.
+                    string[] ipStr = ConvertMacro(spmech.Target);
+                    spmech.Targets = ipStr;
 
                     for (int i = 0; i < ipStr.Length; i++)
                     {
-                        Context.LogBuilder.Write("A domain string has been expanded formacro string \"{0}\". [{1}]", spmech.Label, ipStr[i]);
+                        Context.LogBuilder.Write("A domain string has been expanded formacro string \"{0}\". [{1}]", spmech.Target, ipStr[i]);
                     }
                 }
                 else
                 {
-                    spmech.Values = new string[] { spmech.Label };
+                    spmech.Targets = new string[] { spmech.Target };
                 }
             }
 
 
             // Returns a value that a "dual-cidr-length" have
-            if (!int.TryParse(spmech.Text, out spmech.Number))
+            if (!int.TryParse(spmech.CidrText, out spmech.CidrLength))
             {
                 // A missing or non-numeric length falls back to 128, which covers a whole IPv6
                 // address. The comparison log caps it to the address bit length, for example 32
                 // for IPv4.
-                spmech.Number = 128;
+                spmech.CidrLength = 128;
             }
 
             return spmech;
@@ -406,7 +406,7 @@ namespace JalvaRia.Net.Spf
             }
 
             // An empty return makes the include and redirect callers raise permerror.
-            Context.LogBuilder.Write("There was no SPF-record.", new object[] { });
+            Context.LogBuilder.Write("There was no SPF-record.");
 
             // Fails
             return string.Empty;
@@ -660,14 +660,14 @@ namespace JalvaRia.Net.Spf
         {
             Context.LogBuilder.Write("Mechanism \"a\", \"{0}\"", mech);
 
-            // spmech.Number carries the CIDR length. Without "/n" it is 128, which covers the
+            // spmech.CidrLength carries the CIDR length. Without "/n" it is 128, which covers the
             // whole address.
-            LabeledValue spmech = ParseMechString(mech);
+            SpfMechanismArgs spmech = ParseMechString(mech);
 
 
             // The domain string is at RFC4408 section 5.4.
             // If there is no domain string, use senderDomain-wide specification value as default
-            string[] srcArray = (spmech.Values == null || spmech.Values.Length == 0) ? new string[] { compDomain } : spmech.Values;
+            string[] srcArray = (spmech.Targets == null || spmech.Targets.Length == 0) ? new string[] { compDomain } : spmech.Targets;
 
 
             // Hosts reached through an "mx" lookup pass false, so they do not add to the lookup
@@ -708,7 +708,7 @@ namespace JalvaRia.Net.Spf
                 for (int k = 0; k < aData.Length; k++)
                 {
                     // Checks a hit between non-expanded address string and IP one
-                    if (EvalIPCidr(Context.SenderIPAddressList, aData[k].Address, spmech.Number))
+                    if (EvalIPCidr(Context.SenderIPAddressList, aData[k].Address, spmech.CidrLength))
                     {
                         // Hit!
                         return true;
@@ -739,12 +739,12 @@ namespace JalvaRia.Net.Spf
             Context.LogBuilder.Write("Mechanism \"mx\", \"{0}\"", mech);
 
             // As with "a", a "/n" suffix sets the CIDR length used for every MX host address.
-            LabeledValue spmech = ParseMechString(mech);
+            SpfMechanismArgs spmech = ParseMechString(mech);
 
 
             // The domain string is at RFC4408 section 5.5.
             // If there is no domain string, use senderDomain-wide specification value as default
-            string[] srcArray = (spmech.Values == null || spmech.Values.Length == 0) ? new string[] { compDomain } : spmech.Values;
+            string[] srcArray = (spmech.Targets == null || spmech.Targets.Length == 0) ? new string[] { compDomain } : spmech.Targets;
 
 
             for (int i = 0; i < srcArray.Length; i++)
@@ -782,7 +782,7 @@ namespace JalvaRia.Net.Spf
 
                     // Each MX host name is checked as "a:host/cidr" against every sender address,
                     // with the CIDR length parsed here.
-                    if (EvalMechA(string.Format("a:{0}/{1}", mx.NameExchange, spmech.Number), compDomain, false))
+                    if (EvalMechA(string.Format("a:{0}/{1}", mx.NameExchange, spmech.CidrLength), compDomain, false))
                     {
                         // Hit!
                         return true;
@@ -868,12 +868,12 @@ namespace JalvaRia.Net.Spf
             // ``````````````````````````````
             if (_DisablePtrCheck)
             {
-                Context.LogBuilder.Write("\"ptr\" mechanism has been turned off by the program setting.", new object[] { });
+                Context.LogBuilder.Write("\"ptr\" mechanism has been turned off by the program setting.");
 
                 return false; // Fails;
             }
 
-            LabeledValue spmech = ParseMechString(mech);
+            SpfMechanismArgs spmech = ParseMechString(mech);
 
             // Only the first sender address is checked here, not the whole sender list.
             string senderIP = Context.SenderIPAddress.ToString();
@@ -883,7 +883,7 @@ namespace JalvaRia.Net.Spf
 
             // A domain after "ptr:" overrides the sender domain as the required parent of each PTR
             // name.
-            string compDomain = (!string.IsNullOrEmpty(spmech.Label)) ? spmech.Label : Context.SenderDomain;
+            string compDomain = (!string.IsNullOrEmpty(spmech.Target)) ? spmech.Target : Context.SenderDomain;
 
             DNS_PTR_DATA[] ptrArray = DnsProvider.QueryPTR(senderIP, DnsQueryOptions.DNS_QUERY_STANDARD);
 
@@ -911,21 +911,21 @@ namespace JalvaRia.Net.Spf
 
 
             // Returns a string without qualifier
-            LabeledValue spMech = ParseMechString(mech);
+            SpfMechanismArgs spMech = ParseMechString(mech);
 
 
             IPAddress modifierIP;
 
             // An empty or unparsable address makes the mechanism a non-match, not an error, and
             // evaluation continues with the next term.
-            if (spMech.Label.Length == 0 || !IPAddress.TryParse(spMech.Label, out modifierIP))
+            if (spMech.Target.Length == 0 || !IPAddress.TryParse(spMech.Target, out modifierIP))
             {
-                Context.LogBuilder.Write("Can't parse IP address in the mechanism.", new object[] { });
+                Context.LogBuilder.Write("Can't parse IP address in the mechanism.");
 
                 return false; // Fails
             }
 
-            return EvalIPCidr(senderIPAddressList, modifierIP, spMech.Number);
+            return EvalIPCidr(senderIPAddressList, modifierIP, spMech.CidrLength);
         }
 
 
@@ -1040,23 +1040,23 @@ namespace JalvaRia.Net.Spf
         {
             Context.LogBuilder.Write("Mechanism \"exists\", \"{0}\"", mech);
 
-            LabeledValue spmech = ParseMechString(mech);
+            SpfMechanismArgs spmech = ParseMechString(mech);
 
-            // Without a ":", Label is empty and Values is null, so this early return also keeps
-            // the loop below from touching Values.
-            if (spmech.Label.Length == 0)
+            // Without a ":", Target is empty and Targets is null, so this early return also keeps
+            // the loop below from touching Targets.
+            if (spmech.Target.Length == 0)
             {
-                Context.LogBuilder.Write("\"exists\" mechanism may have a target domain after \":\"", new object[] { });
+                Context.LogBuilder.Write("\"exists\" mechanism may have a target domain after \":\"");
                 return false; // Fails
             }
 
-            for (int i = 0; i < spmech.Values.Length; i++)
+            for (int i = 0; i < spmech.Targets.Length; i++)
             {
-                Context.LogBuilder.Write("Search A-record for \"{0}\"", spmech.Values[i]);
+                Context.LogBuilder.Write("Search A-record for \"{0}\"", spmech.Targets[i]);
 
-                if (!ContainMacro(spmech.Values[i]))
+                if (!ContainMacro(spmech.Targets[i]))
                 {
-                    DNS_A_DATA[] aData = DnsProvider.QueryA(spmech.Values[i], DnsQueryOptions.DNS_QUERY_STANDARD);
+                    DNS_A_DATA[] aData = DnsProvider.QueryA(spmech.Targets[i], DnsQueryOptions.DNS_QUERY_STANDARD);
                     Context.LogBuilder.Write("A-record exists: {0}", aData.Length != 0);
 
                     if (aData.Length != 0)
