@@ -8,14 +8,14 @@ internal class AsyncAction {
     /// <summary>
     /// One starter instance shared by every task in the process.
     /// </summary>
-    static readonly TaskStarter sharedGate = new TaskStarter();
+    static readonly TaskStarter sharedStarter = new TaskStarter();
     Action work;
 
     /// <summary>
     /// Gets the shared task starter
     /// </summary>
-    public static TaskStarter SharedGate {
-        get { return sharedGate; }
+    public static TaskStarter SharedStarter {
+        get { return sharedStarter; }
     }
 
     Boolean isFinished;
@@ -89,24 +89,24 @@ internal class AsyncAction {
     /// </summary>
     /// <param name="tasks">Task List</param>
     public static void WaitAllOf(params AsyncAction[] tasks) {
-        WaitHandle[] wh_array = new WaitHandle[tasks.Length];
+        WaitHandle[] handles = new WaitHandle[tasks.Length];
         for (int i = 0; i < tasks.Length; i++) {
-            wh_array[i] = tasks[i].Done;
+            handles[i] = tasks[i].Done;
         }
         // WaitHandle.WaitAll takes at most 64 handles, and on an STA thread it throws.
-        WaitHandle.WaitAll(wh_array);
+        WaitHandle.WaitAll(handles);
     }
     /// <summary>
     /// Waits until any task of the list has finished executing
     /// </summary>
     /// <param name="tasks">Task List</param>
     public static int WaitAnyOf(params AsyncAction[] tasks) {
-        WaitHandle[] wh_array = new WaitHandle[tasks.Length];
+        WaitHandle[] handles = new WaitHandle[tasks.Length];
         for (int i = 0; i < tasks.Length; i++) {
-            wh_array[i] = tasks[i].Done;
+            handles[i] = tasks[i].Done;
         }
         // Returns the index of the first task whose handle is signalled, in the order the tasks
         // were passed.
-        return WaitHandle.WaitAny(wh_array);
+        return WaitHandle.WaitAny(handles);
     }
 }

@@ -5,15 +5,15 @@ using System.Text;
 internal class CharStripper
 {
     /// <summary>
-    /// Removes every space and tab. The loops run at most once each, and null comes back as null.
+    /// Removes every space and tab; null comes back as null.
     /// </summary>
     static public string StripChars(string value)
     {
-        while (value != null)
+        if (value != null)
         {
             // Remove all spaces and tabs
             int leftPos = value.IndexOfAny(" 	".ToCharArray());
-            while (leftPos != -1)
+            if (leftPos != -1)
             {
                 StringBuilder retVal = new StringBuilder();
                 for (int i = 0; i < value.Length; i++)

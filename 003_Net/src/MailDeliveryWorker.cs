@@ -117,7 +117,7 @@ class MailDeliveryWorker
     public void StartQueueProcessing()
     {
         // Runs as a long-running task because ProcessLoop never returns.
-        AsyncAction.SharedGate.Enqueue(new JalvaRia.Net.NF20Extension.Tasks.Action(RunProcessLoop), TaskCreationOptions.LongRunning);
+        AsyncAction.SharedStarter.Enqueue(new JalvaRia.Net.NF20Extension.Tasks.Action(RunProcessLoop), TaskCreationOptions.LongRunning);
     }
 
     private void ProcessLoop()

@@ -16,131 +16,22 @@ internal class SmtpTransport : IDisposable
     /// <summary>
     /// Occurs repeatedly while a blocking operation waits to complete.
     /// </summary>
-    public event EventHandler<SmtpCommonEventArgs> Waiting
-    {
-        // Lock-free subscribe: combine with the snapshot and publish only if the field still holds
-        // that snapshot, otherwise retry with the value another thread stored. The same pattern is
-        // used by every accessor below.
-        add
-        {
-            EventHandler<SmtpCommonEventArgs> eventHandler = this.waiting;
-            EventHandler<SmtpCommonEventArgs> eventHandler2;
-            do
-            {
-                eventHandler2 = eventHandler;
-                EventHandler<SmtpCommonEventArgs> value2 = (EventHandler<SmtpCommonEventArgs>)System.Delegate.Combine(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<SmtpCommonEventArgs>>(ref this.waiting, value2, eventHandler2);
-            }
-            while ((object)eventHandler != (object)eventHandler2);
-        }
-        // Lock-free unsubscribe; retries until no other thread has changed the handler list
-        // between the read and the exchange.
-        remove
-        {
-            EventHandler<SmtpCommonEventArgs> eventHandler = this.waiting;
-            EventHandler<SmtpCommonEventArgs> eventHandler2;
-            do
-            {
-                eventHandler2 = eventHandler;
-                EventHandler<SmtpCommonEventArgs> value2 = (EventHandler<SmtpCommonEventArgs>)System.Delegate.Remove(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<SmtpCommonEventArgs>>(ref this.waiting, value2, eventHandler2);
-            }
-            while ((object)eventHandler != (object)eventHandler2);
-        }
-    }
+    public event EventHandler<SmtpCommonEventArgs> Waiting;
 
     /// <summary>
     /// Occurs when the connection to the server is established.
     /// </summary>
-    public event EventHandler<SmtpCommonEventArgs> Connected
-    {
-        add
-        {
-            EventHandler<SmtpCommonEventArgs> eventHandler = this.connected;
-            EventHandler<SmtpCommonEventArgs> eventHandler2;
-            do
-            {
-                eventHandler2 = eventHandler;
-                EventHandler<SmtpCommonEventArgs> value2 = (EventHandler<SmtpCommonEventArgs>)System.Delegate.Combine(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<SmtpCommonEventArgs>>(ref this.connected, value2, eventHandler2);
-            }
-            while ((object)eventHandler != (object)eventHandler2);
-        }
-        remove
-        {
-            EventHandler<SmtpCommonEventArgs> eventHandler = this.connected;
-            EventHandler<SmtpCommonEventArgs> eventHandler2;
-            do
-            {
-                eventHandler2 = eventHandler;
-                EventHandler<SmtpCommonEventArgs> value2 = (EventHandler<SmtpCommonEventArgs>)System.Delegate.Remove(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<SmtpCommonEventArgs>>(ref this.connected, value2, eventHandler2);
-            }
-            while ((object)eventHandler != (object)eventHandler2);
-        }
-    }
+    public event EventHandler<SmtpCommonEventArgs> Connected;
 
     /// <summary>
     /// Represents the event method what is called when the connection socket is SSL enabled.
     /// </summary>
-    public event EventHandler<SmtpCommonEventArgs> Secured
-    {
-        add
-        {
-            EventHandler<SmtpCommonEventArgs> eventHandler = this.secured;
-            EventHandler<SmtpCommonEventArgs> eventHandler2;
-            do
-            {
-                eventHandler2 = eventHandler;
-                EventHandler<SmtpCommonEventArgs> value2 = (EventHandler<SmtpCommonEventArgs>)System.Delegate.Combine(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<SmtpCommonEventArgs>>(ref this.secured, value2, eventHandler2);
-            }
-            while ((object)eventHandler != (object)eventHandler2);
-        }
-        remove
-        {
-            EventHandler<SmtpCommonEventArgs> eventHandler = this.secured;
-            EventHandler<SmtpCommonEventArgs> eventHandler2;
-            do
-            {
-                eventHandler2 = eventHandler;
-                EventHandler<SmtpCommonEventArgs> value2 = (EventHandler<SmtpCommonEventArgs>)System.Delegate.Remove(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<SmtpCommonEventArgs>>(ref this.secured, value2, eventHandler2);
-            }
-            while ((object)eventHandler != (object)eventHandler2);
-        }
-    }
+    public event EventHandler<SmtpCommonEventArgs> Secured;
 
     /// <summary>
     /// Occurs during smtp client user validates remote certificate.
     /// </summary>
-    public event EventHandler<ValidateSslPolicyEventArgs> SslPolicyValidating
-    {
-        add
-        {
-            EventHandler<ValidateSslPolicyEventArgs> eventHandler = this.sslPolicyValidating;
-            EventHandler<ValidateSslPolicyEventArgs> eventHandler2;
-            do
-            {
-                eventHandler2 = eventHandler;
-                EventHandler<ValidateSslPolicyEventArgs> value2 = (EventHandler<ValidateSslPolicyEventArgs>)System.Delegate.Combine(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<ValidateSslPolicyEventArgs>>(ref this.sslPolicyValidating, value2, eventHandler2);
-            }
-            while ((object)eventHandler != (object)eventHandler2);
-        }
-        remove
-        {
-            EventHandler<ValidateSslPolicyEventArgs> eventHandler = this.sslPolicyValidating;
-            EventHandler<ValidateSslPolicyEventArgs> eventHandler2;
-            do
-            {
-                eventHandler2 = eventHandler;
-                EventHandler<ValidateSslPolicyEventArgs> value2 = (EventHandler<ValidateSslPolicyEventArgs>)System.Delegate.Remove(eventHandler2, value);
-                eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler<ValidateSslPolicyEventArgs>>(ref this.sslPolicyValidating, value2, eventHandler2);
-            }
-            while ((object)eventHandler != (object)eventHandler2);
-        }
-    }
+    public event EventHandler<ValidateSslPolicyEventArgs> SslPolicyValidating;
 
     #endregion // end of Events
 
@@ -185,14 +76,6 @@ internal class SmtpTransport : IDisposable
 
     private int ioTimeout = 60;
     private SmtpServer smtpServer;
-
-    private EventHandler<SmtpCommonEventArgs> waiting;
-
-    private EventHandler<SmtpCommonEventArgs> connected;
-
-    private EventHandler<SmtpCommonEventArgs> secured;
-
-    private EventHandler<ValidateSslPolicyEventArgs> sslPolicyValidating;
 
     private IPEndPoint localEndPoint;
 
@@ -463,7 +346,7 @@ internal class SmtpTransport : IDisposable
     /// </summary>
     private void OnWaiting()
     {
-        System.EventHandler<SmtpCommonEventArgs> waiting = this.waiting;
+        System.EventHandler<SmtpCommonEventArgs> waiting = this.Waiting;
         if (waiting != null)
         {
             SmtpCommonEventArgs smtpEventArgs = new SmtpCommonEventArgs();
@@ -477,7 +360,7 @@ internal class SmtpTransport : IDisposable
 
     private void OnConnected()
     {
-        System.EventHandler<SmtpCommonEventArgs> connected = this.connected;
+        System.EventHandler<SmtpCommonEventArgs> connected = this.Connected;
         if (connected != null)
         {
             SmtpCommonEventArgs smtpEventArgs = new SmtpCommonEventArgs();
@@ -494,7 +377,7 @@ internal class SmtpTransport : IDisposable
     /// </summary>
     private void OnSecured()
     {
-        System.EventHandler<SmtpCommonEventArgs> secured = this.secured;
+        System.EventHandler<SmtpCommonEventArgs> secured = this.Secured;
         if (secured != null)
         {
             SmtpCommonEventArgs smtpEventArgs = new SmtpCommonEventArgs();
@@ -514,14 +397,14 @@ internal class SmtpTransport : IDisposable
     private bool RemoteCertificateValidating(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate,
                                                   System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
     {
-        System.EventHandler<ValidateSslPolicyEventArgs> sslPolicyValidating = this.sslPolicyValidating;
+        System.EventHandler<ValidateSslPolicyEventArgs> sslPolicyValidating = this.SslPolicyValidating;
         if (sslPolicyValidating == null)
         {
             return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
         }
         ValidateSslPolicyEventArgs validateSslPolicyEventArgs = new ValidateSslPolicyEventArgs(certificate, chain, sslPolicyErrors);
         // The handler is invoked through the field rather than the local copy taken above.
-        this.sslPolicyValidating(this, validateSslPolicyEventArgs);
+        this.SslPolicyValidating(this, validateSslPolicyEventArgs);
         if (validateSslPolicyEventArgs.IsTerminateOperation)
         {
             throw new System.Exception(StringTable.bfd(6321));

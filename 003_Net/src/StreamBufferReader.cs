@@ -90,9 +90,9 @@ class StreamBufferReader
 
             // Byte distance between the line-end position and the buffer start is the length of
             // the returned line.
-            byte[] temp2 = new byte[contentReader - buffer];
-            buffer.Read(temp2, 0, temp2.Length);
-            this.SetBytes(temp2);
+            byte[] lineBytes = new byte[contentReader - buffer];
+            buffer.Read(lineBytes, 0, lineBytes.Length);
+            this.SetBytes(lineBytes);
             // Returns false when a line break was found, true when the rest of the buffer was
             // taken to the end.
             return eof;

@@ -107,7 +107,7 @@ namespace JalvaRia.Net.Dkim
             for(int index = 0; index < dkimHeaders.Length && index <  5; index++)
             {
                 int taskIndex = index;//required since its a closure 
-                AsyncAction task = AsyncAction.SharedGate.StartNew(new JalvaRia.Net.NF20Extension.Tasks.Action(()=>{
+                AsyncAction task = AsyncAction.SharedStarter.StartNew(new JalvaRia.Net.NF20Extension.Tasks.Action(()=>{
                     // Each worker takes this authenticator's DNS provider and flags.
                     DkimAuthenticator authenticator = new DkimAuthenticator(_dnsProvider);
                     authenticator.IgnoreBodyHashError = this.IgnoreBodyHashError;

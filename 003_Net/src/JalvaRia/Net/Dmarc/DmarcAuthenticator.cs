@@ -236,7 +236,7 @@ namespace JalvaRia.Net.Dmarc
             DkimAuthenticationContext dkimContext = null;
             SpfAuthenticationContext spfContext = null;
             this.DmarcContext.LogBuilder.Write(StringTable.Get(116957));
-            AsyncAction dkimVerifyTask = AsyncAction.SharedGate.StartNew(new NF20Extension.Tasks.Action(delegate()
+            AsyncAction dkimVerifyTask = AsyncAction.SharedStarter.StartNew(new NF20Extension.Tasks.Action(delegate()
             {
                 DkimAuthenticator dka = new DkimAuthenticator();
                 try
@@ -257,7 +257,7 @@ namespace JalvaRia.Net.Dmarc
                 }
             }), TaskCreationOptions.LongRunning);
             this.DmarcContext.LogBuilder.Write(StringTable.Get(116915));
-            AsyncAction spfVerifyTask = AsyncAction.SharedGate.StartNew(new NF20Extension.Tasks.Action(delegate()
+            AsyncAction spfVerifyTask = AsyncAction.SharedStarter.StartNew(new NF20Extension.Tasks.Action(delegate()
             {
                 SpfAuthenticator spfAuth = new SpfAuthenticator();
                 try

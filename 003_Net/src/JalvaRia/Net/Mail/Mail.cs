@@ -38,7 +38,7 @@ namespace JalvaRia.Net.Mail
 			get
 			{
 				HeaderCollection headerCollection = new HeaderCollection();
-				string[] array = new string[]
+				string[] names = new string[]
 				{
 					HeaderName.X_Sender,
 					HeaderName.X_Rcpt_To,
@@ -54,10 +54,8 @@ namespace JalvaRia.Net.Mail
 					HeaderName.DispositionNotificationTo,
 					HeaderName.MessageID
 				};
-				string[] array2 = array;
-				for (int i = 0; i < array2.Length; i++)
+				foreach (string name in names)
 				{
-					string name = array2[i];
 					headerCollection.Add(new Header(name, string.Empty));
 				}
 				return headerCollection;
@@ -167,8 +165,8 @@ namespace JalvaRia.Net.Mail
 				// is absent. This keeps plain text ahead of html inside the alternative part.
 				if (!this.BodyMimeRoot.Children.Contains(this.RelativeHtmlPart))
 				{
-					int num = this.BodyMimeRoot.Children.FindIndex((MimePart p) => (object)p == (object)this.RelativeTextPart);
-					this.BodyMimeRoot.Children.Insert((num == -1) ? 0 : (num + 1), this.RelativeHtmlPart);
+					int textIndex = this.BodyMimeRoot.Children.FindIndex((MimePart p) => p == this.RelativeTextPart);
+					this.BodyMimeRoot.Children.Insert((textIndex == -1) ? 0 : (textIndex + 1), this.RelativeHtmlPart);
 				}
 			}
 		}
@@ -470,16 +468,15 @@ namespace JalvaRia.Net.Mail
 		/// </summary>
 		private MimePart ProcessNestedRelative(MimePart root)
 		{
-			bool flag = string.Compare(root.ContentType, HeaderName.MultiPartAlternative, true) == 0;
 			MimePart result;
-			if (!flag)
+			if (string.Compare(root.ContentType, HeaderName.MultiPartAlternative, true) != 0)
 			{
 				result = root;
 			}
 			else
 			{
-				Attachment[] array = this.Attachments.FindAll((Attachment a) => a.ContentID.Length > 0);
-				if (array.Length == 0)
+				Attachment[] inlineAttachments = this.Attachments.FindAll((Attachment a) => a.ContentID.Length > 0);
+				if (inlineAttachments.Length == 0)
 				{
 					result = root;
 				}
@@ -489,10 +486,8 @@ namespace JalvaRia.Net.Mail
 					mimePart.ContentType = HeaderName.MultiPartRelated;
 					mimePart.Boundary = BoundaryGenerator.NewBoundary(2);
 					mimePart.Children.Add(root);
-					Attachment[] array2 = array;
-					for (int i = 0; i < array2.Length; i++)
+					foreach (Attachment attachment in inlineAttachments)
 					{
-						Attachment attachment = array2[i];
 						mimePart.Children.Add(attachment.ToMimePart());
 					}
 					result = mimePart;
@@ -507,18 +502,17 @@ namespace JalvaRia.Net.Mail
 		/// </summary>
 		private MimePart ProcessTopHave(MimePart root)
 		{
-			bool flag = string.Compare(root.ContentType, HeaderName.MultiPartRelated, true) == 0;
-			Attachment[] array;
-			if (flag)
+			Attachment[] attachments;
+			if (string.Compare(root.ContentType, HeaderName.MultiPartRelated, true) == 0)
 			{
-				array = this.Attachments.FindAll((Attachment a) => a.ContentID.Length == 0);
+				attachments = this.Attachments.FindAll((Attachment a) => a.ContentID.Length == 0);
 			}
 			else
 			{
-				array = this.Attachments.ToArray();
+				attachments = this.Attachments.ToArray();
 			}
 			MimePart result;
-			if (array.Length == 0)
+			if (attachments.Length == 0)
 			{
 				result = root;
 			}
@@ -528,10 +522,8 @@ namespace JalvaRia.Net.Mail
 				mimePart.ContentType = HeaderName.MultiPartMixed;
 				mimePart.Boundary = BoundaryGenerator.NewBoundary(3);
 				mimePart.Children.Add(root);
-				Attachment[] array2 = array;
-				for (int i = 0; i < array2.Length; i++)
+				foreach (Attachment attachment in attachments)
 				{
-					Attachment attachment = array2[i];
 					mimePart.Children.Add(attachment.ToMimePart());
 				}
 				result = mimePart;
@@ -547,13 +539,10 @@ namespace JalvaRia.Net.Mail
 		/// </summary>
 		private MimePart MakeRootMimePart()
 		{
-			MimePart part = this.BuildRelativeRoot();
-			MimePart part2 = this.ProcessNestedRelative(part);
-			MimePart part3 = this.ProcessTopHave(part2);
-			MimePart part4 = part3.RemoveNested();
+			MimePart part = this.ProcessTopHave(this.ProcessNestedRelative(this.BuildRelativeRoot()));
 			// If RemoveNested returns null, an empty part is used so the headers still have a
 			// place to go.
-			MimePart mimePart = part4 ?? new MimePart();
+			MimePart mimePart = part.RemoveNested() ?? new MimePart();
 			mimePart.Headers.InsertRange(0, this.Headers);
 			mimePart.Headers.ReplaceOrAdd(new Header(HeaderName.MimeVersion, "1.0"), true);
 			return mimePart;

@@ -18,8 +18,7 @@ namespace JalvaRia.Net.Smime
             // 以下は相手先の公開鍵の作成です。
             foreach (var certificate in certificates)
             {
-                var RECIPIENT = new CmsRecipient(certificate);
-                var ADD = RECIPIENTS.Add(RECIPIENT);
+                RECIPIENTS.Add(new CmsRecipient(certificate));
             }
 
             var PKCS_METHOD = new EnvelopedCms(CONTENT, new AlgorithmIdentifier(new System.Security.Cryptography.Oid(SmimeEncryptAlgorithmConverter.ToOid(algorithm))));
@@ -33,8 +32,7 @@ namespace JalvaRia.Net.Smime
 
 
             // 出力結果
-            var ENCRYPTED_CONTENT = PKCS_METHOD.Encode();
-            return ENCRYPTED_CONTENT;
+            return PKCS_METHOD.Encode();
         }
 
         byte[] Decrypt(byte[] data, X509Certificate2Collection certificates)
@@ -42,10 +40,8 @@ namespace JalvaRia.Net.Smime
             // 出力結果を含む PKSC Method を作成します。
             var PKCS_METHOD = new EnvelopedCms();
 
-            var ENCRYPTED_EMAIL = data;
-
             // Cryptographic Message syntax のデコードをします。
-            PKCS_METHOD.Decode(ENCRYPTED_EMAIL);
+            PKCS_METHOD.Decode(data);
 
             if (certificates != null)
             {

@@ -17,20 +17,16 @@ namespace JalvaRia.Net.Smime
             // Create a Pkcs message with the message to be signed.
             var PKCS_METHOD = new SignedCms(SIGNED_MAIL_DATA_INFO, detached);
 
-            var SIGNED_BY_CERTIFICATE = certificates;
-
-
-
             // 署名を起動するための情報を保持する参照を作成します。
             // Create a reference to a structure that holds the information for the
             // signer that will initiate the signature.
 
             // The first certificate signs; all of them go into the message.
-            var SIGNED_SECURE_CERTIFICATE = new CmsSigner(SIGNED_BY_CERTIFICATE[0]);
+            var SIGNED_SECURE_CERTIFICATE = new CmsSigner(certificates[0]);
 
-            foreach (var cert in SIGNED_BY_CERTIFICATE)
+            foreach (var cert in certificates)
             {
-                var SIGNED_ADD_CERTIFICATE = SIGNED_SECURE_CERTIFICATE.Certificates.Add(cert);
+                SIGNED_SECURE_CERTIFICATE.Certificates.Add(cert);
             }
 
             SIGNED_SECURE_CERTIFICATE.DigestAlgorithm = new System.Security.Cryptography.Oid(SmimeSignHashAlgorithmConverter.ToOid(algorithm));
