@@ -30,11 +30,11 @@ internal class FileWriter
 	
     public static IAsyncResult BeginWriteFile(string filePath, bool overwrite, byte[] buffer, int offset, int count, AsyncCallback callback, object state) {
 		FileStream file = new FileStream(filePath, overwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.Write);
-		int count2 = (count == 0 ? buffer.Length : count);
+		int length = (count == 0 ? buffer.Length : count);
         // The stream is handed to the result and stays open until EndWriteFile closes it.
         AsyncWriteResult result = new AsyncWriteResult(file, null, callback, state);
         // The internal result from BeginWrite is kept in AsyncWriteResult when the write ends.
-        file.BeginWrite(buffer, offset, count2, new AsyncCallback(result.OnWriteCompleted), state);
+        file.BeginWrite(buffer, offset, length, new AsyncCallback(result.OnWriteCompleted), state);
 		
 		return result;
 	}

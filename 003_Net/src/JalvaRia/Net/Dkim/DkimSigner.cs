@@ -35,10 +35,10 @@ namespace JalvaRia.Net.Dkim
 			try
 			{
 				// ログの開始
-				context.LogBuilder.Write("署名の開始", new object[0]);
+				context.LogBuilder.Write("署名の開始");
 
 				// ドメインキー
-				context.LogBuilder.Write(context.Dkim.ToDkimHeaderString(), new object[0]);
+				context.LogBuilder.Write(context.Dkim.ToDkimHeaderString());
 
 				// 引数例外
 				if (StringUtils.IsNullOrBlank(context.Dkim.Selector)
@@ -60,7 +60,7 @@ namespace JalvaRia.Net.Dkim
 				parser.Load(mailContent);
 
 				// ボディ部の先頭から算出されたハッシュ値の作成
-				context.LogBuilder.Write(@"ボディのハッシュ値生成", new object[0]);
+				context.LogBuilder.Write(@"ボディのハッシュ値生成");
 
 				// bh キーの取得
 				context.Dkim.BodyHash = DkimCanonicalizer.ComputeBodyHash(
@@ -70,20 +70,20 @@ namespace JalvaRia.Net.Dkim
 					context.Dkim.BodyCanonAlgorithms); // Body
 
 				// ボディのハッシュ値
-				context.LogBuilder.Write(context.Dkim.BodyHash, new object[0]);
+				context.LogBuilder.Write(context.Dkim.BodyHash);
 
 				// 署名対象データの作成開始
-				context.LogBuilder.Write("DKIM署名のデータ", new object[0]);
+				context.LogBuilder.Write("DKIM署名のデータ");
 
 				// DKIM Header の簡易正規化
 				byte[] parsedValue = MakeCanonDkimHeader(
 					parser.Headers.GetBytes(), context.Dkim);
 
 				// データの表示
-				context.LogBuilder.Write(Encoding.UTF8.GetString(parsedValue, 0, parsedValue.Length), new object[0]);
+				context.LogBuilder.Write(Encoding.UTF8.GetString(parsedValue, 0, parsedValue.Length));
 
 				// データの表示
-				context.LogBuilder.Write("データの生成の終了", new object[0]);
+				context.LogBuilder.Write("データの生成の終了");
 
 				//------------
 				// メッセージヘッダに対して署名作成
@@ -93,20 +93,20 @@ namespace JalvaRia.Net.Dkim
 				rsaSha.Algorithm = context.Dkim.HashAlgorithm;
 
 				// 開始
-				context.LogBuilder.Write("秘密鍵の復元開始", new object[0]);
+				context.LogBuilder.Write("秘密鍵の復元開始");
 
 				// Signature stays empty until after signing, so the signed copy of the header
 				// carries an empty b=.
 				rsaSha.Init(true, context.PrivateKey);
 
 				// 開始
-				context.LogBuilder.Write("ダイジェスト化開始", new object[0]);
+				context.LogBuilder.Write("ダイジェスト化開始");
 				// The header bytes are given to the provider in one call, so they must be complete
 				// before this point.
 				rsaSha.BlockUpdate(parsedValue, 0, parsedValue.Length);
 
 				// 終了
-				context.LogBuilder.Write("ダイジェスト化終了", new object[0]);
+				context.LogBuilder.Write("ダイジェスト化終了");
 
 				// 取得した byte[]をstring型としてHEADERに追加する
 				byte[] signValue = rsaSha.GenerateSignature();
@@ -124,7 +124,7 @@ namespace JalvaRia.Net.Dkim
 				string resultValue = context.Dkim.ToDkimHeaderString();
 
 				// 出来上がった b= のデータ
-				context.LogBuilder.Write(resultValue, new object[0]);
+				context.LogBuilder.Write(resultValue);
 
 				return resultValue;
 			}

@@ -518,7 +518,7 @@ namespace JalvaRia.Net.Client.Smtp
 
         private void WriteInternalLog(string message)
         {
-            LogBuilder?.Write(message, new object[0]);
+            LogBuilder?.Write(message);
         }
 
         /// <summary>
