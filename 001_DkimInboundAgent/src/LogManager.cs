@@ -156,8 +156,6 @@ internal class LogManager
     {
         // Unlike LogMessage, this writes the buffered bytes first and the thread and time trailer
         // after them.
-        byte[] bodyBytes;
-        FileStream fileStream;
         try
         {
             // ログフォルダパスを取得
@@ -177,29 +175,19 @@ internal class LogManager
 
             StringBuilder body = new StringBuilder();
             body.Append(String.Format("--- Thread ID:{0}", Thread.CurrentThread.ManagedThreadId));
-            DateTime now2 = DateTime.Now;
+            DateTime stampTime = DateTime.Now;
             String dateText = String.Format(
                 "    Time:{0}-{1}-{2} {3}:{4}:{5}.{6}\r\n",
-                now2.Year, now2.Month, now2.Day, now2.Hour, now2.Minute, now2.Second, now2.Millisecond);
+                stampTime.Year, stampTime.Month, stampTime.Day, stampTime.Hour, stampTime.Minute, stampTime.Second, stampTime.Millisecond);
             body.Append(dateText);
-            bodyBytes = UTF8Encoding.UTF8.GetBytes(body.ToString());
-            // If the constructor throws, fileStream is never assigned and the outer catch drops
-            // the error.
-            fileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write);
-
-            try
+            byte[] bodyBytes = UTF8Encoding.UTF8.GetBytes(body.ToString());
+            // If the constructor throws, the outer catch drops the error.
+            using (FileStream fileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
             {
                 fileStream.Seek(0, SeekOrigin.End);
                 fileStream.Write(logBytes, 0, logBytes.Length);
                 fileStream.Write(bodyBytes, 0, bodyBytes.Length);
                 fileStream.Close();
-            }
-            finally
-            {
-                if (fileStream != null)
-                {
-                    fileStream.Dispose();
-                }
             }
         }
         catch

@@ -28,7 +28,7 @@ namespace DkimInboundAgent
         private Dictionary<SpfResult, SmtpRejectionConfig> spfResultToReject;
         private Dictionary<DkimResult, SmtpRejectionConfig> dkimResultToReject;
         private Dictionary<DmarcRejectOption, SmtpRejectionConfig> dmarcResultToReject;
-        private List<string> excludedMyIPAddresses;
+        private List<string> excludedOrganizationIPAddresses;
         private List<string> trustedIPAddresses;
         private List<string> trustedSenderOrDomain;
         private List<string> ignoredGatewayIPAddressesForSpfCheck;
@@ -499,16 +499,16 @@ namespace DkimInboundAgent
                 {
                     if (this.UpdateConfigIfMatch())
                     {
-                        this.excludedMyIPAddresses = null;
+                        this.excludedOrganizationIPAddresses = null;
                     }
 
-                    if (this.excludedMyIPAddresses == null)
+                    if (this.excludedOrganizationIPAddresses == null)
                     {
-                        this.excludedMyIPAddresses = new List<string>();
+                        this.excludedOrganizationIPAddresses = new List<string>();
                         this.UpdateExcludedOrganizationIPAddresses();
                     }
 
-                    return this.excludedMyIPAddresses.ToArray();
+                    return this.excludedOrganizationIPAddresses.ToArray();
 
                 }
             }
@@ -525,8 +525,7 @@ namespace DkimInboundAgent
                 AppSettingsSection section = (AppSettingsSection)this.config.GetSection("OrganizationIPAddresses");
                 foreach (string key in section.Settings.AllKeys)
                 {
-                    string value = key;
-                    this.excludedMyIPAddresses.Add(value);
+                    this.excludedOrganizationIPAddresses.Add(key);
                 }
             }
             catch { }
@@ -567,8 +566,7 @@ namespace DkimInboundAgent
             AppSettingsSection section = (AppSettingsSection)this.config.GetSection("TrustedIPAddresses");
             foreach (string key in section.Settings.AllKeys)
             {
-                string value = key;
-                this.trustedIPAddresses.Add(value);
+                this.trustedIPAddresses.Add(key);
             }
         }
 
@@ -605,8 +603,7 @@ namespace DkimInboundAgent
                 AppSettingsSection section = (AppSettingsSection)this.config.GetSection("TrustedSenderOrDomain");
                 foreach (string key in section.Settings.AllKeys)
                 {
-                    string value = key;
-                    this.trustedSenderOrDomain.Add(value);
+                    this.trustedSenderOrDomain.Add(key);
                 }
             }
             catch { }
@@ -642,8 +639,7 @@ namespace DkimInboundAgent
                 AppSettingsSection section = (AppSettingsSection)this.config.GetSection("IgnoredGatewayIPAddressesForSpfCheck");
                 foreach (string key in section.Settings.AllKeys)
                 {
-                    string value = key;
-                    this.ignoredGatewayIPAddressesForSpfCheck.Add(value);
+                    this.ignoredGatewayIPAddressesForSpfCheck.Add(key);
                 }
             }
             catch { }
@@ -679,8 +675,7 @@ namespace DkimInboundAgent
                 AppSettingsSection section = (AppSettingsSection)this.config.GetSection("IgnoredGatewayNameForSpfCheck");
                 foreach (string key in section.Settings.AllKeys)
                 {
-                    string value = key;
-                    this.ignoredGatewayNameForSpfCheck.Add(value);
+                    this.ignoredGatewayNameForSpfCheck.Add(key);
                 }
             }
             catch { }
@@ -719,8 +714,7 @@ namespace DkimInboundAgent
                 AppSettingsSection section = (AppSettingsSection)this.config.GetSection("DomainsIgnoredSpfResult");
                 foreach (string key in section.Settings.AllKeys)
                 {
-                    string value = key;
-                    this.ignoreSpfResultDomains.Add(value);
+                    this.ignoreSpfResultDomains.Add(key);
                 }
             }
             catch { }
@@ -756,8 +750,7 @@ namespace DkimInboundAgent
                 AppSettingsSection section = (AppSettingsSection)this.config.GetSection("DomainsIgnoredDmarcResult");
                 foreach (string key in section.Settings.AllKeys)
                 {
-                    string value = key;
-                    this.ignoreDmarcResultDomains.Add(value);
+                    this.ignoreDmarcResultDomains.Add(key);
                 }
             }
             catch { }
@@ -794,8 +787,7 @@ namespace DkimInboundAgent
                 AppSettingsSection section = (AppSettingsSection)this.config.GetSection("DomainsIgnoredDkimResult");
                 foreach (string key in section.Settings.AllKeys)
                 {
-                    string value = key;
-                    this.ignoreDkimResultDomains.Add(value);
+                    this.ignoreDkimResultDomains.Add(key);
                 }
             }
             catch { }
@@ -831,8 +823,7 @@ namespace DkimInboundAgent
                 AppSettingsSection section = (AppSettingsSection)this.config.GetSection("DomainsIgnoredBodyHashError");
                 foreach (string key in section.Settings.AllKeys)
                 {
-                    string value = key;
-                    this.ignoreBodyHashErrorDomains.Add(value);
+                    this.ignoreBodyHashErrorDomains.Add(key);
                 }
             }
             catch { }

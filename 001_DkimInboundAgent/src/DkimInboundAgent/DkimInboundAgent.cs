@@ -104,14 +104,14 @@ namespace DkimInboundAgent
                 }
 
                 // blocking check
-                if (IsBlockCheck1(source, sourceIP, clientHelloDomain))
+                if (IsBlockedBySourceIP(source, sourceIP, clientHelloDomain))
                 {
-                    LogDebugInfo("IsBlockCheck1....");
+                    LogDebugInfo("IsBlockedBySourceIP....");
                     return;
                 }
-                if (IsBlockCheck2(source, clientHelloDomain))
+                if (IsBlockedBySenderOrHeloDomain(source, clientHelloDomain))
                 {
-                    LogDebugInfo("IsBlockCheck2....");
+                    LogDebugInfo("IsBlockedBySenderOrHeloDomain....");
                     return;
                 }
 
@@ -127,7 +127,7 @@ namespace DkimInboundAgent
                 if (ConfigReader.Instance.LogLevel == DkimAgentLogLevel.FullDebug)
                 {
                     LogDebugInfo("------------------------------------------------");
-                    LogDmailBody(mailBody);
+                    LogMailBody(mailBody);
                     LogDebugInfo("------------------------------------------------");
                 }
 
@@ -150,14 +150,14 @@ namespace DkimInboundAgent
 
                 LogDebugInfo("================================================");
                 // check block by result
-                if (IsBlockCheck3(
+                if (IsBlockedByResult(
                         source, 
                         context,
                         context.SpfContext.LastMatchedIPAddress.ToString(),
                         clientHelloDomain,
                         mailFrom))
                 {
-                    LogDebugInfo("IsBlockCheck3....");
+                    LogDebugInfo("IsBlockedByResult....");
                     return;
                 }
 
@@ -322,20 +322,19 @@ namespace DkimInboundAgent
                 foreach (string ignoreDomain in ConfigReader.Instance.IgnoredGatewayNameForSpfCheck)
                 {
                     LogDebugInfo(string.Format(CultureInfo.InvariantCulture, "Check Gateway: [[{0}]'-'[{1}]]", target, ignoreDomain));
-                    string mailAddress = target;
                     string checkDomain = ignoreDomain;
                     if (checkDomain.Length > 2 && checkDomain[0] == '/' && checkDomain[checkDomain.Length - 1] == '/') {
                         // its a regular expression.
                         checkDomain = checkDomain.Substring(1, checkDomain.Length - 2);
                         Regex regex = new Regex(checkDomain, RegexOptions.IgnoreCase);
-                        if (regex.IsMatch(mailAddress))
+                        if (regex.IsMatch(target))
                         {
                             return true;
                         }
                     }
                     else
                     {
-                        if (string.Compare(checkDomain, mailAddress, StringComparison.OrdinalIgnoreCase) == 0)
+                        if (string.Compare(checkDomain, target, StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             return true;
                         }
@@ -349,7 +348,7 @@ namespace DkimInboundAgent
             }
             return false;
         }
-        private bool IsBlockCheck1(
+        private bool IsBlockedBySourceIP(
                         ReceiveMessageEventSource source,
                         string sourceIPwithAny,
                         string clientHelloDomain)
@@ -383,13 +382,13 @@ namespace DkimInboundAgent
             }
             return false;
         }
-        private bool IsBlockCheck2(ReceiveMessageEventSource source, string mailFrom)
+        private bool IsBlockedBySenderOrHeloDomain(ReceiveMessageEventSource source, string mailFrom)
         {
             string domain = MailAddress.GetDomainOrAddressDomain(mailFrom);
             string address = mailFrom.IndexOf('@') == -1 ? "" : mailFrom;
 
-            LogDebugInfo("Start IsBlockCheck2()");
-            LogDebugInfo(string.Format(CultureInfo.InvariantCulture, "blockCheck2: {0} {1} {2}", mailFrom, address, domain));
+            LogDebugInfo("Start IsBlockedBySenderOrHeloDomain()");
+            LogDebugInfo(string.Format(CultureInfo.InvariantCulture, "IsBlockedBySenderOrHeloDomain: {0} {1} {2}", mailFrom, address, domain));
 
             try
             {
@@ -397,7 +396,7 @@ namespace DkimInboundAgent
                 foreach (string block in blocks.Keys)
                 {
                     string target = block.IndexOf('@') != -1 ? address : domain;
-                    LogDebugInfo(string.Format(CultureInfo.InvariantCulture, "blockCheck2 [{0}]'-'[{1}]", block, target));
+                    LogDebugInfo(string.Format(CultureInfo.InvariantCulture, "IsBlockedBySenderOrHeloDomain [{0}]'-'[{1}]", block, target));
                     if (target.Length == 0)
                     {
                         continue;
@@ -430,7 +429,7 @@ namespace DkimInboundAgent
             }
             catch (Exception ex)
             {
-                LogDebugInfo("Failed IsBlockCheck2()");
+                LogDebugInfo("Failed IsBlockedBySenderOrHeloDomain()");
                 LogDebugInfo(ex.ToString());
             }
             return false;
@@ -641,10 +640,10 @@ namespace DkimInboundAgent
         /// <param name="sourceIP">string</param>
         /// <param name="clientHelloDomain">string</param>
         /// <param name="mailFrom">string</param>
-        private bool IsBlockCheck3(ReceiveMessageEventSource source, DmarcAuthenticationContext context, 
+        private bool IsBlockedByResult(ReceiveMessageEventSource source, DmarcAuthenticationContext context, 
                                     string sourceIP, string clientHelloDomain, string mailFrom)
         {
-            LogDebugInfo("Start IsBlockCheck3()");
+            LogDebugInfo("Start IsBlockedByResult()");
             // Spf
             Dictionary<SpfResult, SmtpRejectionConfig> spfResult = ConfigReader.Instance.SpfResultToReject;
             if (spfResult.ContainsKey(context.SpfContext.Result))
@@ -750,13 +749,12 @@ namespace DkimInboundAgent
                 foreach (string ignore in ignoreList)
                 {
                     LogDebugInfo(string.Format(CultureInfo.InvariantCulture, "IgnoreLogic [{0}]", ignore));
-                    string checkFromDomain = fromDomain;
                     string checkAddress = ignore;
                     if (checkAddress.Length > 2 && checkAddress[0] == '/' && checkAddress[checkAddress.Length - 1] == '/')
                     {
                         checkAddress = checkAddress.Substring(1, checkAddress.Length - 2);
                         Regex regex = new Regex(checkAddress, RegexOptions.IgnoreCase);
-                        if (regex.IsMatch(checkFromDomain))
+                        if (regex.IsMatch(fromDomain))
                         {
                             return true;
                         }
@@ -1035,13 +1033,13 @@ namespace DkimInboundAgent
                 }
                 finally {
                     if (stream != null) {
-                        ((IDisposable)stream).Dispose();
+                        stream.Dispose();
                     }
                 }
             }
         }
 
-        private void LogDmailBody(byte[] body)
+        private void LogMailBody(byte[] body)
         {
             LogManager.CurrentLog.WriteBytes(body);
         }
@@ -1052,7 +1050,7 @@ namespace DkimInboundAgent
             {
                 return;
             }
-            LogDmailBody(Encoding.UTF8.GetBytes(value));
+            LogMailBody(Encoding.UTF8.GetBytes(value));
         }
         #endregion
 	}
