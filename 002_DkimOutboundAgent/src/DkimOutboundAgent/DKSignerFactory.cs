@@ -79,16 +79,16 @@ namespace DkimOutboundAgent
                 // Re-read after the repair so that the attachment changes are part of the signed
                 // content.
                 byte[] mimeContent = this.GetMsgContent(e.MailItem); // for send
-                byte[] s_mimeContent = (byte[])DK.SignContentEx(mimeContent, e.MailItem.Message.IsSystemMessage);
+                byte[] signedMimeContent = (byte[])DK.SignContentEx(mimeContent, e.MailItem.Message.IsSystemMessage);
 
                 // A null or empty result leaves the original MIME as it is rather than writing an
                 // empty message.
-                if (s_mimeContent != null && s_mimeContent.Length > 0)
+                if (signedMimeContent != null && signedMimeContent.Length > 0)
                 {
                     DK.WriteVerboseLog("Successfully Signed and got the output");
                     using (Stream stream = e.MailItem.GetMimeWriteStream())
                     {
-                        stream.Write(s_mimeContent, 0, s_mimeContent.Length);
+                        stream.Write(signedMimeContent, 0, signedMimeContent.Length);
                         stream.Close();
                     }
                 }
@@ -201,12 +201,12 @@ namespace DkimOutboundAgent
             return buf;
         }
 
-        private byte[] GetMsgContent(MailItem mPriority)
+        private byte[] GetMsgContent(MailItem mailItem)
         {
-            using (Stream sMlItem = mPriority.GetMimeReadStream())
+            using (Stream stream = mailItem.GetMimeReadStream())
             {
-                byte[] mimeContent = ReadAllBytes(sMlItem);
-                sMlItem.Close();
+                byte[] mimeContent = ReadAllBytes(stream);
+                stream.Close();
 
                 return mimeContent;
             }
@@ -292,12 +292,11 @@ namespace DkimOutboundAgent
                 // removed first, so for example ...\agent\bin\x.dll logs to ...\agent\logs\.
                 string logFile = Assembly.GetAssembly(GetType()).Location;
                 {
-                    int n = -1;
-                    int LocationOfLastDash = logFile.LastIndexOf('\\');
+                    int lastBackslash = logFile.LastIndexOf('\\');
 
-                    if (LocationOfLastDash != n)
+                    if (lastBackslash != -1)
                     {
-                        logFile = logFile.Substring(0, LocationOfLastDash);
+                        logFile = logFile.Substring(0, lastBackslash);
                     }
                 }
 

@@ -70,7 +70,7 @@ namespace DkimOutboundAgent
 
         private IEnumerable<byte[]> ReadMimeHeaders(byte[] input)
         {
-            BytesReader reader = (BytesReader)input;
+            BytesReader reader = input;
             BytesReader startOfLine = reader.Copy();
             BytesReader endOfLine = reader.Copy();
             BytesReader endOfHeaders = null;
@@ -84,7 +84,7 @@ namespace DkimOutboundAgent
 
                 // First character in string is a tab or a space, then treat this line as a continuation of the last line
                 // by jumping to the next line
-                if (endOfLine.Value == (byte)' ' || endOfLine.Value == (byte)'\t')
+                if (endOfLine.Value == ' ' || endOfLine.Value == '\t')
                 {
                     continue;
                 }
